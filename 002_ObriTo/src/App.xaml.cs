@@ -1,4 +1,3 @@
-using ObriTo.Resources;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -47,18 +46,13 @@ using TextBox = System.Windows.Controls.TextBox;
 using System.ServiceProcess;
 using MessageBox = System.Windows.MessageBox;
 using System.Windows.Resources;
-using LogLibrary;
 using GalaSoft.MvvmLight.Threading;
 using ObriTo.RPC_Components;
 using System.Data.SqlClient;
-using Microsoft.Practices.ServiceLocation;
-using ObriTo.ViewModel;
 using System.Resources;
 using System.Net.NetworkInformation;
 using System.Management;
-using ObriTo.Translations;
 using WebSocketSharp;
-using Security;
 using System.Net.Sockets;
 namespace ObriTo
 {
@@ -1007,7 +1001,7 @@ namespace ObriTo
                     Thread.Sleep(500);
                     if (nStatus == 1 || nStatus == -3)
                                {
-                            SSOLoginGrid.Visibility = Visibility.Hidden;
+                            SSOLoginGrid.Visibility = Visibility.Collapsed;
                             Refresh(SSOLoginGrid);
                             string EcomFlag = ini.Read("ecomflag", ssousername.Text.Trim());
                             string acctstatus = ini.Read("AccountStatus", "General Settings");
@@ -1029,7 +1023,7 @@ namespace ObriTo
                                         Grid.SetColumnSpan(this.AlwaysOnRPCGrid, 2);
                                     }
                                 }
-                                else if (EcomFlag == "S" && acctstatus == "Y" && LoginGrid.Visibility == Visibility.Collapsed)
+                                else if (EcomFlag == "S" && acctstatus == "Y" && SSOLoginGrid.Visibility == Visibility.Collapsed)
                                 {
                                     if ("CalvaBex" == App.ProductName)
                                     {
@@ -1079,12 +1073,12 @@ namespace ObriTo
                                    if (sUser == "0")
                                    {
                                        ExpandCollapseIcon.Visibility = Visibility.Visible;
-                                       RefreshIcon.Margin = new Thickness(0, 0, 50, 12);
+                                       RefreshIcon.Margin = new Thickness(0, 0, 20, 12);
                                    }
                                    else
                                    {
                                        ExpandCollapseIcon.Visibility = Visibility.Hidden;
-                                       RefreshIcon.Margin = new Thickness(0, 0, 20, 12);
+                                       RefreshIcon.Margin = new Thickness(0, 0, 50, 12);
                                    }
                                    Refresh(ExpandCollapseIcon);
                                    Refresh(RefreshIcon);
@@ -1157,7 +1151,7 @@ namespace ObriTo
                                     
                                     // Several spellings of the parent-trial message are accepted,
                                     // because the match is on the server's exact text.
-                                    if (sErrorType.Contains("Parent account free triall expired") || sErrorType == "Parent account free trail expired" || sErrorType == "Parent account free trail expired")
+                                    if (sErrorType.Contains("Parent account free triall expired") || sErrorType == "Parent account free trail expired" || sErrorType == "Parent account free trial expired")
                                     {
                                         
                                         this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new MethodInvoker(delegate

@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using ObriTo;
 using ObriTo.Common;
-using ObriTo.CustomControls;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -394,7 +393,7 @@ namespace ObriTo
 										// 2024-01-05 09:07:03 becomes "20241597 3"-style ambiguous
 										// digits. The stamp only marks that a launch occurred.
 										string launchTime = string.Concat(new string[] { DateTime.Now.Year.ToString(), DateTime.Now.Month.ToString(), DateTime.Now.Day.ToString(), DateTime.Now.Hour.ToString(), DateTime.Now.Minute.ToString(), DateTime.Now.Second.ToString() });
-										ini.Write("UnattendedFTLaunch", launchTime, launchedMachine);
+										ini.Write("UnattendedFTLaunch", launchTime, groupListDataModel.MachineName);
 									}
 									else
 									{
@@ -687,10 +686,13 @@ namespace ObriTo
 				}
 				Cursor = System.Windows.Input.Cursors.Arrow;
 				RPCSuiteLog.WriteLogFile("Unattend FT end");
-				// Runs on every non-exception path, including upgrade and blocked cases.
-				// launchedMachine is then empty, so the stamp goes under an empty section.
+				// The stamp goes under the launched computer's section; the upgrade, blocked and
+				// VPN paths launch nothing and write no stamp.
 				string launchStamp = string.Concat(new string[] { DateTime.Now.Year.ToString(), DateTime.Now.Month.ToString(), DateTime.Now.Day.ToString(), DateTime.Now.Hour.ToString(), DateTime.Now.Minute.ToString(), DateTime.Now.Second.ToString() });
-				ini.Write("UnattendedFTLaunch", launchStamp, launchedMachine);
+				if (!string.IsNullOrEmpty(launchedMachine))
+				{
+					ini.Write("UnattendedFTLaunch", launchStamp, launchedMachine);
+				}
 			}
 			catch (Exception ex)
 			{

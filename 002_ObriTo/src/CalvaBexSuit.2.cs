@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight.Command;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using ObriTo.Common;
-using ObriTo.ViewModel;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -33,9 +32,8 @@ using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using WebSocketSharp;
-using WindowsFormApp;
 using Cursor = System.Windows.Input.Cursor;
-using Cursors = System.Windows.Cursors;
+using Cursors = System.Windows.Input.Cursors;
 using Label = System.Windows.Controls.Label;
 using ListView = System.Windows.Controls.ListView;
 using MessageBox = System.Windows.MessageBox;
@@ -146,10 +144,13 @@ namespace ObriTo
                 // still run with empty lists. That redraws the current lists without any change.
                 if (hostDetails != null && hostCount > 0)
                 {
-                    HostDetail Hostdetails = new HostDetail();
+                    List<HostDetail> parsedHostDetails = new List<HostDetail>();
                     for (var i = 0; i < hostCount; i++)
                     {
                         int machineOSIcon = 0;
+                        // Each host gets its own HostDetail, so every host parsed reaches the
+                        // .rpc file with its own values.
+                        HostDetail Hostdetails = new HostDetail();
                         try
                         {
                             // Every host is a Dictionary<string, object>. Any failure for one host
@@ -342,9 +343,15 @@ namespace ObriTo
                                         // this host.
                                         int[] minVersion = Hostdetails.version.Split('.').Select(n => Convert.ToInt32(n)).ToArray();
                                         // Minimum versions are 7.6.34 for host_os "1" and 7.6.26
-                                        // for host_os "2". Major versions other than 7 are never
-                                        // treated as supporting AWL, so 8.0.0 does not qualify.
-                                        if ((minVersion[0] == 7) && (minVersion[1] >= 6))
+                                        // for host_os "2"; any later 7.x minor (7.7.0, 7.10.1)
+                                        // qualifies whatever its build number. Major versions
+                                        // other than 7 are never treated as supporting AWL, so
+                                        // 8.0.0 does not qualify.
+                                        if ((minVersion[0] == 7) && (minVersion[1] > 6))
+                                        {
+                                            supportAWL = true;
+                                        }
+                                        else if ((minVersion[0] == 7) && (minVersion[1] == 6))
                                         {
                                             if (Hostdetails.host_os == "1" && minVersion[2] >= 34)
                                             {
@@ -1234,24 +1241,22 @@ namespace ObriTo
                                     HostNamesOfflineList.Add(OfflineHost);
                                 }
                             }
+                            parsedHostDetails.Add(Hostdetails);
                         }
                         catch (Exception ex)
                         {
                         }
                     }
 
-                    // Hostdetails is one instance reused for every host, so ModifyData receives
-                    // the values of the last host parsed. Fields set only inside a TryGetValue
-                    // branch (group_info and the two session times) keep the previous host's
-                    // values when the current host lacks those keys.
-                    if (Hostdetails != null)
+                    // Every host that parsed without error is written to the .rpc file, in
+                    // the order of the reply.
+                    if (parsedHostDetails.Count > 0)
                     {
                         try
                         {
                             // The .rpc file update runs on its own STA thread so the refresh does
-                            // not wait on file I/O. The lambda captures the shared Hostdetails
-                            // object, not a snapshot of it.
-                            Thread updateRPCDetailsthread = new Thread(() => ModifyData(Hostdetails, strRPCFilePath));
+                            // not wait on file I/O.
+                            Thread updateRPCDetailsthread = new Thread(() => parsedHostDetails.ForEach(detail => ModifyData(detail, strRPCFilePath)));
                             updateRPCDetailsthread.SetApartmentState(ApartmentState.STA);
                             updateRPCDetailsthread.Start();
                         }
@@ -1265,6 +1270,8 @@ namespace ObriTo
 
                 bool onlinelistUpdated = false;
                 bool offlinelistUpdated = false;
+                // One toast line per host that came online or went offline, naming that host.
+                List<string> toastMessages = new List<string>();
                 // Merge order matters: online, then in session, then offline, then self entries.
                 // Each entry replaces the item with the same MachineID in ComleteListViewer and
                 // its own status list, and is removed from the other status lists, so a host ends
@@ -1299,6 +1306,7 @@ namespace ObriTo
                     }
 
                     onlinelistUpdated = true;
+                    toastMessages.Add(ShortHostNameForToast(DOnlinelist.MachineName) + " is Online.");
                 }
 
 
@@ -1362,6 +1370,7 @@ namespace ObriTo
                         OnlineList.RemoveAt(index4);
                     }
                     offlinelistUpdated = true;
+                    toastMessages.Add(ShortHostNameForToast(Tofflinelist.MachineName) + " is Offline.");
                 }
 
                 foreach (var SOnlinelist in HostNamesSelfList)
@@ -1397,6 +1406,7 @@ namespace ObriTo
                         OfflineList.RemoveAt(index4);
                     }
                     onlinelistUpdated = true;
+                    toastMessages.Add(ShortHostNameForToast(SOnlinelist.MachineName) + " is Online.");
 
                 }
 
@@ -1505,35 +1515,9 @@ namespace ObriTo
                     var searchTextForRefresh = treeSearchBox.Text.ToLower();
                     UpdateFinalUI(searchTextForRefresh);
 
-                    // hostName still holds the last host read in the parse loop, so the toast
-                    // names only that host, whatever else changed.
-                    var msg = string.Empty;
-                    var hName = string.Empty;
-                    // Names longer than 10 characters keep their first 9 and gain an ellipsis,
-                    // e.g. "WORKSTATION-01" (14 chars) becomes "WORKSTATI...". A 10-character name
-                    // is shown whole.
-                    if (hostName.Length > 10)
-                    {
-                        hName = hostName.Substring(0, 9) + "...";
-                    }
-                    else
-                    {
-                        hName = hostName;
-                    }
-                    if (onlinelistUpdated)
-                    {
-                        msg = hName + " is Online.";
-                    }
-                    // This check comes after the online one, so when both online and offline hosts
-                    // were merged the message says Offline.
-                    if (offlinelistUpdated)
-                    {
-                        msg = hName + " is Offline.";
-                    }
-
                     if (ini.Read("Notify", "General Settings") == "1")
                     {
-                        if(!string.IsNullOrEmpty(msg))
+                        foreach (string msg in toastMessages)
                         {
                             // The toast needs a worker thread because it stays up for 7 seconds.
                             // Creating, showing and closing it are marshalled to the dispatcher

@@ -181,15 +181,15 @@ namespace ObriTo
             string hostMachineID = string.Empty;
             bool pageLoad = false;
             int invalidhostcount = 0;
+            // The token survives the passes, so a token refreshed after an invalid-token reply is
+            // the one the next pass connects with.
+            string token = viewerToken;
             // Each pass builds a fresh broker connection. A failed connection increments
             // invalidhostcount: the first 20 retries wait 500 ms (about 10 s in all) and later
             // retries wait 120000 ms, i.e. two minutes each.
             while (true)
             {
                 string viewerusername = hostUsername;
-                // token lives inside the outer loop, so the HostAT value read after an
-                // invalid-token reply is reset to viewerToken at the start of the next pass.
-                string token = viewerToken;
                 string broker = ini.Read("WB", "Broker");
                 if (string.IsNullOrEmpty(broker))
                     broker = "broker1.example";

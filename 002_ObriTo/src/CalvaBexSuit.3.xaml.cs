@@ -16,16 +16,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
-using Packer;
 using System.Windows.Interactivity;
-using CommonUtilsLib;
 using System.Xml.Linq;
-using static CommonUtilsLib.NET_API_Access;
-using static ObriTo.EnterPriseRestAPI;
 using System.Security.Principal;
-using ObriTo.RestfulApi.Models;
 using ObriTo.Common;
-using ObriTo.EnterpriseModels;
 using Newtonsoft.Json;
 
 namespace ObriTo
@@ -60,10 +54,9 @@ namespace ObriTo
                         // This local IniFile hides the class field "ini" for the rest of the block
                         // and reads RPCSettings.ini instead.
                         IniFile ini = new IniFile("RPCSettings.ini");
-                        // Only a status other than "S" reaches this point, so the suspension
-                        // wording set here depends on the status in RPCSettings.ini being read
-                        // differently from the one read above.
-                        if ((ini.Read("PlanType", "General Settings").ToLower() == "paid user") && (strCountStatus.ToLower() == "s"))
+                        // The plan type and the account status are both read from this
+                        // RPCSettings.ini instance, as in the other banner blocks.
+                        if ((ini.Read("PlanType", "General Settings").ToLower() == "paid user") && (ini.Read("AccountStatus", "General Settings").ToLower() == "s"))
                         {
                             UpgradeMsg.Text = "Your account has been suspended. In order to continue using the services, reactivate your account.";
                             Upgrade.Content = "Reactivate";
@@ -527,18 +520,27 @@ namespace ObriTo
             ExecuteURL(api, ref strjsonPostResult, postData);
             JavaScriptSerializer jsonSerializerClient = new JavaScriptSerializer();
             jsonSerializerClient.MaxJsonLength = Int32.MaxValue;
-            // The response is assumed to be a JSON object. A non-object result or a failed parse
-            // makes the casts below throw, and this happens outside the try block further down.
-            System.Collections.ICollection objData = jsonSerializerClient.DeserializeObject(strjsonPostResult) as System.Collections.ICollection;
+            // A failed POST (empty result), a reply that is not JSON or not a JSON object leaves
+            // strInstantResultReg empty, and the attempt ends as "Unable to establish Connection".
+            System.Collections.ICollection objData = null;
+            try
+            {
+                objData = jsonSerializerClient.DeserializeObject(strjsonPostResult) as System.Collections.ICollection;
+            }
+            catch (Exception exParse)
+            {
+                RPCSuiteLog.WriteLogFile("RPCSuite : InstantAccess : register reply is not JSON : " + exParse.Message);
+            }
+            Dictionary<string, object> regReply = objData as Dictionary<string, object>;
             object objValue = new object();
             string strkeyStatus = string.Empty;
-            if (((Dictionary<string, object>)objData).TryGetValue("status", out objValue))
+            if (regReply != null && regReply.TryGetValue("status", out objValue))
             {
                 strkeyStatus = objValue.ToString();
             }
             // "message" is used only when "status" is exactly "OK". Otherwise strInstantResultReg
             // stays empty, and the attempt ends as "Unable to establish Connection".
-            if (strkeyStatus == "OK" && ((Dictionary<string, object>)objData).TryGetValue("message", out objValue))
+            if (strkeyStatus == "OK" && regReply.TryGetValue("message", out objValue))
             {
                 strInstantResultReg = objValue.ToString();
             }

@@ -2,8 +2,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using ObriTo.ControlPanel;
-using RPCUserMetricsAPI;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

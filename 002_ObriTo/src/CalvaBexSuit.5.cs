@@ -11,7 +11,6 @@ using System.Threading;
 using System.ComponentModel;
 using ObriTo;
 using Newtonsoft.Json;
-using ServiceComms.Data;
 using System.Web;
 using System.Diagnostics;
 using System.Web.UI;
@@ -111,13 +110,13 @@ namespace ObriTo
 			// after a successful login.
 			if (bSSOLogin)
 			{
-				LoginGrid.Visibility = Visibility.Hidden;
+				LoginGrid.Visibility = Visibility.Collapsed;
 				SSOLoginGrid.Visibility = Visibility.Visible;
 			}
 			else
 			{
 				LoginGrid.Visibility = Visibility.Visible;
-				SSOLoginGrid.Visibility = Visibility.Hidden;
+				SSOLoginGrid.Visibility = Visibility.Collapsed;
 			}
 
 			OneTimeRPCGrid.Visibility = Visibility.Hidden;
@@ -468,6 +467,8 @@ namespace ObriTo
 							GroupGrid.Visibility = Visibility.Visible;
 							ListGrid.Visibility = Visibility.Hidden;
 							LoggedInGrid.Visibility = Visibility.Visible;
+							LoginGrid.Visibility = Visibility.Collapsed;
+							SSOLoginGrid.Visibility = Visibility.Collapsed;
 							ComputersLoadGrid.Visibility = Visibility.Hidden;
 							GroupHostListView.Visibility = Visibility.Visible;
 							GroupHostListView.Items.Refresh();
@@ -788,12 +789,14 @@ namespace ObriTo
 						{
 							this.LoginErrorText.Text = "Make sure you are connected to the internet";
 							this.LoginErrorText.Visibility = Visibility.Visible;
+							CopyLoginErrorToSSOPanel();
 							RPCSuiteLog.WriteLogFile(DateTime.Now.ToString() + " No Internet Connection");
 						}
 						else if (loginSuccessful == -2)
 						{
 							this.LoginErrorText.Text = @"Please download an older version of CalvaBex for using this account.";
 							this.LoginErrorText.Visibility = Visibility.Visible;
+							CopyLoginErrorToSSOPanel();
 							RPCSuiteLog.WriteLogFile(DateTime.Now.ToString() + " Please download an older version of CalvaBex for using this account.");
 						}
 						else if (loginSuccessful == -5)
@@ -825,6 +828,7 @@ namespace ObriTo
 							}
 							this.LoginErrorText.Text = "Invalid email address or password";
 							this.LoginErrorText.Visibility = Visibility.Visible;
+							CopyLoginErrorToSSOPanel();
 							RPCSuiteLog.WriteLogFile("ObriTo : AUTHENTICATION FAILED Show login page.");
 							ini.Write("Login", "false", "DesktopIconClick");
 							App.HasPasswordChanged = false;
@@ -840,6 +844,7 @@ namespace ObriTo
 							RPCSuiteLog.WriteLogFile("2FA : 2Factor authentication was disabled.");
 							LoginErrorText.Visibility = Visibility.Visible;
 							LoginErrorText.Text = "Two-step verification has been disabled for this account. Try logging in again.";
+							CopyLoginErrorToSSOPanel();
 						}
 						else if (loginSuccessful == -14)
 						{
@@ -867,6 +872,7 @@ namespace ObriTo
 
 							this.LoginErrorText.Text = "Invalid email address or password";
 							this.LoginErrorText.Visibility = Visibility.Visible;
+							CopyLoginErrorToSSOPanel();
 							RPCSuiteLog.WriteLogFile(DateTime.Now.ToString() + " Invalid Email or password");
 
 						}
@@ -930,8 +936,8 @@ namespace ObriTo
 
 				if ("CalvaBex" == App.ProductName)
 				{
-					// The one-time access panels are shown only when the login panel is Collapsed.
-					// Neither Visible nor Hidden, as set earlier in this method, matches that.
+					// The one-time access panels are shown only when the login panel is Collapsed,
+					// which a successful login sets.
 					if (ecomFlag == "Y" &&
 
 							LoginGrid.Visibility == System.Windows.Visibility.Collapsed)

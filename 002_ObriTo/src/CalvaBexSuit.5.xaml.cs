@@ -274,11 +274,12 @@ namespace ObriTo
                                         if (ini.Read("ServiceStarted", "General Settings").Trim() == "1")
                                             rpcviewerException = true;
                                     }
+                                }
 
-                                    // When the local computer is online, the tray icon shows the
-                                    // host listener only if the service type is 2 or 3 and the
-                                    // service has started. In all other cases it shows session
-                                    // start.
+                                    // After every refresh, failed or not: when the local computer
+                                    // is online, the tray icon shows the host listener only if the
+                                    // service type is 2 or 3 and the service has started. In all
+                                    // other cases it shows session start.
                                     if (bSelfCompterOnline == true)
                                     {
                                         try
@@ -319,7 +320,6 @@ namespace ObriTo
                                             RPCSuiteLog.WriteLogFile("Exception while Setting insession event - DoRefresh() [" + ex.ToString() + "]");
                                         }
                                     }
-                                }
                             }
                             catch (Exception ex)
                             {

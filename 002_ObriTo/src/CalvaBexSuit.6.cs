@@ -851,7 +851,7 @@ namespace ObriTo
                                 // GroupSelected and GrScopborName are filled but not read later in
                                 // this method.
                                 var GroupSelected = this.lstGroupNameID.Where(x => x.team_name == Groupname).ToList();
-                                if (App.ProductName == "JALVERAViewer")
+                                if (App.ProductName == "CalvaBex")
                                 {
                                     string searchText = string.Empty;
                                     // Invoke marshals the read of the search box onto the UI

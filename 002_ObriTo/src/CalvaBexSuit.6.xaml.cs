@@ -16,11 +16,6 @@ using System.Management;
 using System.Diagnostics;
 using Microsoft.Win32;
 using ObriTo.RPC_Components;
-using ObriTo.RPC_Components.RPC_DataTypes;
-using CommonUtilities;
-using RPCSuite;
-using RPCPluginHandler;
-using SharedComponentsMethods;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

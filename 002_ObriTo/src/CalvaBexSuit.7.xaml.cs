@@ -24,7 +24,6 @@ using System.Configuration;
 using System.ServiceProcess;
 using System.Windows.Controls.Ribbon;
 using System.IO.MemoryMappedFiles;
-using ConfigSettings = RPCViewerUI.Properties.Settings;
 
 using ObriTo.Common;
 using System.Printing;
@@ -1012,10 +1011,8 @@ namespace ObriTo
 
                 //parsing error. take default
                 seconds = secs % 60;
-                secs /= 60;
-
-                minutes = secs % 60;
-                hours = secs / 60;
+                minutes = (secs / 60) % 60;
+                hours = secs / 3600;
 
 
                 strAllowTime = "Too many failed attempts. Try in " + string.Format("{0:D2}:{1:D2}:{2:D2}", hours, minutes, seconds) + "s";
@@ -1026,7 +1023,7 @@ namespace ObriTo
                     Double connectionAllowTime = Convert.ToDouble(secs);
                     DateTime current = DateTime.Now;
                     DateTime PostponeTime = current.AddSeconds(connectionAllowTime);
-                    ini.Write("ConnectAllowTime", PostponeTime.ToString()+"|"+secs.ToString(), HostDescription);
+                    ini.Write("ConnectAllowTime", PostponeTime.ToString()+"|"+ strAllowTime, HostDescription);
                 }
             }
 
@@ -1211,8 +1208,43 @@ namespace ObriTo
 
         }
 
+        /// <summary>
+        /// A status report from a viewer. A report for an instant connect (partner ID, or no
+        /// host while the instant connect is pending) goes to UpdateConnectingMsg; a report for
+        /// a listed computer updates that computer's rows. left/top are the viewer window's
+        /// position; the suite has no use for them.
+        /// </summary>
         public void GetPipeData(string statusID, string HostDesc, string Msg, int left, int top)
         {
+            RPCSuiteLog.WriteLogFile("Coreviewer PipeData [" + statusID + "] host [" + HostDesc + "] message [" + Msg + "] at [" + left + "," + top + "]");
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                try
+                {
+                    statusID = statusID ?? string.Empty;
+                    Msg = Msg ?? string.Empty;
+                    HostDesc = HostDesc ?? string.Empty;
+                    Pipe_HostDesc = HostDesc;
+                    Pipe_Message = Msg;
+
+                    List<GroupListDataModel> rows = string.IsNullOrEmpty(HostDesc) ? new List<GroupListDataModel>() : FindHostRows(HostDesc);
+                    bool instant = instantSessionIds.ContainsKey(HostDesc) ||
+                        (rows.Count == 0 && StartConnectStack.Visibility == Visibility.Visible);
+                    if (instant)
+                    {
+                        UpdateConnectingMsg(statusID, Msg, HostDesc);
+                        return;
+                    }
+                    if (rows.Count > 0)
+                    {
+                        UpdateHostRowStatus(rows, statusID, Msg, HostDesc);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    RPCSuiteLog.WriteLogFile("Exception @ GetPipeData [" + ex.ToString() + "]");
+                }
+            }));
         }
     }
 }

@@ -25,7 +25,6 @@ using GalaSoft.MvvmLight.Command;
 using Microsoft.Win32;
 using ObriTo.Common;
 using ObriTo.RPC_Components;
-using ObriTo.Technician;
 using WebSocketSharp;
 using System.Timers;
 using System.Runtime.InteropServices;
@@ -64,12 +63,10 @@ namespace ObriTo
                     // and Substring(0) keeps the whole string.
                     int i = App.CurrentInstalledSetupVersion.IndexOf(' ');
                     string strSetupVersion = App.CurrentInstalledSetupVersion.Substring(i + 1);
-                    // Dots become zeros so the dotted version compares as one integer: "2.5.1"
-                    // gives 20501. Segments of different widths do not line up, so "2.10.1"
-                    // (201001) outranks "2.9.9" (20909) only because it has more digits. A
-                    // non-numeric part throws and is logged by the catch below.
-                    latestversion = Convert.ToInt32(latestOSSetupVersion.Replace('.', '0'));
-                    currentversion = Convert.ToInt32(strSetupVersion.Replace('.', '0'));
+                    // The versions are compared part by part as numbers, so "7.5.1" is newer
+                    // than "7.4.10" and "2.10.1" newer than "2.9.9"; a missing part counts as 0.
+                    // A non-numeric part throws and is logged by the catch below.
+                    latestversion = CompareDottedVersions(latestOSSetupVersion.Trim(), strSetupVersion.Trim());
                 }
                 if (latestversion > currentversion)
                 {
@@ -735,10 +732,9 @@ namespace ObriTo
                             try
                             {
                                 bool bNoInternet = false;
-                                // These out parameters replace the list fields with new instances.
-                                // The cleared lists above are no longer referenced after this call
-                                // returns.
-                                m_rpcViewer.AutoRefreshHostList(MACID, out OnlineList, out InsessionList, out OfflineList, out CompleteHostList, out bNoInternet, out ChangeList, out bSelfCompterOnline, out bSelfComputerInsession);
+                                // The list fields are passed by ref, as RPCViewer declares them,
+                                // and come back filled with the fetched hosts.
+                                m_rpcViewer.AutoRefreshHostList(MACID, ref OnlineList, ref InsessionList, ref OfflineList, ref CompleteHostList, ref bNoInternet, ref ChangeList, ref bSelfCompterOnline, ref bSelfComputerInsession);
                                 RPCSuiteLog.WriteLogFile("Do auto refresh complete.");
                                 // ParsingFailed is set when the viewer reports bNoInternet as
                                 // false, and it is checked together with noInternet below.

@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using ObriTo.Common;
-using ObriTo.Tunnelling;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -675,6 +674,7 @@ namespace ObriTo
 
                         urlString = "https://web1.remoteaccess.example/rpcnew/api/ota/v1/generate";
                         result = "";
+                        resultNull = string.Empty;
                         ExecuteURL(urlString, ref result, bodyString);
                         Dictionary<string, object> resultObj2 = new JavaScriptSerializer() { MaxJsonLength = Int32.MaxValue }.DeserializeObject(result) as Dictionary<string, object>;
                         object Status1 = new object();                        
@@ -692,9 +692,8 @@ namespace ObriTo
                             }
                         }
 
-                        // If generate did not return OK, resultNull still holds the register
-                        // message, which already contains "Success". Parsing would then run on the
-                        // register fields instead of failing here.
+                        // resultNull was cleared before the generate call, so only a generate
+                        // reply with status "OK" and a "Success" message gets past this test.
                         if (resultNull.Contains("Success"))
                         {
                             // The generate message is expected to carry the host description at

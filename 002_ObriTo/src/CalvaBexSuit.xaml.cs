@@ -21,20 +21,14 @@ using WebSocketClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
 
-using RPCObjectWCF;
-using RootSuitLib;
 using System.Threading;
-using RPCAgentWindowsApp;
-using RPCViewerUI.Common;
 using GalaSoft.MvvmLight.Command;
-using RPCViewerUI;
 
 using System.Windows.Threading;
 
 
 using ObriTo.Common;
 
-using RPCViewerUI.Tweaks;
 using static System.Windows.Controls.ListView;
 using static System.Windows.Controls.TabItem;
 using System.Xml.Linq;
@@ -58,7 +52,7 @@ namespace ObriTo
             string websockBroker = string.Empty;
 
             // nRetryCount counts consecutive "error" replies from the broker, and nRetry counts
-            // failed connects. Both back off the same way: 500 ms for the first 20 attempts, then
+            // failed connects and token errors. Both back off the same way: 500 ms for the first 20 attempts, then
             // 120 s per attempt.
             int nRetryCount = 0;
             int nRetry = 0;
@@ -94,8 +88,10 @@ namespace ObriTo
                         RPCSuiteLog.WriteLogFile("Error generating a valid access token: " + accessToken);
                         ServerCommunicator myCommu = new ServerCommunicator();
                         myCommu.UpdateErrorCodeIntoDB("2", "Error generating a valid access token");
-                        // This retries immediately with no sleep, so a broker that keeps reporting
-                        // a token error spins this loop.
+                        // A token error backs off like a failed connect: 500 ms for the first 20
+                        // attempts, then 120 s per attempt.
+                        nRetry++;
+                        Thread.Sleep(nRetry < 21 ? 500 : 120000);
                         continue;
                     }
                 }
@@ -246,10 +242,10 @@ namespace ObriTo
                             webSockForHostList = null;
                             if (ini.Read("Login", "DesktopIconClick") == "true")
                             {
-                                // Because of "||", this condition is true for every ServiceType
-                                // value, so a logged-in user always reconnects after 10 s.
-                                if (ini.Read("ServiceType", "General Settings").Trim() != "2" ||
-                                    ini.Read("ServiceType", "General Settings").Trim() != "3" ||
+                                // A logged-in user reconnects after 10 s unless this computer is
+                                // configured (ServiceType "2" or "3") with its service started.
+                                if ((ini.Read("ServiceType", "General Settings").Trim() != "2" &&
+                                    ini.Read("ServiceType", "General Settings").Trim() != "3") ||
                                     ini.Read("ServiceStarted", "General Settings").Trim() == "0")
                                 {
                                     Thread.Sleep(10000);
@@ -428,9 +424,8 @@ namespace ObriTo
 
                         if (!string.IsNullOrEmpty(obj))
                         {
-                            // obj is lowercased before matching, so the uppercase case labels and
-                            // "HostConnect" can never match and are dead. "HostConnect" messages
-                            // fall to default.
+                            // obj is lowercased before matching, so only the lowercase labels
+                            // match; the uppercase ones stand beside their lowercase twins.
                             switch (obj.ToLower())
                             {
                                 case "connect":
@@ -631,11 +626,12 @@ namespace ObriTo
                                     }
                                     break;
 
-                                case "HostConnect":
+                                case "hostconnect":
                                     RPCSuiteLog.WriteLogFile("HostConnect - Recived");
-                                    Thread itcHost = new Thread(HandlePasswordChangeMsg);
+                                    bConnectClick = false;
+                                    Thread itcHost = new Thread(HandleHostConnectedMsg);
                                     itcHost.Start();
-                                    return;
+                                    break;
 
                                 case "woldetails":
                                     RPCSuiteLog.WriteLogFile("woldetails - Recived");
@@ -647,6 +643,7 @@ namespace ObriTo
                                     {
                                         if (SavedWolParametrs[i] == ini.Read("Host Description", "RegSettings"))
                                         {
+                                            m_wolData = woldata;
                                             new Thread(RunWolDriver).Start();
                                             break;
                                         }

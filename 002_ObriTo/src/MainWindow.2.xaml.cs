@@ -18,20 +18,14 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using ObriTo.RPC_Components;
-using ObriTo.Utilities;
-using RPCWebSocketManager;
 using System.Threading;
 using Microsoft.Win32;
 using System.Security.Principal;
 using System.Windows.Interactivity;
-using Wpf.Interactivity;
 using System.Windows.Media.Animation;
-using BHS;
-using ObriTo.Logging;
 using System.Reflection.Emit;
 using System.Security.AccessControl;
 using GalaSoft.MvvmLight.Messaging;
-using ObriTo.ViewModel;
 using System.Xml.Serialization;
 using System.Security;
 using System.ServiceProcess;
@@ -198,10 +192,18 @@ namespace ObriTo
                         RPCSuiteLog.WriteLogFile("Proxy : StartLogin : Read Value UserName : " + sProxyUserName);
                         int LoginResult = 0;
                         RPCSuiteLog.WriteLogFile("Application login start");
-                        // The username box is passed even for an SSO login, while the bSSOLogin
-                        // flag is passed separately. The outcome is an int code that drives all
-                        // the branches below.
-                        LoginResult = m_rpcViewer.LoginAndDisplayHostList(MACID, username.Text, App.m_LoginPassword, ref OnlineList, ref InsessionList, ref OfflineList, ref m_isNewAccount, ref m_currentHostList, sProxyUserName, sProxyPassword, CheckForOffline, bSSOLogin);
+                        // An SSO login signs in the address of the SSO box through the SSO call,
+                        // a password login the username box with its password. The outcome is an
+                        // int code that drives all the branches below.
+                        string loginName = bSSOLogin ? ssousername.Text.Trim() : username.Text;
+                        if (bSSOLogin)
+                        {
+                            LoginResult = m_rpcViewer.LoginAndDisplayHostListWithSSO(MACID, loginName, ref OnlineList, ref InsessionList, ref OfflineList, ref m_isNewAccount, ref m_currentHostList, sProxyUserName, sProxyPassword, CheckForOffline, bSSOLogin);
+                        }
+                        else
+                        {
+                            LoginResult = m_rpcViewer.LoginAndDisplayHostList(MACID, username.Text, App.m_LoginPassword, ref OnlineList, ref InsessionList, ref OfflineList, ref m_isNewAccount, ref m_currentHostList, sProxyUserName, sProxyPassword, CheckForOffline, bSSOLogin);
+                        }
                         RPCSuiteLog.WriteLogFile("Application login end");
 
                         string UserAccountStatus = "";
@@ -212,18 +214,18 @@ namespace ObriTo
                         if (LoginResult == 1 || LoginResult == -3)
                         {
                             IniFile ini2 = new IniFile("RPCSettings.ini");
-                            ini2.Write("Username", username.Text, "DesktopIconClick");
+                            ini2.Write("Username", loginName, "DesktopIconClick");
                             // Long addresses are cut for the label. For example, a 25-character
                             // address keeps its first 17 characters plus "...", giving 20
                             // characters, so no label is longer than 20.
-                            if (username.Text.Length > 20)
+                            if (loginName.Length > 20)
                             {
-                                string lable = username.Text.Substring(0, 17);
+                                string lable = loginName.Substring(0, 17);
                                 UsernameForDisplayLabel.Text = lable.ToLower() + "...";
                             }
                             else
                             {
-                                UsernameForDisplayLabel.Text = username.Text.ToLower();
+                                UsernameForDisplayLabel.Text = loginName.ToLower();
                             }
 
 
@@ -1110,9 +1112,9 @@ namespace ObriTo
                             // section named after the trimmed address. "Y" alone shows the panels.
                             // "S" needs AccountStatus "Y" as well, and both cases need the login
                             // grid to be collapsed.
-                            string oneTimeRPCAvaill = ini.Read("ecomflag", username.Text.Trim());
+                            string oneTimeRPCAvaill = ini.Read("ecomflag", loginName.Trim());
                             string IsEcomOne = ini.Read("AccountStatus", "General Settings");
-                            RPCSuiteLog.WriteLogFile("RPCSuite : Login : ecomflag [" + username.Text.Trim() + "]" + oneTimeRPCAvaill + "]");
+                            RPCSuiteLog.WriteLogFile("RPCSuite : Login : ecomflag [" + loginName.Trim() + "]" + oneTimeRPCAvaill + "]");
 
                             if ("CalvaBex" == App.ProductName)
                             {

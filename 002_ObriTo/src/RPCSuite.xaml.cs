@@ -1,11 +1,6 @@
 using Microsoft.Win32;
 using ObriTo;
 using ObriTo.Common;
-using ObriTo.CustomControls;
-using ObriTo.TasksService;
-using ObriTo.UserControls;
-using ObriTo.UserPopups;
-using ObriTo.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -1198,16 +1193,14 @@ namespace ObriTo
             catch (Exception ex)
             {
                 RPCSuiteLog.WriteLogFile("RemoteReboot Exception: " + ex.Message);
-                // The fallback request has no rtype field and is written under a different
-                // settings section from the main path.
+                // The fallback request has no rtype field and needs no host
+                // version, so it also serves hosts whose version could not be read.
                 try
                 {
                     if (CommonUtilityFunctions.ShowMsgBox(this, "Do you want to send remote reboot request",
                         3, "CalvaBex") && !(string.IsNullOrEmpty(ContextMenuClickedItem.MachineID)))
                     {
                         var inputJsonString = string.Empty;
-                        var hostVersion = Convert.ToInt32(ContextMenuClickedItem.HostVersion.Replace(".", ""));
-
 
                         inputJsonString =
                             "{\"message_type\":\"MESSAGE_TO\",\"to_machine_id\":\"{0}\",\"to_username\":\"{1}\",message_details:{\"type\":\"RemoteReboot\",\"hostdesc\":\"{2}\"}}";
@@ -1217,7 +1210,7 @@ namespace ObriTo
                         inputJsonString = inputJsonString.Replace("{2}", ContextMenuClickedItem.MachineName);
 
                         ini.Write(ini.Read("Username", "DesktopIconClick"), inputJsonString,
-                            "Remove Host Broadcast");
+                            "RemoteReboot Broadcast");
                         var handle = new EventWaitHandle(false, EventResetMode.ManualReset,
                             "Global\\RPCRemoteRebootEvent");
                         handle.Set();
@@ -1229,7 +1222,7 @@ namespace ObriTo
                 }
                 catch (Exception ex1)
                 {
-                    CommonUtilityFunctions.ShowMsgBox(this, "Unable to End this Session, please try later",
+                    CommonUtilityFunctions.ShowMsgBox(this, "Unable to restart the remote computer, please try later",
                         1, "");
                     RPCSuiteLog.WriteLogFile("error: " + ex1.ToString());
                 }

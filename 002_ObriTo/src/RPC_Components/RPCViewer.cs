@@ -17,15 +17,12 @@ using System.Security.Principal;
 using System.Globalization;
 using GalaSoft.MvvmLight.Messaging;
 using ObriTo.Common;
-using CalvaBexSuit;
 using System.Threading;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Windows.Controls;
-using ObriTo.NotificationDialog;
 using System.Windows.Threading;
 using System.Windows.Interop;
-using ObriTo.DropfileAndClipboard;
 using System.Windows.Input;
 using Clipboard = System.Windows.Clipboard;
 using System.ServiceProcess;
@@ -33,7 +30,6 @@ using System.Security.Policy;
 using ComboBox = System.Windows.Controls.ComboBox;
 using TextBox = System.Windows.Controls.TextBox;
 using Image = System.Windows.Controls.Image;
-using WPFCustomMsgBox;
 
 
 namespace ObriTo.RPC_Components
@@ -48,7 +44,7 @@ namespace ObriTo.RPC_Components
         string m_userName;
         string m_password;
         bool m_isNewUser;
-        private CalvaBexSuit.CalvaBexSuit m_suiteHolderObject = null;
+        private ObriTo.CalvaBexSuit m_suiteHolderObject = null;
 
         public RPCViewer()
         {
@@ -60,7 +56,7 @@ namespace ObriTo.RPC_Components
             m_isNewUser = true;
         }
 
-        public RPCViewer(CalvaBexSuit.CalvaBexSuit suite)
+        public RPCViewer(ObriTo.CalvaBexSuit suite)
         {
             m_userName = "";
             m_password = "";
@@ -111,11 +107,11 @@ namespace ObriTo.RPC_Components
 
                 // Only the latest viewer per description is kept. Remove comes before Add because
                 // Dictionary.Add throws on an existing key.
-                if (CalvaBexSuit.CalvaBexSuit.ViewerProcessIdForHostsDictionary.ContainsKey(hostDesc))
+                if (ObriTo.CalvaBexSuit.ViewerProcessIdForHostsDictionary.ContainsKey(hostDesc))
                 {
-                    CalvaBexSuit.CalvaBexSuit.ViewerProcessIdForHostsDictionary.Remove(hostDesc);
+                    ObriTo.CalvaBexSuit.ViewerProcessIdForHostsDictionary.Remove(hostDesc);
                 }
-                CalvaBexSuit.CalvaBexSuit.ViewerProcessIdForHostsDictionary.Add(hostDesc, vwrProcess.Id);
+                ObriTo.CalvaBexSuit.ViewerProcessIdForHostsDictionary.Add(hostDesc, vwrProcess.Id);
             }
             catch (Exception exception)
             {
@@ -126,11 +122,11 @@ namespace ObriTo.RPC_Components
                 {
                     RPCSuiteLog.WriteLogFile("Exception while launching RPCViewer [" + exception.ToString() + "], so going with Impersonation method  ");
                     int vwrProcessId = ObriTo.Common.ImpersonationUtils.LaunchAsCurrentUser("RPCCoreViewer.exe " + cmdArg, "RPCCoreViewer.exe");
-                    if (CalvaBexSuit.CalvaBexSuit.ViewerProcessIdForHostsDictionary.ContainsKey(hostDesc))
+                    if (ObriTo.CalvaBexSuit.ViewerProcessIdForHostsDictionary.ContainsKey(hostDesc))
                     {
-                        CalvaBexSuit.CalvaBexSuit.ViewerProcessIdForHostsDictionary.Remove(hostDesc);
+                        ObriTo.CalvaBexSuit.ViewerProcessIdForHostsDictionary.Remove(hostDesc);
                     }
-                    CalvaBexSuit.CalvaBexSuit.ViewerProcessIdForHostsDictionary.Add(hostDesc, vwrProcessId);
+                    ObriTo.CalvaBexSuit.ViewerProcessIdForHostsDictionary.Add(hostDesc, vwrProcessId);
                     RPCSuiteLog.WriteLogFile("RPC:  Viewer Launched in user mode after Impersonation.");
                 }
                 catch (Exception exception1)
@@ -148,9 +144,13 @@ namespace ObriTo.RPC_Components
         /// </summary>
         private static string QuoteArgument(string arg)
         {
-            // A null or empty argument, or one with no whitespace or quote, is returned unchanged.
-            // An empty value therefore adds nothing between its separating spaces.
-            if (string.IsNullOrEmpty(arg) || arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
+            // A null or empty argument goes out as "", so it still takes its own position. One
+            // with no whitespace or quote is returned unchanged.
+            if (string.IsNullOrEmpty(arg))
+            {
+                return "\"\"";
+            }
+            if (arg.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0)
             {
                 return arg;
             }
@@ -219,7 +219,7 @@ namespace ObriTo.RPC_Components
                         request.ContentType = "application/x-www-form-urlencoded";
                         request.ContentLength = formdata.Length;
 
-                        request.UserAgent = obj.AGENT + App.Version;
+                        request.UserAgent = ServerCommunicator.AGENT + App.Version;
                         Stream os = request.GetRequestStream();
 
                         os.Write(formdata, 0, formdata.Length);
@@ -549,6 +549,8 @@ namespace ObriTo.RPC_Components
                 case "2fa status has been changed.":
                     return -9;
                 case "canceled user":
+                case "cancelled user":
+                case "error: cancelled user":
                     return -10;
                 case "timeout":
                     return -11;
@@ -608,7 +610,7 @@ namespace ObriTo.RPC_Components
         /// Turns "yyyy-MM-dd HH:mm:ss" into a 14-digit sortable string. Blank or unparsable input
         /// gives fourteen zeros, which sort before any real time.
         /// </summary>
-        string GetFormattedDateTime(string dateTimeString)
+        internal string GetFormattedDateTime(string dateTimeString)
         {
             string dateTime = string.Empty;
             if (!string.IsNullOrEmpty(dateTimeString.Trim()))
@@ -634,7 +636,7 @@ namespace ObriTo.RPC_Components
         /// Parses the same format into a DateTime. Blank or bad input yields default(DateTime), the
         /// minimum value.
         /// </summary>
-        DateTime GetDateFormateForHRATime(string strRecentAccessTime)
+        internal DateTime GetDateFormateForHRATime(string strRecentAccessTime)
         {
             DateTime dateTime = new DateTime();
             if (!string.IsNullOrEmpty(strRecentAccessTime.Trim()))

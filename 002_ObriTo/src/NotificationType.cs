@@ -1,0 +1,10 @@
+namespace ObriTo
+{
+    /// <summary>
+    /// Kind of message a ToastPopUp_New shows.
+    /// </summary>
+    public enum NotificationType
+    {
+        Information
+    }
+}

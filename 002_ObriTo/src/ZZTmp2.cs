@@ -1,0 +1,1 @@
+namespace ObriTo { public partial class CalvaBexSuit { void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target) {} } }
