@@ -87,6 +87,13 @@ namespace ObriTo
             base.OnStartup(e);
         }
 
+        protected override void OnExit(ExitEventArgs e)
+        {
+            base.OnExit(e);
+            // The main window's listeners wait on named events for ever; the process ends with them.
+            Environment.Exit(e.ApplicationExitCode);
+        }
+
         /// <summary>A random string of upper-case letters and digits (the machine ID when no MAC address is found).</summary>
         public static string RandomString(int length)
         {

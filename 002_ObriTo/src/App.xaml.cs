@@ -1023,7 +1023,7 @@ namespace ObriTo
                                         Grid.SetColumnSpan(this.AlwaysOnRPCGrid, 2);
                                     }
                                 }
-                                else if (EcomFlag == "S" && acctstatus == "Y" && SSOLoginGrid.Visibility == Visibility.Collapsed)
+                                else if (EcomFlag == "S" && acctstatus == "Y" && LoginGrid.Visibility == Visibility.Collapsed)
                                 {
                                     if ("CalvaBex" == App.ProductName)
                                     {

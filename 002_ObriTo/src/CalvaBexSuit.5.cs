@@ -467,8 +467,6 @@ namespace ObriTo
 							GroupGrid.Visibility = Visibility.Visible;
 							ListGrid.Visibility = Visibility.Hidden;
 							LoggedInGrid.Visibility = Visibility.Visible;
-							LoginGrid.Visibility = Visibility.Collapsed;
-							SSOLoginGrid.Visibility = Visibility.Collapsed;
 							ComputersLoadGrid.Visibility = Visibility.Hidden;
 							GroupHostListView.Visibility = Visibility.Visible;
 							GroupHostListView.Items.Refresh();
@@ -937,7 +935,7 @@ namespace ObriTo
 				if ("CalvaBex" == App.ProductName)
 				{
 					// The one-time access panels are shown only when the login panel is Collapsed,
-					// which a successful login sets.
+					// which InitHostTree sets after a successful login.
 					if (ecomFlag == "Y" &&
 
 							LoginGrid.Visibility == System.Windows.Visibility.Collapsed)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -140,6 +141,25 @@ namespace ObriTo
                     OnlineHoststryingConnection[heldItem.MachineName] = "Connecting...";
                     updatingConnectionStatus = true;
                     RPCSuiteLog.WriteLogFile("Viewer started for [" + heldItem.MachineName + "] pid [" + processId + "]");
+                    // When the viewer ends without a final report, its end counts as "1018", so
+                    // the row does not stay in the connecting state.
+                    try
+                    {
+                        string hostDesc = heldItem.MachineName;
+                        Process viewer = Process.GetProcessById(processId);
+                        viewer.EnableRaisingEvents = true;
+                        viewer.Exited += (s, ev) =>
+                        {
+                            if (OnlineHoststryingConnection.ContainsKey(hostDesc))
+                            {
+                                GetPipeData("1018", hostDesc, "Viewer closed", 0, 0);
+                            }
+                        };
+                    }
+                    catch (Exception ex)
+                    {
+                        RPCSuiteLog.WriteLogFile("Viewer of [" + heldItem.MachineName + "] cannot be watched [" + ex.Message + "]");
+                    }
                     return true;
                 }
                 if (oldProcessId != 0)
@@ -213,19 +233,13 @@ namespace ObriTo
                     PipeSecurity security = new PipeSecurity();
                     security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
                     security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-                    using (NamedPipeServerStream server = new NamedPipeServerStream(ViewerPipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances,
-                        PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security))
-                    {
-                        server.WaitForConnection();
-                        using (StreamReader reader = new StreamReader(server, Encoding.UTF8))
-                        {
-                            string line;
-                            while ((line = reader.ReadLine()) != null)
-                            {
-                                HandlePipeLine(line);
-                            }
-                        }
-                    }
+                    NamedPipeServerStream server = new NamedPipeServerStream(ViewerPipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances,
+                        PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096, security);
+                    server.WaitForConnection();
+                    // Each sender is read on its own thread, so the next one can connect at once.
+                    Thread readerThread = new Thread(() => ReadPipeClient(server));
+                    readerThread.IsBackground = true;
+                    readerThread.Start();
                 }
                 catch (ThreadAbortException)
                 {
@@ -236,6 +250,26 @@ namespace ObriTo
                     RPCSuiteLog.WriteLogFile("Exception @ ViewerPipeListener [" + ex.ToString() + "]");
                     Thread.Sleep(1000);
                 }
+            }
+        }
+
+        private void ReadPipeClient(NamedPipeServerStream server)
+        {
+            try
+            {
+                using (server)
+                using (StreamReader reader = new StreamReader(server, Encoding.UTF8))
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        HandlePipeLine(line);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                RPCSuiteLog.WriteLogFile("Exception @ ReadPipeClient [" + ex.Message + "]");
             }
         }
 

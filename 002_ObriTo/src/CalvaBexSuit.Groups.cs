@@ -19,7 +19,7 @@ namespace ObriTo
     public partial class CalvaBexSuit : Window
     {
         /// <summary>User-Agent prefix of the web requests (the same as ServerCommunicator's).</summary>
-        private readonly string AGENT = new ServerCommunicator().AGENT;
+        private const string AGENT = ServerCommunicator.AGENT;
 
         /// <summary>
         /// Set by the caller of DisableUnAttendedAccess to pick its mode: switching this computer

@@ -328,9 +328,9 @@ namespace ObriTo
         /// <summary>
         /// Ends instant access on this computer, either from the "End session" button
         /// (sessionEnded false) or when the one-time session has closed (true). The host service
-        /// stops serving the one-time ID when ServiceStarted is cleared; with Always-ON access also
-        /// set up (ServiceType "3") it keeps running for that. The ID and key are cleared and the
-        /// panel offers a new ID.
+        /// stops serving the one-time ID: ServiceType drops back to "0" (service stopped) or, with
+        /// Always-ON access also set up, to "2". The ID and key are cleared and the panel offers a
+        /// new ID.
         /// </summary>
         private void CloseInstantAccessSession(bool sessionEnded)
         {
@@ -338,23 +338,25 @@ namespace ObriTo
             try
             {
                 isInstanceActive = false;
+                // Instant access is ServiceType "1", or "3" next to Always-ON ("2").
                 string serviceType = ini.Read("ServiceType", "General Settings").Trim();
-                if (serviceType != "3" && serviceType != "2")
+                if (serviceType == "3")
                 {
+                    serviceType = "2";
+                    ini.Write("ServiceType", serviceType, "General Settings");
+                }
+                else if (serviceType == "1")
+                {
+                    serviceType = "0";
+                    ini.Write("ServiceType", serviceType, "General Settings");
                     ini.Write("ServiceStarted", "0", "General Settings");
                 }
                 ini.Write("InstantInSession", "0", "General Settings");
 
+                bool alwaysOnStarted = serviceType == "2" && ini.Read("ServiceStarted", "General Settings").Trim() == "1";
                 if (notifyIcon != null)
                 {
-                    if ((serviceType == "2" || serviceType == "3") && ini.Read("ServiceStarted", "General Settings").Trim() == "1")
-                    {
-                        notifyIcon.UpdateNotifyIcon(1);
-                    }
-                    else
-                    {
-                        notifyIcon.UpdateNotifyIcon(0);
-                    }
+                    notifyIcon.UpdateNotifyIcon(alwaysOnStarted ? 1 : 0);
                     notifyIcon.HideInsessionMenuItems();
                 }
 
@@ -368,9 +370,19 @@ namespace ObriTo
                 sessionHostKeyBox.Text = string.Empty;
                 generatedSessionID = string.Empty;
                 ShowCancelOrRefreshButton(InstantSesssionState.RefreshBtn);
-                StatusMessageText.Text = "Disconnected";
-                StatusMessageImage.Source = new BitmapImage(new Uri("/Resources/Disconnected.png", UriKind.Relative));
-                RpcHostStatusColor = Red;
+                // Always-ON access still answers for this computer; otherwise nothing does.
+                if (alwaysOnStarted)
+                {
+                    StatusMessageText.Text = "Ready to connect";
+                    StatusMessageImage.Source = new BitmapImage(new Uri("/Resources/secureicon.png", UriKind.Relative));
+                    RpcHostStatusColor = RTC;
+                }
+                else
+                {
+                    StatusMessageText.Text = "Disconnected";
+                    StatusMessageImage.Source = new BitmapImage(new Uri("/Resources/Disconnected.png", UriKind.Relative));
+                    RpcHostStatusColor = Red;
+                }
             }
             catch (Exception ex)
             {

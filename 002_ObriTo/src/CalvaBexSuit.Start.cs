@@ -63,13 +63,91 @@ namespace ObriTo
         public List<string> StoredUsernameCompleteList = new List<string>();
         public List<string> StoredSessionIDCompleteList = new List<string>();
 
+        // Background workers (listeners of the named events of this computer's host service,
+        // refresh loops, login helpers). Each is aborted before it is started again.
+        public Thread AccessTokenCheckThread;
+        public Thread AccountStatusChangeEventThread;
+        public Thread AddGroupEventThread;
+        public Thread AutoRefreshThread;
+        public Thread BHSThread;
+        public Thread ChangePersonalKeyEventThread;
+        public Thread DeleteGroupEventThread;
+        public Thread EndSessionReceiveEventthread;
+        public Thread LogoutEventThread;
+        public Thread PrinterInstallThread;
+        public Thread RemoveEmailEventthread;
+        public Thread RemoveHostReceiveEventthread;
+        public Thread RenameEmailEventthread;
+        public Thread RenameGroupEventThread;
+        public Thread RenameReceiveEventthread;
+        public Thread SendMessageToHostEventthread;
+        public Thread SuitePingThread;
+        public Thread SuiteWebsocketForRefreshThread;
+        public Thread ViewerAutoRefreshThread;
+        public Thread ViewerIncAutoRefreshThread;
+        public Thread m_accountStatus;
+        public Thread m_credentialMonitorThread;
+        public Thread m_hideTrayThread;
+        public Thread m_serviceStart;
+        public Thread m_serviceStop;
+        public Thread m_showTrayThread;
+        public Thread m_websocketRefreshThread;
+
+        /// <summary>Ticks every 10 s while the trusted-device prompt waits.</summary>
+        public DispatcherTimer timerTrusted;
+
+        /// <summary>The two-step verification notice.</summary>
+        public MultipleMonitorMsg MonitorMsg;
+
+        /// <summary>The download-finished notice that TimeoutForWindow closes.</summary>
+        public Window DownloadCompleted;
+
+        /// <summary>True once Always-ON access is set up on this computer.</summary>
+        public bool m_isUAccessSetup = false;
+
+        /// <summary>True while the connection status of the rows is being updated.</summary>
+        public bool updatingConnectionStatus = false;
+
+        /// <summary>True while an upgrade box is open, so no second one is stacked.</summary>
+        public bool bPopupOpned = false;
+
+        /// <summary>Names of the computers whose rename box is open.</summary>
+        public List<string> TobeRenamedList = new List<string>();
+
+        // Window position before it was minimised.
+        public double leftprev;
+        public double topprev;
+
+        private string m_setupUAccessContent = string.Empty;
+        /// <summary>The text of the set-up-Always-ON-access button (bound by the view).</summary>
+        public string SetupUAccessContent
+        {
+            get { return m_setupUAccessContent; }
+            set { m_setupUAccessContent = value; OnPropertyChanged("SetupUAccessContent"); }
+        }
+
+        private string m_noListContent = string.Empty;
+        /// <summary>The text shown instead of an empty computer list (bound by the view).</summary>
+        public string NoListContent
+        {
+            get { return m_noListContent; }
+            set { m_noListContent = value; OnPropertyChanged("NoListContent"); }
+        }
+
         public CalvaBexSuit()
         {
             InitializeComponent();
             DataContext = this;
+            // Settings, machine ID, public IP and the background listeners.
+            InitilizeVariables();
+            // Suggestions for the partner ID and login e-mail boxes; the viewers' status reports.
+            LoadStoredValues();
+            StartViewerPipeListener();
             // This computer's Always-ON status line, as the settings of its host service show it.
             UpdateStatusMessage();
             StartRefreshJobs();
+            // Once shown: the tray icon and the login the stored settings ask for, or the login form.
+            Loaded += (sender, e) => Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(StartStoredLogin));
         }
     }
 }

@@ -22,7 +22,6 @@ namespace ObriTo
 
         private readonly System.Windows.Forms.NotifyIcon trayIcon;
         private readonly Dispatcher dispatcher;
-        private readonly CalvaBexSuit suite;
 
         private readonly ToolStripMenuItem openItem;
         private readonly ToolStripMenuItem insessionItem;
@@ -36,7 +35,6 @@ namespace ObriTo
 
         public NotifyIcon(int mode, CalvaBexSuit suite, string text)
         {
-            this.suite = suite;
             dispatcher = Dispatcher.CurrentDispatcher;
 
             openItem = new ToolStripMenuItem("Open CalvaBex", null, (s, e) => openEvent?.Invoke(this, EventArgs.Empty));

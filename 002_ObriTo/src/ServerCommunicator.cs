@@ -237,35 +237,15 @@ namespace ObriTo
             try
             {
                 string userName = ini.Read("Username", "DesktopIconClick");
-                string postData = System.Web.HttpUtility.UrlEncode("token") + "=" + System.Web.HttpUtility.UrlEncode(ini.Read("ViewerAT", "AT"))
-                    + "&" + System.Web.HttpUtility.UrlEncode("proxy_topic") + "=" + System.Web.HttpUtility.UrlEncode(ini.Read(userName, "AT"))
-                    + "&" + System.Web.HttpUtility.UrlEncode("machine_id") + "=" + System.Web.HttpUtility.UrlEncode(ini.Read("ID", "General Settings").Trim())
-                    + "&" + System.Web.HttpUtility.UrlEncode("error_code") + "=" + System.Web.HttpUtility.UrlEncode(errorCode)
-                    + "&" + System.Web.HttpUtility.UrlEncode("error_msg") + "=" + System.Web.HttpUtility.UrlEncode(errorMessage)
-                    + "&" + System.Web.HttpUtility.UrlEncode("version") + "=" + System.Web.HttpUtility.UrlEncode(App.Version);
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://web1.viewerservice.example/rpcnew/api/updateErrorCode");
-                request.Timeout = 12000;
-                request.Method = "POST";
-                CheckProxy(ref request);
-                byte[] formData = Encoding.ASCII.GetBytes(postData);
-                request.ContentType = "application/x-www-form-urlencoded";
-                request.ContentLength = formData.Length;
-                request.UserAgent = AGENT + App.Version;
-                using (Stream requestStream = request.GetRequestStream())
+                string postData = Field("token", ini.Read("ViewerAT", "AT")) + "&" + Field("proxy_topic", ini.Read(userName, "AT"))
+                    + "&" + Field("machine_id", ini.Read("ID", "General Settings").Trim()) + "&" + Field("error_code", errorCode)
+                    + "&" + Field("error_msg", errorMessage) + "&" + Field("version", App.Version);
+                string reply = PostForm("https://accounts.service.example/rpcnew/api/updateErrorCode", postData, string.Empty, string.Empty);
+                // The reply is {"status":"OK",...} when the error was recorded.
+                Dictionary<string, object> data = new JavaScriptSerializer().DeserializeObject(reply) as Dictionary<string, object>;
+                if (JsonText(data, "status") != "OK")
                 {
-                    requestStream.Write(formData, 0, formData.Length);
-                }
-                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
-                {
-                    // The reply is {"status":"OK",...} when the error was recorded.
-                    string reply = reader.ReadToEnd();
-                    object status = null;
-                    Dictionary<string, object> replyData = new JavaScriptSerializer().DeserializeObject(reply) as Dictionary<string, object>;
-                    if (replyData == null || !replyData.TryGetValue("status", out status) || status == null || status.ToString() != "OK")
-                    {
-                        RPCSuiteLog.WriteLogFile("UpdateErrorCodeIntoDB [" + errorCode + "] not recorded: " + reply);
-                    }
+                    RPCSuiteLog.WriteLogFile("UpdateErrorCodeIntoDB [" + errorCode + "] not recorded: " + reply);
                 }
             }
             catch (Exception ex)
@@ -582,7 +562,7 @@ namespace ObriTo
                 string postData = Field("token", hostAT) + "&" + Field("host_name", hostDescription)
                     + "&" + Field("id", ini.Read("ID", "General Settings").Trim()) + "&" + Field("version", App.Version)
                     + "&" + Field("reinstall", bReinstall ? "1" : "0");
-                string reply = PostForm("https://web1.viewerservice.example/rpcnew/api/update", postData, string.Empty, string.Empty);
+                string reply = PostForm("https://web1.viewerservice.example/rpcnew/api/updateHostInfo", postData, string.Empty, string.Empty);
                 Dictionary<string, object> data = new JavaScriptSerializer().DeserializeObject(reply) as Dictionary<string, object>;
                 result = JsonText(data, "status") == "OK" ? 1 : 0;
                 if (result == 0)
@@ -599,6 +579,70 @@ namespace ObriTo
             {
                 RPCSuiteLog.WriteLogFile("Exception in UpdateHostInfoScript: " + ex.Message);
                 result = -1;
+            }
+        }
+
+        /// <summary>
+        /// Asks for a new viewer access token with the account login (the register call the host
+        /// list refresh also makes). The reply is "Success: &lt;token&gt;[:&lt;topic&gt;]"; the token is
+        /// saved as [AT] ViewerAT and returned. On failure "" is returned and error holds the
+        /// server's text or "NO INTERNET".
+        /// </summary>
+        public string GetAccessTokenForViewer(string macId, string userName, string password, ref string error)
+        {
+            error = string.Empty;
+            try
+            {
+                string reply = PostForm("https://www1.viewer-service.example/cgi-bin/v1/register_user_client.cgi",
+                    Field("id", macId) + "&" + Field("username", userName) + "&" + Field("password", password), string.Empty, string.Empty);
+                int index = reply.IndexOf("Success:");
+                if (index == -1)
+                {
+                    error = reply.Trim();
+                    RPCSuiteLog.WriteLogFile("GetAccessTokenForViewer : not accepted [" + error + "]");
+                    return string.Empty;
+                }
+                string rest = reply.Substring(index + "Success:".Length).Trim();
+                string token = rest;
+                int topicIndex = rest.IndexOf(':');
+                if (topicIndex != -1)
+                {
+                    token = rest.Substring(0, topicIndex).Trim();
+                    string topic = rest.Substring(topicIndex + 1).Trim();
+                    if (!string.IsNullOrEmpty(topic))
+                    {
+                        ini.Write(userName, topic, "AT");
+                    }
+                }
+                ini.Write("ViewerAT", token, "AT");
+                return token;
+            }
+            catch (Exception ex)
+            {
+                RPCSuiteLog.WriteLogFile("Exception in GetAccessTokenForViewer: " + ex.Message);
+                error = "NO INTERNET";
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Removes a computer from the account (the context menu's Remove). Returns true when
+        /// the server confirms with "Success"; response holds the reply, or the error text.
+        /// </summary>
+        public bool DeleteHostInfo(string macId, string userName, string password, string hostName, ref string response)
+        {
+            try
+            {
+                string postData = Field("id", macId) + "&" + Field("username", userName) + "&" + Field("password", password)
+                    + "&" + Field("token", ini.Read("ViewerAT", "AT")) + "&" + Field("host_name", hostName);
+                response = PostForm("https://www1.viewer-service.example/cgi-bin/v1/delete_host_info.cgi", postData, string.Empty, string.Empty);
+                return response.Contains("Success");
+            }
+            catch (Exception ex)
+            {
+                RPCSuiteLog.WriteLogFile("Exception in DeleteHostInfo: " + ex.Message);
+                response = "Error: " + ex.Message;
+                return false;
             }
         }
     }

@@ -153,8 +153,9 @@ namespace ObriTo.Common
         }
 
         /// <summary>
-        /// Records a computer and, where given (not empty), its host key and Windows credentials.
-        /// Empty values keep what was saved before.
+        /// Records a computer with its host key and Windows credentials. An empty value removes
+        /// the saved one: AddToHostDescriptionXML(host, "", "", "") wipes what was saved for the
+        /// computer (a rejected key must not be loaded again on the retry).
         /// </summary>
         public static void AddToHostDescriptionXML(string hostName, string hostKey, string osUser, string osPass)
         {
@@ -173,18 +174,9 @@ namespace ObriTo.Common
                         host = new XElement("Host", new XAttribute("name", hostName));
                         root.Add(host);
                     }
-                    if (!string.IsNullOrEmpty(hostKey))
-                    {
-                        host.SetAttributeValue("key", Protect(hostKey));
-                    }
-                    if (!string.IsNullOrEmpty(osUser))
-                    {
-                        host.SetAttributeValue("osuser", Protect(osUser));
-                    }
-                    if (!string.IsNullOrEmpty(osPass))
-                    {
-                        host.SetAttributeValue("ospass", Protect(osPass));
-                    }
+                    host.SetAttributeValue("key", string.IsNullOrEmpty(hostKey) ? null : Protect(hostKey));
+                    host.SetAttributeValue("osuser", string.IsNullOrEmpty(osUser) ? null : Protect(osUser));
+                    host.SetAttributeValue("ospass", string.IsNullOrEmpty(osPass) ? null : Protect(osPass));
                     root.Save(HostDescriptionsPath);
                 }
             }

@@ -94,7 +94,7 @@ namespace ObriTo.Common
                 byte[] postDataBuffer = Encoding.ASCII.GetBytes(postData);
                 objRequest.ContentType = "application/x-www-form-urlencoded";
                 objRequest.ContentLength = postDataBuffer.Length;
-                objRequest.UserAgent = communicator.AGENT + App.Version;
+                objRequest.UserAgent = ServerCommunicator.AGENT + App.Version;
                 using (Stream requestStream = objRequest.GetRequestStream())
                 {
                     requestStream.Write(postDataBuffer, 0, postDataBuffer.Length);

@@ -92,5 +92,48 @@ namespace ObriTo
                 return string.Empty;
             }
         }
+
+        /// <summary>
+        /// Hands this computer's access details to its host service through the settings file:
+        /// the login the host registers with, its description and session (host access token),
+        /// the access key (encrypted as above), the script host description and the signature of
+        /// the registration. Instant access goes to section "RegSettings Instant" and marks the
+        /// service type as instant ("1", or "3" next to Always-ON "2"); Always-ON access goes to
+        /// "RegSettings". With keepStoredKey an already stored key is left as it is.
+        /// </summary>
+        public void StoreUserData(string userName, string password, string hostDesc, string hostKey, string sessionId,
+            bool isDefaultKey, bool isInstant, string scriptHostDesc, bool setServiceType, bool keepStoredKey, string signature)
+        {
+            IniFile ini = new IniFile("RPCSettings.ini");
+            string section = isInstant ? "RegSettings Instant" : "RegSettings";
+            ini.Write("Username", userName, section);
+            ini.Write("Password", AesHostKeyEncrypt(password), section);
+            ini.Write("Host Description", hostDesc, section);
+            ini.Write("SessionID", sessionId, section);
+            if (!keepStoredKey || string.IsNullOrEmpty(ini.Read("Access Password", section).Trim()))
+            {
+                ini.Write("Access Password", AesHostKeyEncrypt(hostKey), section);
+            }
+            ini.Write("IsDefaultkey", isDefaultKey ? "1" : "0", section);
+            if (!string.IsNullOrEmpty(scriptHostDesc))
+            {
+                ini.Write("ScriptHostDesc", scriptHostDesc, section);
+            }
+            ini.Write("Signature", signature ?? string.Empty, section);
+            if (setServiceType)
+            {
+                string serviceType = ini.Read("ServiceType", "General Settings").Trim();
+                if (isInstant)
+                {
+                    serviceType = (serviceType == "2" || serviceType == "3") ? "3" : "1";
+                }
+                else
+                {
+                    serviceType = (serviceType == "1" || serviceType == "3") ? "3" : "2";
+                }
+                ini.Write("ServiceType", serviceType, "General Settings");
+            }
+            RPCSuiteLog.WriteLogFile("StoreUserData : access details stored in [" + section + "]");
+        }
     }
 }

@@ -1,1 +1,0 @@
-namespace ObriTo { public partial class CalvaBexSuit { void System.Windows.Markup.IStyleConnector.Connect(int connectionId, object target) {} } }
