@@ -98,6 +98,50 @@ namespace ObriTo
         }
 
         /// <summary>
+        /// The One-Time Remote Access button (OneTimeRPCGrid): opens the instant-access form and
+        /// sets up this computer's one-time ID and key. While Always-ON access runs here it is
+        /// turned off first (the user is asked); when the user keeps it, or a session is in
+        /// progress, nothing else happens.
+        /// </summary>
+        private void OneTimeRemoteAccess_Click(object sender, RoutedEventArgs e)
+        {
+            string serviceType = ini.Read("ServiceType", "General Settings").Trim();
+            if (IsRPCServiceRunning() && (serviceType == "2" || serviceType == "3"))
+            {
+                OverRide_AlwayaON_Disable = true;
+                try
+                {
+                    DisableUnAttendedAccess(false, true);
+                }
+                finally
+                {
+                    OverRide_AlwayaON_Disable = false;
+                    Mouse.OverrideCursor = null;
+                }
+                if (ini.Read("ServiceStarted", "General Settings").Trim() == "1")
+                {
+                    RPCSuiteLog.WriteLogFile("One-Time access not started: Always-ON access kept or a session is in progress");
+                    return;
+                }
+                m_isUAccessSetup = false;
+            }
+
+            AccessRemoteComputerGrid.Visibility = Visibility.Collapsed;
+            PreferenceGrid.Visibility = Visibility.Collapsed;
+            FeedbackGrid.Visibility = Visibility.Collapsed;
+            ConfigureRemoteAccess.Visibility = Visibility.Collapsed;
+            EnterPriseConfigureRemoteAccess.Visibility = Visibility.Collapsed;
+            LoggedInGrid.Visibility = Visibility.Collapsed;
+            LoginGrid.Visibility = Visibility.Collapsed;
+            SSOLoginGrid.Visibility = Visibility.Collapsed;
+            ProvideInstantAccessGrid.Visibility = Visibility.Visible;
+            if (!isInstanceActive)
+            {
+                SetupInstantAccess1();
+            }
+        }
+
+        /// <summary>
         /// Tells this computer's host service that Always-ON access was turned off. The settings
         /// (ServiceStarted, ServiceType, Access Password) are written before this runs; the
         /// service reads them when the event is signalled. The event stays signalled until the

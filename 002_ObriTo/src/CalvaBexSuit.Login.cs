@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using System.Management;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows;
@@ -129,7 +127,15 @@ namespace ObriTo
         {
             Action redraw = () =>
             {
-                GroupHostListView.Items.Refresh();
+                try
+                {
+                    GroupHostListView.Items.Refresh();
+                }
+                catch (InvalidOperationException ex)
+                {
+                    // A row being edited (rename box) defers the list's redraw to the next one.
+                    RPCSuiteLog.WriteLogFile("GeneralRefreshForXaml : " + ex.Message);
+                }
                 UpdateLayout();
                 Refresh(this);
             };
@@ -189,6 +195,9 @@ namespace ObriTo
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AccountsApi + "userType");
             request.Method = "HEAD";
             request.Timeout = 12000;
+            // A connection of its own, so the certificate is checked in a new handshake.
+            request.ConnectionGroupName = Guid.NewGuid().ToString();
+            request.KeepAlive = false;
             new ServerCommunicator().CheckProxy(ref request);
             request.ServerCertificateValidationCallback = (sender, certificate, chain, policyErrors) =>
             {
@@ -401,6 +410,12 @@ namespace ObriTo
             if (Ent_ObsColGrpHostListData == null || expanded == null)
             {
                 return;
+            }
+            // A refresh hands over a new group list (getGroups2); the tree is pointed at it here,
+            // before ShowUIView shows the tree.
+            if (!ReferenceEquals(GroupHostListView.ItemsSource, Ent_ObsColGrpHostListData))
+            {
+                GroupHostListView.ItemsSource = Ent_ObsColGrpHostListData;
             }
             foreach (GroupListDataModel group in Ent_ObsColGrpHostListData)
             {
@@ -806,8 +821,9 @@ namespace ObriTo
         }
 
         /// <summary>
-        /// Every ten minutes the relay proxies of the broker list ([Broker] ProxyList, comma
-        /// separated) are pinged, and the fastest is kept as [Broker] BestProxy.
+        /// Every ten minutes the relay proxies saved for each listed computer ([host]
+        /// HostBestProxy1..HostBestProxyCount) are pinged and saved again fastest first, so a
+        /// connection tries the quickest relay first. Unreachable ones go last.
         /// </summary>
         private void StartPingForProxies()
         {
@@ -815,30 +831,40 @@ namespace ObriTo
             {
                 while (true)
                 {
-                    string bestProxy = string.Empty;
-                    long bestTime = long.MaxValue;
-                    foreach (string proxy in ini.Read("ProxyList", "Broker").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    List<string> hostNames = new List<string>();
+                    Dispatcher.Invoke(new Action(() =>
                     {
-                        string host = proxy.Trim().Split(':')[0];
-                        try
+                        foreach (GroupListDataModel host in CompleteHostList)
                         {
-                            using (Ping ping = new Ping())
+                            if (!string.IsNullOrEmpty(host.MachineName) && !hostNames.Contains(host.MachineName))
                             {
-                                PingReply reply = ping.Send(host, 3000);
-                                if (reply != null && reply.Status == IPStatus.Success && reply.RoundtripTime < bestTime)
-                                {
-                                    bestTime = reply.RoundtripTime;
-                                    bestProxy = proxy.Trim();
-                                }
+                                hostNames.Add(host.MachineName);
                             }
                         }
-                        catch (PingException)
-                        {
-                        }
-                    }
-                    if (!string.IsNullOrEmpty(bestProxy))
+                    }));
+                    foreach (string hostName in hostNames)
                     {
-                        ini.Write("BestProxy", bestProxy, "Broker");
+                        int count;
+                        if (!int.TryParse(ini.Read("HostBestProxyCount", hostName).Trim(), out count) || count < 2)
+                        {
+                            continue;
+                        }
+                        List<KeyValuePair<string, long>> timed = new List<KeyValuePair<string, long>>();
+                        for (int i = 1; i <= count; i++)
+                        {
+                            string proxy = ini.Read("HostBestProxy" + i, hostName).Trim();
+                            if (!string.IsNullOrEmpty(proxy))
+                            {
+                                timed.Add(new KeyValuePair<string, long>(proxy, PingTime(proxy.Split(':')[0])));
+                            }
+                        }
+                        // OrderBy is stable, so relays that answer alike keep their order.
+                        List<KeyValuePair<string, long>> ordered = new List<KeyValuePair<string, long>>(System.Linq.Enumerable.OrderBy(timed, x => x.Value));
+                        for (int i = 0; i < ordered.Count; i++)
+                        {
+                            ini.Write("HostBestProxy" + (i + 1), ordered[i].Key, hostName);
+                        }
+                        ini.Write("HostBestProxyCount", ordered.Count.ToString(), hostName);
                     }
                     Thread.Sleep(TimeSpan.FromMinutes(10));
                 }
@@ -849,6 +875,23 @@ namespace ObriTo
             catch (Exception ex)
             {
                 RPCSuiteLog.WriteLogFile("Exception @ StartPingForProxies [" + ex.Message + "]");
+            }
+        }
+
+        /// <summary>Round trip to the address in ms; long.MaxValue when it does not answer.</summary>
+        private static long PingTime(string address)
+        {
+            try
+            {
+                using (Ping ping = new Ping())
+                {
+                    PingReply reply = ping.Send(address, 3000);
+                    return reply != null && reply.Status == IPStatus.Success ? reply.RoundtripTime : long.MaxValue;
+                }
+            }
+            catch (PingException)
+            {
+                return long.MaxValue;
             }
         }
 

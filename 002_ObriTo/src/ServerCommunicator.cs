@@ -88,10 +88,7 @@ namespace ObriTo
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www1.access-vendor.example/cgi-bin/rpc/v1/get_p2p_server.cgi");
                 request.Timeout = 12000;
                 request.Method = "POST";
-                if (CheckIfThereIsLocalProxy(ref m_proxyName, ref m_proxyPort, ref m_proxyUsername, ref m_proxyPwd))
-                {
-                    PopulateLocalProxy(ref request, m_proxyName, m_proxyPort);
-                }
+                CheckProxy(ref request);
                 byte[] formData = Encoding.ASCII.GetBytes(postData);
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.ContentLength = formData.Length;
@@ -389,6 +386,13 @@ namespace ObriTo
                     output = "SUCCESS";
                     hostList = reply;
                     hostListJson = reply;
+                    // The list is kept as the user's cache file, which the window shows when the
+                    // server cannot be reached at the next start.
+                    string cacheFile = App.dataPath + Convert.ToBase64String(Encoding.UTF8.GetBytes(userName)) + ".rpc";
+                    lock (ObriTo.Common.CommonUtilityFunctions._lockObject)
+                    {
+                        File.WriteAllText(cacheFile, reply);
+                    }
                     return;
                 }
                 output = "Error: " + ErrorDescription(data);
