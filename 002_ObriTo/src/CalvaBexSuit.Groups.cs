@@ -142,17 +142,15 @@ namespace ObriTo
         }
 
         /// <summary>
-        /// Tells this computer's host service that Always-ON access was turned off. The settings
-        /// (ServiceStarted, ServiceType, Access Password) are written before this runs; the
-        /// service reads them when the event is signalled. The event stays signalled until the
-        /// service resets it.
+        /// Tells this computer's host service that Always-ON access was turned off (named event
+        /// Global\RPCDisableService). The settings (ServiceStarted, ServiceType, Access Password)
+        /// are written before this runs; the service reads them when the event is signalled.
         /// </summary>
         private void SetEventForDisable()
         {
             try
             {
-                EventWaitHandle evtDisable = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\RPCDisableService");
-                evtDisable.Set();
+                SetGlobalEvent("Global\\RPCDisableService");
                 RPCSuiteLog.WriteLogFile("Disable event set for the host service");
             }
             catch (Exception ex)

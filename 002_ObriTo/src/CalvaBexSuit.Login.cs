@@ -35,6 +35,10 @@ namespace ObriTo
         private void StartStoredLogin()
         {
             LaunchNotifyIconForTray(this);
+            // This computer's printers, for printing the files of a remote computer.
+            Thread printersThread = new Thread(WriteLocalPrinters);
+            printersThread.IsBackground = true;
+            printersThread.Start();
             string userName = ini.Read("Username", "DesktopIconClick").Trim();
             bSSOLogin = !string.IsNullOrEmpty(userName) && ini.Read("SSOLOgin", userName) == "1";
             if (ini.Read("Login", "DesktopIconClick") == "true" && !string.IsNullOrEmpty(userName))

@@ -158,9 +158,10 @@ namespace ObriTo
         }
 
         /// <summary>
-        /// Logs out of the account (the Log out menu item, and the forced logouts, which pass a
-        /// null sender). Always-ON access of this computer ends with the logout: a click asks
-        /// first and a "No" keeps the user logged in; a forced logout does not ask. The push
+        /// Logs out of the account: the Log out menu item, and the forced logouts (server
+        /// pushes, rejected token, certificate failure), which pass a null sender. Logging out
+        /// from the menu also ends this computer's Always-ON access, after the user agrees ("No"
+        /// keeps the user logged in); a forced logout leaves the host service as it is. The push
         /// channel stops, the viewer token is dropped and the login form is shown.
         /// </summary>
         private void logoutToolStripMenuItem_Click(object sender, RoutedEventArgs e)
@@ -169,12 +170,12 @@ namespace ObriTo
             try
             {
                 string serviceType = ini.Read("ServiceType", "General Settings").Trim();
-                if ((serviceType == "2" || serviceType == "3") && ini.Read("ServiceStarted", "General Settings").Trim() == "1")
+                if (sender != null && (serviceType == "2" || serviceType == "3") && ini.Read("ServiceStarted", "General Settings").Trim() == "1")
                 {
                     Logout_AlwaysON_Disable = true;
                     try
                     {
-                        DisableUnAttendedAccess(sender == null, false);
+                        DisableUnAttendedAccess(false, false);
                     }
                     finally
                     {

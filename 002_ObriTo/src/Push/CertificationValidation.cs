@@ -1,9 +1,7 @@
 using System;
-using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
-using System.Security.Cryptography.X509Certificates;
 
 namespace ObriTo
 {
@@ -68,7 +66,7 @@ namespace ObriTo
             {
                 RPCSuiteLog.WriteLogFile("ValidateCert: " + ex.Message);
             }
-            catch (Exception ex) when (ex is SocketException || ex is IOException || ex is ObjectDisposedException)
+            catch (Exception ex)
             {
                 if (!checkedCertificate)
                 {
