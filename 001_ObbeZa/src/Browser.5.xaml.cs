@@ -1,6 +1,5 @@
 using GongSolutions.Wpf.DragDrop;
 using ObbeZa;
-using Spire.Pdf;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -19,7 +18,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using WebSocketClient;
 using WebSocketClient_Con2;
-using zlib;
     using System.Runtime.CompilerServices;
     using System.Windows.Markup;
 
@@ -108,7 +106,7 @@ namespace ObbeZa
                         RightFolderListing.IsHitTestVisible = false;
                         LeftFolderListing.IsHitTestVisible = false;
 
-                        viewerToHost.IsEnabled = true;
+                        viewerToHost.IsEnabled = false;
                         hostToViewer.IsEnabled = false;
                         Stop.Visibility = System.Windows.Visibility.Visible;
                     }
@@ -592,6 +590,9 @@ namespace ObbeZa
                             }
                             else
                             {
+                                // The Yes is stored too, so a remembered Yes applies to later
+                                // conflicts.
+                                remDlgResultForOvrride = true;
                                 bOverrideCancelled = false;
                                 return;
                             }
@@ -630,7 +631,11 @@ namespace ObbeZa
                                 UpdateProgress("Skipped : " + path);
                                 return;
                             }
-                            else bOverrideCancelled = false;
+                            else
+                            {
+                                remDlgResultForskip = true;
+                                bOverrideCancelled = false;
+                            }
 
                         }));
                     }

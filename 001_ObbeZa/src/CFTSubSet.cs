@@ -63,6 +63,11 @@ namespace ObbeZa
 
         private Dictionary<string, int> V2HFileDict = new Dictionary<string, int>();
 
+        // How the loop that a resume may move walks its list: 0 for upload_dataForDragAndDrop
+        // (downward over m_ftList), else the step of upload_data's upward walk over the
+        // size-sorted list (1, or 2 when two streams share it).
+        private int m_nResumeStep = 0;
+
         public string m_strLMD = string.Empty;
         public string m_strLMD_Con2 = string.Empty;
 
@@ -1187,6 +1192,9 @@ namespace ObbeZa
                                         // list.
                                         return;
                                     }
+                                    // The Yes is stored too, so a remembered Yes applies to
+                                    // later conflicts.
+                                    BInstance.remDlgResultForOvrride_VTH = true;
                                     BInstance.bOverrideCancelled = false;
                                 }));
                             }
@@ -1218,6 +1226,10 @@ namespace ObbeZa
                                             BInstance.UpdateProgress("Skipped : " + m_ftList[item]);
                                             return;
                                         }
+                                        // "Yes, replace": the file is sent after all, and the
+                                        // Yes is stored for a remembered answer.
+                                        BInstance.remDlgResultForskip_VTH = true;
+                                        bOverride = true;
                                         BInstance.bOverrideCancelled = false;
                                     }));
                                 }
@@ -1281,7 +1293,23 @@ namespace ObbeZa
                  // 7, 5 and 3 bytes, the main thread sends 9 and 5 and the worker sends 7 and 3,
                  // so each stream carries a similar load.
                  temp_FTDict = temp_FTDict.OrderByDescending(c => c.Value).ToDictionary(x => x.Key, x => x.Value);
-                    
+
+                // The loops below pass positions of this sorted list to upload_file, so a resume
+                // must find the host's file by its position here: V2HFileDict now maps each
+                // file's destination path, as the host names it, to that position.
+                V2HFileDict = new Dictionary<string, int>();
+                int position = 0;
+                foreach (string sortedPath in temp_FTDict.Keys)
+                {
+                    string destPath = sortedPath.Substring(m_strSource_parent_path.Length).TrimStart(new char[] { '\\' });
+                    destPath = m_strDest_parent_path.EndsWith("\\") ? m_strDest_parent_path + destPath : m_strDest_parent_path + "\\" + destPath;
+                    if (!V2HFileDict.ContainsKey(destPath))
+                    {
+                        V2HFileDict.Add(destPath, position);
+                    }
+                    position++;
+                }
+                m_nResumeStep = 1;
 
                 if (BInstance.TotalBackupSetSize > 10 * (1024 * 1024) && temp_FTDict.Count() > 1 && Browser.VersionCheckForDualEngine() >= 0)
                 {
@@ -1300,6 +1328,7 @@ namespace ObbeZa
                     }
 
                     BInstance.Flag_NeedWebSock2 = true;
+                    m_nResumeStep = 2;
 
                     //
                     //This is Main Thread to handle with transferring half file.
@@ -1712,17 +1741,32 @@ namespace ObbeZa
             string newPath = System.Text.Encoding.UTF8.GetString(responsepath);
             newPath = BInstance.WindowsPath(newPath);
              // If the host names a different file than expected, the caller's index is moved
-             // through V2HFileDict. The caller's loop then continues from the entry just before
-             // the host's file.
+             // through V2HFileDict, which holds positions in the list the caller walks. In
+             // upload_data's upward walk the index is set one step before the host's file, so
+             // that file is sent next; with two streams only a file of this stream's positions
+             // (even for con 0, odd for con 1) is moved to. In the drag-and-drop walk the caller's
+             // loop continues from the entry just before the host's file.
              if (newPath.Trim() != temppath.Trim())
              {
                 RPCFTLog.WriteLogFile("newPath: "+newPath+" TempItem: "+temppath);
                 int indexOf = -1;
                 if(V2HFileDict.TryGetValue(newPath.Trim(), out indexOf))
                 {
-                    // An index of 1 falls into the error branch along with negative values. Only
-                    // indexes of 2 or more move the position, and 0 is only logged.
-                    if (indexOf > 1)
+                    if (m_nResumeStep > 0)
+                    {
+                        if (m_nResumeStep == 1 || indexOf % 2 == con)
+                        {
+                            indexNum = indexOf - m_nResumeStep;
+                        }
+                        else
+                        {
+                            RPCFTLog.WriteLogFile("V2H RESUME: host named a file of the other stream " + indexOf.ToString());
+                        }
+                    }
+                    // In the drag-and-drop walk an index of 1 falls into the error branch along
+                    // with negative values. Only indexes of 2 or more move the position, and 0 is
+                    // only logged.
+                    else if (indexOf > 1)
                     {
                         indexNum = indexOf - 1;
                     }
@@ -1755,10 +1799,9 @@ namespace ObbeZa
                 // The stream is disposed on each normal path. An exception thrown after it opens
                 // leaves the stream to the finaliser.
                 FileStream fs = new FileStream(strResumeFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                // The first buffer is sized to the smaller of the chunk size and the file length.
-                // A 10-byte file therefore gets a 10-byte buffer, and later reads of _bufferSize
-                // fill whatever fits in it.
-                long count11 = Math.Min(_bufferSize, fs.Length);
+                // The buffer holds one whole chunk, so every later read of _bufferSize fits in it,
+                // whatever the file's length.
+                long count11 = _bufferSize;
                 byte[] arr = new byte[count11];
                 fs.Seek(resumeres, SeekOrigin.Begin);
                 int temp = 0;
@@ -1791,13 +1834,21 @@ namespace ObbeZa
                         }
                     }
 
+                    // Only the bytes read are sent: the first read after the resume offset may
+                    // end before the buffer does.
+                    byte[] chunk = arr;
+                    if (temp < arr.Length)
+                    {
+                        chunk = new byte[temp];
+                        Buffer.BlockCopy(arr, 0, chunk, 0, temp);
+                    }
                     if (includes == false)
                     {
-                        SendChunkForProcessingWithoutEncryption(arr, arr.Length, con);
+                        SendChunkForProcessingWithoutEncryption(chunk, chunk.Length, con);
                     }
                     else
                     {
-                        SendChunkForProcessingWithoutEncryptionCompression(arr, arr.Length, con);
+                        SendChunkForProcessingWithoutEncryptionCompression(chunk, chunk.Length, con);
                     }
 
                     start++;
@@ -1807,9 +1858,9 @@ namespace ObbeZa
                     }
                     if ((object)BInstance != null)
                     {
-                        // The first progress update uses the full buffer length and the file size,
-                        // while later ones pass the resume offset instead.
-                        BInstance.UpdateComment(strResumeFilePath, arr.Length, size, stopwatch.Elapsed, con, ProgressBarStatusChangedcallback);
+                        // The first progress update passes the file size, while later ones pass
+                        // the resume offset instead.
+                        BInstance.UpdateComment(strResumeFilePath, chunk.Length, size, stopwatch.Elapsed, con, ProgressBarStatusChangedcallback);
                     }
                     temp = fs.Read(arr, 0, _bufferSize);
                     if (temp < _bufferSize && temp > 0)

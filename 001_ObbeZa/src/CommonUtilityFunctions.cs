@@ -21,5 +21,25 @@ namespace ObbeZa
                 : MessageBox.Show(msg, title, buttons, image);
             return result == MessageBoxResult.OK || result == MessageBoxResult.Yes;
         }
+
+        /// <summary>
+        /// Asks a Yes/No question with a "Remember my answer" box; true when the user answers Yes.
+        /// rememberForAll is set to whether the box was ticked; type chooses the icon.
+        /// </summary>
+        public static bool ShowMsgBoxWithRemAll(Window owner, string msg, ref bool rememberForAll, int type, string title = "")
+        {
+            RemAllMsgBox box = new RemAllMsgBox(msg, type, title);
+            if (owner != null && owner.IsLoaded)
+            {
+                box.Owner = owner;
+            }
+            else
+            {
+                box.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            }
+            bool answer = box.ShowDialog() == true;
+            rememberForAll = box.Remember;
+            return answer;
+        }
     }
 }
