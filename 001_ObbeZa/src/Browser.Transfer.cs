@@ -348,6 +348,78 @@ namespace ObbeZa
         #region Drag-and-drop and copy-and-paste windows
 
         /// <summary>
+        /// Starts the transfer of a drag-and-drop or copy-and-paste window once the connection
+        /// stands: an upload (App.dragAndDrop, App.CopyAndPaste) of local paths, or a download
+        /// (App.H2VdragAndDrop, App.H2VCopyAndPaste) of remote paths, whose folders end with "".
+        /// A copy-and-paste upload without items takes the files copied to this computer's
+        /// clipboard.
+        /// </summary>
+        internal void StartLaunchModeTransfer(IEnumerable<string> items)
+        {
+            bool upload = App.dragAndDrop || App.CopyAndPaste;
+            if (!upload && !App.H2VdragAndDrop && !App.H2VCopyAndPaste)
+            {
+                return;
+            }
+            List<string> paths = new List<string>();
+            if (items != null)
+            {
+                paths.AddRange(items);
+            }
+            if (paths.Count == 0 && App.CopyAndPaste)
+            {
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    if (Clipboard.ContainsFileDropList())
+                    {
+                        foreach (string copied in Clipboard.GetFileDropList())
+                        {
+                            paths.Add(copied);
+                        }
+                    }
+                }));
+            }
+
+            m_InputList = new CArchiveList();
+            foreach (string path in paths)
+            {
+                bool isFolder = upload ? Directory.Exists(path) : IsH2VFolder(path);
+                m_InputList.add(isFolder && upload ? path.TrimEnd('\\') + "\\" : path);
+            }
+            RPCFTLog.WriteLogFile("Launch mode transfer of " + m_InputList.Count + " item(s), " + (upload ? "upload" : "download"));
+            if (m_InputList.Count == 0)
+            {
+                UpdateDnDnCnPErrorMessage("Select files / folders to transfer");
+                new Thread(CloseAfterDragAndDrop).Start();
+                return;
+            }
+
+            App.abortInsufficientSpace = false;
+            App.abortFT = false;
+            App.stopFT = false;
+            App.H2VStop = false;
+            App.error = false;
+            App.V2HDestPerIssue = false;
+            App.V2HPartialTransferFailure = false;
+            App.V2HReadFailure = false;
+            App.H2VPartialTransferFailure = false;
+            if (upload)
+            {
+                ViewerToHost = true;
+                ViewerTohostThread = new Thread(App.dragAndDrop ? new ThreadStart(StartFTV2HForDragAndDrop) : new ThreadStart(StartFTV2HForCopyAndPaste));
+                ViewerTohostThread.SetApartmentState(ApartmentState.STA);
+                ViewerTohostThread.Start();
+            }
+            else
+            {
+                HostToViewer = true;
+                HostToViewerThread = new Thread(new ParameterizedThreadStart(H2VRestoreThread));
+                HostToViewerThread.SetApartmentState(ApartmentState.STA);
+                HostToViewerThread.Start();
+            }
+        }
+
+        /// <summary>
         /// Ends a drag-and-drop or copy-and-paste window whose upload failed, after the message
         /// has been readable for a moment.
         /// </summary>
