@@ -24,7 +24,6 @@ using GongSolutions.Wpf.DragDrop;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using System.Linq;
-using ObbeZa.Properties;
 
 using Button = System.Windows.Controls.Button;
 using Image = System.Windows.Controls.Image;
@@ -40,7 +39,7 @@ namespace ObbeZa
     /// <summary>
     /// Interaction logic for Browser.xaml
     /// </summary>
-    public partial class Browser : Window, INotifyPropertyChanged, IDropTarget
+    public partial class Browser : Window, INotifyPropertyChanged, GongSolutions.Wpf.DragDrop.IDropTarget
     {
         #region Methods
 

@@ -1,9 +1,5 @@
-using CBTHook;
 using GongSolutions.Wpf.DragDrop;
 using Microsoft.Win32;
-using Odyssey;
-using RPCConst;
-using RPCFTHost;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -339,7 +335,8 @@ namespace ObbeZa
                 int value = 0;
                 pd.ShowDialog(NativeProgressDialog.PROGDLG.Modal, NativeProgressDialog.PROGDLG.NoTime, NativeProgressDialog.PROGDLG.Normal);
 
-                while (value <= 100)
+                // The dialog ends at 100 percent, or when the user confirms the abort.
+                while (value < 100)
                 {
                     Thread.Sleep(1000);
                     string strrate = progressPercent.Read("CurrentFileTransferRate", "General Settings");
@@ -477,8 +474,13 @@ namespace ObbeZa
                         {
                             bProgressDailog = false;
                             pd.CloseDialog();
+                            break;
                         }
                     }
+                }
+                if (value >= 100)
+                {
+                    pd.CloseDialog();
                 }
             }
             catch (Exception e)
@@ -525,7 +527,9 @@ namespace ObbeZa
 
             RPCFTLog.WriteLogFile("Drag N Drop File(s) Transferred");
 
-            System.Threading.Timer setStandbyTimer = new System.Threading.Timer(TimerCloseAfterDragAndDrop, null, 5000, Timeout.Infinite);
+            // The window shows the finished message for 5 s; TimerCloseAfterDragAndDrop then ends
+            // the process. The timer is kept in a field so that it lives until it fires.
+            setStandbyTimer = new System.Threading.Timer(TimerCloseAfterDragAndDrop, null, 5000, Timeout.Infinite);
             try
             {
                 if (!string.IsNullOrEmpty(DisplayString1))
@@ -537,17 +541,6 @@ namespace ObbeZa
                         DnDFile.Text = DisplayString2;
                     });
                 }
-            }
-            catch (Exception)
-            {
-
-            }
-
-            try
-            {
-                Environment.Exit(1);
-                Application.Current.Shutdown();
-                System.Diagnostics.Process.GetCurrentProcess().Kill();
             }
             catch (Exception)
             {

@@ -817,9 +817,8 @@ namespace ObbeZa
                     IsWSConnSuccess = true;
                     RPCFTLog.WriteLogFile("Websocket 2 connection established.");
 
-                    // Hands webSock2 to the same SetSocketObject that the main channel used, so
-                    // after this call that object holds the second socket.
-                    SocketCommunication.GetInstance.SetSocketObject(webSock2);
+                    // Registers webSock2 as the second stream (con 1), as the LAN twin does.
+                    SocketCommunication.GetInstance.SetSocketSecondObject(webSock2);
                     Connectionestablished = true;
                     UpdateConnectionStatus("");
                     // The second channel's disconnect goes to the same handler as the main socket.

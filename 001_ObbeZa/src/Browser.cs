@@ -13,7 +13,6 @@ using System.Windows.Input;
 using Borgstrup.EditableTextBlock;
 using GongSolutions.Wpf.DragDrop;
 using Microsoft.Win32;
-using Spire.Pdf;
 using Border = System.Windows.Controls.Border;
 using Brushes = System.Windows.Media.Brushes;
 using DataFormats = System.Windows.DataFormats;

@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using RPCFTCommon;
 using Etier.IconHelper;
 using System.Windows.Interop;
 using GongSolutions.Wpf.DragDrop;
@@ -537,16 +536,9 @@ namespace ObbeZa
                 DI.Image = IconReader.GetFolderIcon(DI.Path, IconReader.IconSize.Small, IconReader.FolderType.Closed);
                 DI.ModifiedDate = DateTime.Now.ToString();
 
-                // The rows are copied into a new collection with the new item appended, and
-                // ItemsSource is replaced. The shared left list is not changed.
-                ObservableCollection<FolderItem> dummyFolderList = new ObservableCollection<FolderItem>();
-                foreach (object itm in LeftFolderListing.Items)
-                {
-                    dummyFolderList.Add(itm as FolderItem);
-                }
-                dummyFolderList.Add(DI);
-
-                LeftFolderListing.ItemsSource = dummyFolderList;
+                // The new row joins the left list that the pane shows, so later refreshes of
+                // that list stay on screen.
+                LeftFolderList.Add(DI);
                 return DI;
             }
             catch (Exception Ex)

@@ -248,9 +248,11 @@ namespace ObbeZa
             bool istheStateLogOff = false;
             try
             {
+                // The first pass looks at the reply already read; every further pass reads the
+                // broker's next message, so an empty or unreadable reply does not spin.
+                string responseFromSocket = brokerResponce;
                 while (newWebSockBroker.isConnected)
                 {
-                    string responseFromSocket = brokerResponce;
                     if (!String.IsNullOrEmpty(responseFromSocket))
                     {
                         try
@@ -277,6 +279,7 @@ namespace ObbeZa
                             RPCFTLog.WriteLogFile("writing HostList from viewer broker call: " + e12.Message);
                         }
                     }
+                    responseFromSocket = newWebSockBroker.ReceiveDataForBroker();
                 }
             }
             catch (Exception e0)
@@ -546,6 +549,11 @@ namespace ObbeZa
                     }
 
                     InitializeRPCPrintClientSocketForWebSocket(false);
+                    if (!IsWSConnSuccess)
+                    {
+                        // A print websocket that did not connect goes to the retry below.
+                        throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.NotConnected);
+                    }
 
                     this.Dispatcher.Invoke(DispatcherPriority.DataBind, new System.Windows.Forms.MethodInvoker(() => {Progress.Text = "Processing Remote Print";}));
 
@@ -605,7 +613,13 @@ namespace ObbeZa
                     if (webSock != null && webSock.isConnected)
                         webSock.CloseConnection();
                     RPCFTLog.WriteLogFile("Socket exception during printing: " + se.ToString());
-                    RPCFTLog.WriteLogFile("Retrying");
+                    // Up to 10 tries, each through the broker again (i > 0 above).
+                    if (i < 11)
+                    {
+                        RPCFTLog.WriteLogFile("Retrying");
+                        this.Dispatcher.Invoke(DispatcherPriority.DataBind, new System.Windows.Forms.MethodInvoker(() => { Progress.Text = "Retrying CalvaBex printing"; }));
+                        continue;
+                    }
 
                     RPCFTLog.WriteLogFile("Aborted Retry as connection didn't succeed for continuous 10 tries.");
                     this.Dispatcher.Invoke(DispatcherPriority.DataBind, new System.Windows.Forms.MethodInvoker(() => { Progress.Text = "Remote Printing Failed. Try again."; }));

@@ -1,4 +1,10 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
+using System.Xml.Linq;
 
 namespace ObbeZa
 {
@@ -40,6 +46,71 @@ namespace ObbeZa
             bool answer = box.ShowDialog() == true;
             rememberForAll = box.Remember;
             return answer;
+        }
+            /// <summary>Shows the message with the given buttons; true when the user answers OK or Yes.</summary>
+        public static bool ShowMsgBox(Window owner, string msg, MessageDialogButton buttons, string title)
+        {
+            return ShowMsgBox(owner, msg, buttons == MessageDialogButton.YesNo ? 3 : 1, title);
+        }
+
+        /// <summary>
+        /// A short notice with an OK button (types as for ShowMsgBox), shown on the owner's
+        /// thread; it may be called from any thread.
+        /// </summary>
+        public static void ShowSmallMsgBox(Window owner, string msg, int type, string title = "")
+        {
+            if (owner != null && !owner.Dispatcher.CheckAccess())
+            {
+                owner.Dispatcher.Invoke(new Action(() => ShowMsgBox(owner, msg, type == 3 ? 1 : type, title)));
+                return;
+            }
+            ShowMsgBox(owner, msg, type == 3 ? 1 : type, title);
+        }
+
+        private static readonly object hostDescLock = new object();
+
+        private static string HostDescriptionsPath
+        {
+            get { return IniFile.DataFolder + "HostDescriptions.xml"; }
+        }
+
+        /// <summary>
+        /// Records a computer with its personal key and Windows credentials in the store that
+        /// both programs read (HostDescriptions.xml in the data folder, the secrets encrypted for
+        /// the current Windows user). An empty value removes the saved one.
+        /// </summary>
+        public static void AddToHostDescriptionXML(string hostName, string hostKey, string osUser, string osPass)
+        {
+            if (string.IsNullOrEmpty(hostName))
+            {
+                return;
+            }
+            try
+            {
+                lock (hostDescLock)
+                {
+                    XElement root = File.Exists(HostDescriptionsPath) ? XElement.Load(HostDescriptionsPath) : new XElement("Hosts");
+                    XElement host = root.Elements("Host").FirstOrDefault(x => (string)x.Attribute("name") == hostName);
+                    if (host == null)
+                    {
+                        host = new XElement("Host", new XAttribute("name", hostName));
+                        root.Add(host);
+                    }
+                    host.SetAttributeValue("key", string.IsNullOrEmpty(hostKey) ? null : Protect(hostKey));
+                    host.SetAttributeValue("osuser", string.IsNullOrEmpty(osUser) ? null : Protect(osUser));
+                    host.SetAttributeValue("ospass", string.IsNullOrEmpty(osPass) ? null : Protect(osPass));
+                    root.Save(HostDescriptionsPath);
+                }
+            }
+            catch (Exception ex)
+            {
+                RPCFTLog.WriteLogFile("Exception in AddToHostDescriptionXML: " + ex.Message);
+            }
+        }
+
+        private static string Protect(string value)
+        {
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
         }
     }
 }
