@@ -127,25 +127,37 @@ namespace ObbeZa
             App.previousFile2 = string.Empty;
             if (showProgress)
             {
-                try
+                EnsureProgressWindow();
+                if (ftp != null)
                 {
-                    Dispatcher.Invoke(new Action(() =>
-                    {
-                        if (ftp == null)
-                        {
-                            ftp = new FTProgress(this);
-                        }
-                        ftp.OnProgressBarStatusChanged("Start", 0, "0", 0);
-                        ftp.FTP_Show();
-                    }));
-                }
-                catch (Exception ex)
-                {
-                    RPCFTLog.WriteLogFile(" exception while intializing ftp " + ex.ToString());
+                    ftp.OnProgressBarStatusChanged("Start", 0, "0", 0);
+                    ftp.FTP_Show();
                 }
             }
             FTGridDisable();
             return ftp;
+        }
+
+        /// <summary>
+        /// Creates the progress window on the window's thread, so that the transfer threads'
+        /// calls reach it; StartH2VBackup then finds it made.
+        /// </summary>
+        private void EnsureProgressWindow()
+        {
+            try
+            {
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    if (ftp == null)
+                    {
+                        ftp = new FTProgress(this);
+                    }
+                }));
+            }
+            catch (Exception ex)
+            {
+                RPCFTLog.WriteLogFile(" exception while intializing ftp " + ex.ToString());
+            }
         }
 
         /// <summary>
@@ -412,6 +424,12 @@ namespace ObbeZa
             }
             else
             {
+                // A drag-and-drop download window shows no local pane; without a folder of its
+                // own the files go to the Desktop, as a copy-and-paste download's do.
+                if (!App.H2VCopyAndPaste && !Directory.Exists(RPCConstants.LeftSourcePath))
+                {
+                    RPCConstants.LeftSourcePath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                }
                 HostToViewer = true;
                 HostToViewerThread = new Thread(new ParameterizedThreadStart(H2VRestoreThread));
                 HostToViewerThread.SetApartmentState(ApartmentState.STA);
@@ -445,7 +463,7 @@ namespace ObbeZa
             ExitLaunchMode();
         }
 
-        /// <summary>Closes the connections and ends the process, as EndOfDragAndDrop does.</summary>
+        /// <summary>Closes the connections and ends the process, as the drag-and-drop close timer does.</summary>
         private void ExitLaunchMode()
         {
             try
@@ -502,6 +520,7 @@ namespace ObbeZa
                 return false;
             }
 
+            EnsureProgressWindow();
             string destinationDir = H2VDestinationDir();
             try
             {
@@ -524,10 +543,14 @@ namespace ObbeZa
                     return false;
                 }
 
+                // The first reply comes once the host has walked the chosen folders, which has no
+                // time limit; later ones follow at once.
                 int type;
+                int replyTimeout = -1;
                 do
                 {
-                    type = ReceiveH2VInt32(0);
+                    type = ReceiveH2VInt32(0, replyTimeout);
+                    replyTimeout = 0;
                     switch (type)
                     {
                         case BrowserConstants.RPC_FT_CMD_UPLOAD_ACK:
@@ -972,10 +995,10 @@ namespace ObbeZa
             }));
         }
 
-        private static int ReceiveH2VInt32(int con)
+        private static int ReceiveH2VInt32(int con, int timeout = 0)
         {
             byte[] buffer = new byte[sizeof(int)];
-            SocketCommunication.GetInstance.Receive(ref buffer, sizeof(int), 0, con);
+            SocketCommunication.GetInstance.Receive(ref buffer, sizeof(int), timeout, con);
             return BitConverter.ToInt32(buffer, 0);
         }
 
