@@ -425,6 +425,7 @@ namespace ObbeZa
                 }
 
                 UpdateButtonVisibility();
+                UpdateButtonVisibilityv();
                 UpdateLocalList();
                 HostToViewer = false;
                 this.Dispatcher.Invoke((Action)(() =>

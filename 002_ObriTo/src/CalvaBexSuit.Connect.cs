@@ -202,11 +202,13 @@ namespace ObriTo
 
         /// <summary>
         /// Encodes one command-line value for the viewer or ObbeZa: Base64 of the UTF-8 bytes.
-        /// RPCViewer.DecryptPasswords is the decoding side.
+        /// RPCViewer.DecryptPasswords is the decoding side. Base64 has no spaces or quotes, so
+        /// the value is one argument as it is; an empty value is written as "" so that it still
+        /// takes its position among the space-separated arguments.
         /// </summary>
         public void EncryptPasswords(string plainText, ref string encryptedText)
         {
-            encryptedText = Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText ?? string.Empty));
+            encryptedText = string.IsNullOrEmpty(plainText) ? "\"\"" : Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
         }
 
         #endregion
