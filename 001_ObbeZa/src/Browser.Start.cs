@@ -102,7 +102,7 @@ namespace ObbeZa
         internal Thread SuiteReconnectionThread;
 
         /// <summary>The launching program's pipe, told when the connection breaks down.</summary>
-        internal PipeClient ClientPipe = new PipeClient("RPCSuitePipe");
+        internal PipeClient ClientPipe = new PipeClient("CalvaBexFTPipe");
         private Socket sListener;
         private Socket LanSocket2;
 
