@@ -69,7 +69,7 @@ namespace ObbeZa
 
         private static readonly object hostDescLock = new object();
 
-        private static string HostDescriptionsPath
+        public static string HostDescriptionsPath
         {
             get { return IniFile.DataFolder + "HostDescriptions.xml"; }
         }
@@ -108,7 +108,7 @@ namespace ObbeZa
             }
         }
 
-        private static string Protect(string value)
+        public static string Protect(string value)
         {
             return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
         }

@@ -21,8 +21,9 @@ namespace WebSocketClient
         public event EventHandler onDisconnected;
 
         /// <param name="proxy">"" for a direct connection, else "http://host:port".</param>
-        /// <param name="isBroker">A broker's binary frames are read as UTF-8 text messages; otherwise they form the byte stream.</param>
-        public RPCWebSocketClient(string url, string proxy, string proxyUser, string proxyPassword, bool isBroker = false)
+        /// <param name="isBroker">A broker's binary frames are read as UTF-8 text messages; otherwise (the
+        /// relay and print connections) they form the byte stream.</param>
+        public RPCWebSocketClient(string url, string proxy, string proxyUser, string proxyPassword, bool isBroker = true)
         {
             this.isBroker = isBroker;
             socket = new WebSocket(url);

@@ -114,7 +114,7 @@ namespace ObriTo.Common
 
         private static string HostDescriptionsPath
         {
-            get { return App.dataPath + "HostDescriptions.xml"; }
+            get { return ObbeZa.CommonUtilityFunctions.HostDescriptionsPath; }
         }
 
         /// <summary>
@@ -159,31 +159,7 @@ namespace ObriTo.Common
         /// </summary>
         public static void AddToHostDescriptionXML(string hostName, string hostKey, string osUser, string osPass)
         {
-            if (string.IsNullOrEmpty(hostName))
-            {
-                return;
-            }
-            try
-            {
-                lock (hostDescLock)
-                {
-                    XElement root = File.Exists(HostDescriptionsPath) ? XElement.Load(HostDescriptionsPath) : new XElement("Hosts");
-                    XElement host = root.Elements("Host").FirstOrDefault(x => (string)x.Attribute("name") == hostName);
-                    if (host == null)
-                    {
-                        host = new XElement("Host", new XAttribute("name", hostName));
-                        root.Add(host);
-                    }
-                    host.SetAttributeValue("key", string.IsNullOrEmpty(hostKey) ? null : Protect(hostKey));
-                    host.SetAttributeValue("osuser", string.IsNullOrEmpty(osUser) ? null : Protect(osUser));
-                    host.SetAttributeValue("ospass", string.IsNullOrEmpty(osPass) ? null : Protect(osPass));
-                    root.Save(HostDescriptionsPath);
-                }
-            }
-            catch (Exception ex)
-            {
-                RPCSuiteLog.WriteLogFile("Exception in AddToHostDescriptionXML: " + ex.Message);
-            }
+            ObbeZa.CommonUtilityFunctions.AddToHostDescriptionXML(hostName, hostKey, osUser, osPass);
         }
 
         /// <summary>
@@ -221,11 +197,6 @@ namespace ObriTo.Common
             {
                 RPCSuiteLog.WriteLogFile("Exception in DeleteHostDesc: " + ex.Message);
             }
-        }
-
-        private static string Protect(string value)
-        {
-            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
         }
 
         private static string Unprotect(string value)

@@ -1,29 +1,17 @@
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
 namespace ObriTo
 {
     /// <summary>
-    /// The stored form of this computer's access key (settings key "Access Password"): AES-256-CBC
-    /// with a random IV that precedes the cipher text, the whole in Base64. This computer's host
-    /// service reads the key back in the same form.
+    /// The stored form of this computer's access key (settings key "Access Password"): protected
+    /// with the Windows data protection API for this machine, so this computer's host service can
+    /// read it back, and Base64-encoded.
     /// </summary>
     public class RPCRegitryAPIs
     {
-        private const string KeyPassphrase = "CalvaBex host access key";
-        private static readonly byte[] KeySalt = Encoding.UTF8.GetBytes("CalvaBex.RegSettings");
-
-        private static byte[] DeriveKey()
-        {
-            using (Rfc2898DeriveBytes derive = new Rfc2898DeriveBytes(KeyPassphrase, KeySalt, 10000))
-            {
-                return derive.GetBytes(32);
-            }
-        }
-
-        /// <summary>The encrypted, Base64 form of the key; "" for an empty key.</summary>
+        /// <summary>The protected, Base64 form of the key; "" for an empty key.</summary>
         public static string AesHostKeyEncrypt(string plainKey)
         {
             if (string.IsNullOrEmpty(plainKey))
@@ -32,23 +20,7 @@ namespace ObriTo
             }
             try
             {
-                using (Aes aes = Aes.Create())
-                {
-                    aes.Key = DeriveKey();
-                    aes.GenerateIV();
-                    aes.Mode = CipherMode.CBC;
-                    aes.Padding = PaddingMode.PKCS7;
-                    using (MemoryStream output = new MemoryStream())
-                    {
-                        output.Write(aes.IV, 0, aes.IV.Length);
-                        using (CryptoStream crypto = new CryptoStream(output, aes.CreateEncryptor(), CryptoStreamMode.Write))
-                        {
-                            byte[] plain = Encoding.UTF8.GetBytes(plainKey);
-                            crypto.Write(plain, 0, plain.Length);
-                        }
-                        return Convert.ToBase64String(output.ToArray());
-                    }
-                }
+                return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(plainKey), null, DataProtectionScope.LocalMachine));
             }
             catch (Exception ex)
             {
@@ -57,7 +29,7 @@ namespace ObriTo
             }
         }
 
-        /// <summary>The key in plain text; "" when the stored value is empty or cannot be decrypted.</summary>
+        /// <summary>The key in plain text; "" when the stored value is empty or cannot be read.</summary>
         public static string AesHostKeyDecrypt(string encryptedKey)
         {
             if (string.IsNullOrEmpty(encryptedKey) || string.IsNullOrEmpty(encryptedKey.Trim()))
@@ -66,25 +38,7 @@ namespace ObriTo
             }
             try
             {
-                byte[] data = Convert.FromBase64String(encryptedKey.Trim());
-                using (Aes aes = Aes.Create())
-                {
-                    byte[] iv = new byte[aes.BlockSize / 8];
-                    if (data.Length <= iv.Length)
-                    {
-                        return string.Empty;
-                    }
-                    Buffer.BlockCopy(data, 0, iv, 0, iv.Length);
-                    aes.Key = DeriveKey();
-                    aes.IV = iv;
-                    aes.Mode = CipherMode.CBC;
-                    aes.Padding = PaddingMode.PKCS7;
-                    using (ICryptoTransform decryptor = aes.CreateDecryptor())
-                    {
-                        byte[] plain = decryptor.TransformFinalBlock(data, iv.Length, data.Length - iv.Length);
-                        return Encoding.UTF8.GetString(plain);
-                    }
-                }
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(encryptedKey.Trim()), null, DataProtectionScope.LocalMachine));
             }
             catch (Exception ex)
             {
