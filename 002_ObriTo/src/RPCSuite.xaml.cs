@@ -1152,6 +1152,7 @@ namespace ObriTo
                                 "Global\\RPCRemoteRebootEvent");
                             handle.Set();
                             RPCSuiteLog.WriteLogFile("RemoteReboot event set");
+                            SendRestartEmailAlert(ContextMenuClickedItem.MachineName);
 
                             // The tooltip is cleared and end-session is hidden on the clicked item
                             // right away, since the computer is expected to go offline.
