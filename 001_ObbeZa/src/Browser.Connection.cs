@@ -210,6 +210,11 @@ namespace ObbeZa
                 StartLaunchModeTransfer(App.LaunchItems);
                 return;
             }
+            if (ViewerToHost)
+            {
+                // A broken upload resumes over this connection and lists the pane when it ends.
+                return;
+            }
             IniFile ini = new IniFile("RPCSettings.ini");
             string lastRemote = ini.Read("FTRemotePath", App.hostdesc);
             PopulateRemoteFolders(string.IsNullOrEmpty(lastRemote) ? "Computer" : lastRemote);
