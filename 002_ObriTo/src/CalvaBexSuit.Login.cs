@@ -342,24 +342,7 @@ namespace ObriTo
             {
                 string postData = System.Web.HttpUtility.UrlEncode("token") + "=" + System.Web.HttpUtility.UrlEncode(ini.Read("ViewerAT", "AT"))
                     + "&" + System.Web.HttpUtility.UrlEncode("proxy_topic") + "=" + System.Web.HttpUtility.UrlEncode(ini.Read(userName, "AT"));
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(GroupsApi + "getGroups");
-                request.Timeout = 12000;
-                request.Method = "POST";
-                new ServerCommunicator().CheckProxy(ref request);
-                byte[] formData = System.Text.Encoding.ASCII.GetBytes(postData);
-                request.ContentType = "application/x-www-form-urlencoded";
-                request.ContentLength = formData.Length;
-                request.UserAgent = ServerCommunicator.AGENT + App.Version;
-                using (Stream requestStream = request.GetRequestStream())
-                {
-                    requestStream.Write(formData, 0, formData.Length);
-                }
-                string reply;
-                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
-                {
-                    reply = reader.ReadToEnd();
-                }
+                string reply = new ServerCommunicator().PostForm(GroupsApi + "getGroups", postData, string.Empty, string.Empty);
                 Dictionary<string, object> data = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue }.DeserializeObject(reply) as Dictionary<string, object>;
                 object status = null, message = null, groupInfo = null;
                 if (data == null || !data.TryGetValue("status", out status) || Convert.ToString(status) != "OK"

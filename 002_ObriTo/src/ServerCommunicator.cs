@@ -85,30 +85,7 @@ namespace ObriTo
             {
                 string postData = System.Web.HttpUtility.UrlEncode("id") + "=" + System.Web.HttpUtility.UrlEncode(ini.Read("ID", "General Settings").Trim())
                     + "&" + System.Web.HttpUtility.UrlEncode("version") + "=" + System.Web.HttpUtility.UrlEncode(App.Version);
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www1.access-vendor.example/cgi-bin/rpc/v1/get_p2p_server.cgi");
-                request.Timeout = 12000;
-                request.Method = "POST";
-                CheckProxy(ref request);
-                byte[] formData = Encoding.ASCII.GetBytes(postData);
-                request.ContentType = "application/x-www-form-urlencoded";
-                request.ContentLength = formData.Length;
-                request.UserAgent = AGENT + App.Version;
-                using (Stream requestStream = request.GetRequestStream())
-                {
-                    requestStream.Write(formData, 0, formData.Length);
-                }
-                using (HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse())
-                {
-                    if (webResponse == null || webResponse.StatusCode != HttpStatusCode.OK)
-                    {
-                        response = "NO INTERNET";
-                        return;
-                    }
-                    using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
-                    {
-                        response = reader.ReadToEnd();
-                    }
-                }
+                response = PostForm("https://www1.access-vendor.example/cgi-bin/rpc/v1/get_p2p_server.cgi", postData, string.Empty, string.Empty);
                 if (!response.Contains("Success: "))
                 {
                     RPCSuiteLog.WriteLogFile("GetP2PServerAddress : unexpected reply [" + response + "]");
@@ -134,36 +111,10 @@ namespace ObriTo
                 + "&" + System.Web.HttpUtility.UrlEncode("group_name") + "=" + System.Web.HttpUtility.UrlEncode(groupName);
             try
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://www.portal.example/api/v1/computer/addGroup");
-                request.Timeout = 12000;
-                request.Method = "POST";
                 string proxyUser = string.Empty;
                 string proxyPassword = string.Empty;
                 ObriTo.Common.Utilities.GetProxyCredentials(ref proxyUser, ref proxyPassword);
-                IWebProxy defaultProxy = request.Proxy;
-                if (defaultProxy != null)
-                {
-                    defaultProxy.Credentials = new NetworkCredential(proxyUser, proxyPassword);
-                    request.Proxy = defaultProxy;
-                }
-                if (CheckIfThereIsLocalProxy(ref m_proxyName, ref m_proxyPort, ref m_proxyUsername, ref m_proxyPwd))
-                {
-                    PopulateLocalProxy(ref request, m_proxyName, m_proxyPort);
-                }
-                byte[] formData = Encoding.ASCII.GetBytes(postData);
-                request.ContentType = "application/x-www-form-urlencoded";
-                request.ContentLength = formData.Length;
-                request.UserAgent = AGENT + App.Version;
-                using (Stream requestStream = request.GetRequestStream())
-                {
-                    requestStream.Write(formData, 0, formData.Length);
-                }
-                string reply;
-                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
-                {
-                    reply = reader.ReadToEnd();
-                }
+                string reply = PostForm("https://www.portal.example/api/v1/computer/addGroup", postData, proxyUser, proxyPassword);
                 JavaScriptSerializer jsonParser = new JavaScriptSerializer();
                 jsonParser.MaxJsonLength = int.MaxValue;
                 MainObject obj = jsonParser.Deserialize<MainObject>(reply);
@@ -267,7 +218,7 @@ namespace ObriTo
         /// Posts a form to a web API and returns the reply body. An HTTP error status throws a
         /// WebException whose Response carries the JSON error body ({status, errors[0].description}).
         /// </summary>
-        private string PostForm(string url, string postData, string proxyUser, string proxyPwd)
+        internal string PostForm(string url, string postData, string proxyUser, string proxyPwd)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Timeout = 12000;

@@ -75,35 +75,10 @@ namespace ObriTo.Common
             ServerCommunicator communicator = new ServerCommunicator();
             try
             {
-                HttpWebRequest objRequest = (HttpWebRequest)WebRequest.Create(EmailAlertURL);
-                objRequest.Timeout = 12000;
-                objRequest.Method = "POST";
-                IWebProxy RequestProxy = objRequest.Proxy;
                 string userNameText = string.Empty;
                 string passwordText = string.Empty;
                 Utilities.GetProxyCredentials(ref userNameText, ref passwordText);
-                if (RequestProxy != null)
-                {
-                    RequestProxy.Credentials = new NetworkCredential(userNameText, passwordText);
-                    objRequest.Proxy = RequestProxy;
-                }
-                if (communicator.CheckIfThereIsLocalProxy(ref communicator.m_proxyName, ref communicator.m_proxyPort, ref communicator.m_proxyUsername, ref communicator.m_proxyPwd))
-                {
-                    communicator.PopulateLocalProxy(ref objRequest, communicator.m_proxyName, communicator.m_proxyPort);
-                }
-                byte[] postDataBuffer = Encoding.ASCII.GetBytes(postData);
-                objRequest.ContentType = "application/x-www-form-urlencoded";
-                objRequest.ContentLength = postDataBuffer.Length;
-                objRequest.UserAgent = ServerCommunicator.AGENT + App.Version;
-                using (Stream requestStream = objRequest.GetRequestStream())
-                {
-                    requestStream.Write(postDataBuffer, 0, postDataBuffer.Length);
-                }
-                using (HttpWebResponse webResponse = (HttpWebResponse)objRequest.GetResponse())
-                using (StreamReader reader = new StreamReader(webResponse.GetResponseStream(), Encoding.Default))
-                {
-                    webPayLoad = reader.ReadToEnd();
-                }
+                webPayLoad = communicator.PostForm(EmailAlertURL, postData, userNameText, passwordText);
                 MainObject reply = new JavaScriptSerializer().Deserialize<MainObject>(webPayLoad);
                 return reply != null && reply.status == "OK" && reply.code == 200;
             }
