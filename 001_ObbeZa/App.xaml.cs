@@ -17,8 +17,7 @@ namespace ObbeZa
     /// detail, 10 the viewer try option and 11 the access token.
     /// A switch (an argument starting with '-', which Base64 never does) chooses a special
     /// window and may be followed by Base64 paths: -dnd, -cnp (upload by drag-and-drop or copy
-    /// and paste), -h2vdnd, -h2vcnp (download), -print (remote printing), -progress (the shell
-    /// progress dialog of a running transfer).
+    /// and paste), -h2vdnd, -h2vcnp (download), -print (remote printing).
     /// </summary>
     public partial class App : Application
     {
@@ -37,7 +36,6 @@ namespace ObbeZa
         public static bool H2VdragAndDrop;
         public static bool H2VCopyAndPaste;
         public static bool PrintLaunch;
-        public static bool ProgressLaunch;
         public static List<string> LaunchItems = new List<string>();
 
         // Connection
@@ -60,8 +58,6 @@ namespace ObbeZa
         public static string hostOsType = string.Empty;
         public static string hostOSUser = string.Empty;
         public static string hostOSPass = string.Empty;
-        public static string MachineName = string.Empty;
-        public static string AccessDetail = string.Empty;
         public static bool ISHostMAC;
         public static int m_iFTHostVersion;
 
@@ -81,7 +77,6 @@ namespace ObbeZa
         public static bool H2VPartialTransferFailure;
 
         private const int InstantArgumentCount = 12;
-        private const int UnattendedArgumentCount = 14;
         private const int TokenPosition = 11;
 
         private void Application_Startup(object sender, StartupEventArgs e)
@@ -117,7 +112,6 @@ namespace ObbeZa
             H2VdragAndDrop = mode == "-h2vdnd";
             H2VCopyAndPaste = mode == "-h2vcnp";
             PrintLaunch = mode == "-print";
-            ProgressLaunch = mode == "-progress";
 
             NoOfArguements = positional.Count;
             InstantLaunch = NoOfArguements == InstantArgumentCount;
@@ -137,16 +131,17 @@ namespace ObbeZa
             IniFile ini = new IniFile("RPCSettings.ini");
             if (InstantLaunch)
             {
-                AccessDetail = Arg(positional, 9);
                 WebSocketBroker = ini.Read("WB", "Broker");
             }
             else
             {
                 WebSocketBroker = Arg(positional, 9);
-                MachineName = Arg(positional, 10);
                 hostOSUser = Arg(positional, 12);
                 hostOSPass = Arg(positional, 13);
             }
+            // An empty broker falls back to the default host, as ObriTo's readers of [Broker] WB do.
+            if (string.IsNullOrEmpty(WebSocketBroker))
+                WebSocketBroker = "broker1.relayhost.example";
             MACID = ini.Read("ID", "General Settings").Trim();
             username = ini.Read("Username", "DesktopIconClick").Trim();
             hostOsType = ini.Read("HostOS", hostdesc).Trim();

@@ -430,6 +430,10 @@ namespace ObbeZa
                 HostToViewer = false;
                 this.Dispatcher.Invoke((Action)(() =>
                 {
+                    // Every end of the download, a partly failed one too, gives the window back.
+                    ftp?.FTP_Close();
+                    FTGrid.IsEnabled = true;
+                    FTGrid.Opacity = 1;
                     LeftTopPanel.IsHitTestVisible = true;
                     RightTopPanel.IsHitTestVisible = true;
                     LocalRefresh.IsHitTestVisible = true;

@@ -92,6 +92,14 @@ namespace ObbeZa
             EnumerateFolder(RPCConstants.LeftSourcePath);
         }
 
+        /// <summary>Lists the parent of the current local folder; at a drive's root, the drives.</summary>
+        private void LocalFolderUp_Click(object sender, RoutedEventArgs e)
+        {
+            string current = RPCConstants.LeftSourcePath;
+            DirectoryInfo parent = string.IsNullOrEmpty(current) || current == "Computer" ? null : new DirectoryInfo(current).Parent;
+            EnumerateFolder(parent == null ? "Computer" : parent.FullName);
+        }
+
         #endregion
 
         #region Remote computer

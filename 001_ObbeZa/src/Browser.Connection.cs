@@ -156,7 +156,8 @@ namespace ObbeZa
 
         /// <summary>
         /// The host has connected to the LAN listener: its socket becomes the main connection and
-        /// the window goes on as after a websocket connection.
+        /// the window goes on as after a websocket connection. The listener then waits for the
+        /// host's next connection, over which a broken upload resumes.
         /// </summary>
         private void AcceptCallback(IAsyncResult ar)
         {
@@ -164,6 +165,7 @@ namespace ObbeZa
             {
                 Socket listener = (Socket)ar.AsyncState;
                 handler = listener.EndAccept(ar);
+                listener.BeginAccept(AcceptCallback, listener);
                 RPCFTLog.WriteLogFile("LAN connection accepted from " + handler.RemoteEndPoint);
                 SocketCommunication.GetInstance.SetSocketObject(handler);
                 if (App.connType != Constants.CLIENT_CONN_TCP && App.connType != Constants.AGENT_CONN_TCP)
@@ -181,7 +183,12 @@ namespace ObbeZa
                 }));
                 OnConnected();
             }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            catch (ObjectDisposedException)
+            {
+                // Browser_Closing closed the listener while it waited for the next connection.
+                RPCFTLog.WriteLogFile("LAN listener closed");
+            }
+            catch (SocketException ex)
             {
                 RPCFTLog.WriteLogFile("LAN accept failed: " + ex.Message);
                 Connectionestablished = false;
@@ -307,6 +314,12 @@ namespace ObbeZa
                     }
                     if (ViewerToHost && ft != null)
                     {
+                        if (Flag_NeedWebSock2)
+                        {
+                            // A two-stream upload opens its second stream again, as its start does.
+                            SocketCommunication.GetInstance.Send(new byte[] { 0xE7 }, 1);
+                            StartParallel_SecTCPConnection();
+                        }
                         Thread resume = new Thread(StartFTV2HForResume);
                         resume.SetApartmentState(ApartmentState.STA);
                         resume.Start();
@@ -322,6 +335,12 @@ namespace ObbeZa
             App.SuiteReconnect = false;
             RPCFTLog.WriteLogFile("Suite reconnection failed after " + MaxReconnectionTries + " tries");
             UpdateConnectionStatus("Connection failed");
+            Dispatcher.Invoke(new Action(() =>
+            {
+                ReconnectionMessage.Text = "Connection failed";
+                ConnectingGrid.Visibility = Visibility.Collapsed;
+                CommonUtilityFunctions.ShowMsgBox(IsLaunchMode() ? null : this, "Unable to connect to the remote computer. Try again.", 0, "CalvaBex");
+            }));
         }
 
         /// <summary>

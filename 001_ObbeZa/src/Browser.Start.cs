@@ -154,6 +154,7 @@ namespace ObbeZa
             else if (App.dragAndDrop || App.CopyAndPaste || App.H2VdragAndDrop || App.H2VCopyAndPaste)
             {
                 NormalFT.Visibility = Visibility.Collapsed;
+                DnDStatusPanel.Visibility = Visibility.Visible;
                 CenterDropStatus.Visibility = Visibility.Visible;
                 DnDCenterProgress.Text = "Connecting to the remote computer...";
                 Width = 520;
