@@ -591,7 +591,8 @@ namespace ObriTo
         /// <summary>A partner ID clicked in the suggestions goes into the ID box; the key box is next.</summary>
         private void SessionIDIntellisense_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            string picked = SessionIDIntellisense.SelectedItem as string;
+            // The items take no focus, so none is selected: the clicked item gives the value.
+            string picked = (e.OriginalSource as FrameworkElement)?.DataContext as string;
             if (string.IsNullOrEmpty(picked))
             {
                 return;
@@ -605,7 +606,8 @@ namespace ObriTo
         /// <summary>An e-mail clicked in the suggestions goes into the login box in use.</summary>
         private void UsernameIntellisense_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            string picked = UsernameIntellisense.SelectedItem as string;
+            // The items take no focus, so none is selected: the clicked item gives the value.
+            string picked = (e.OriginalSource as FrameworkElement)?.DataContext as string;
             if (string.IsNullOrEmpty(picked))
             {
                 return;
@@ -661,16 +663,8 @@ namespace ObriTo
         {
             Dispatcher.Invoke(new Action(() =>
             {
-                string serviceType = ini.Read("ServiceType", "General Settings").Trim();
-                if (IsRPCServiceRunning() && (serviceType == "2" || serviceType == "3"))
-                {
-                    DisableUnAttendedAccess(false, true);
-                }
-                else
-                {
-                    OpenCalvaBexFromTray(sender, e);
-                    enableUnattendedAccess();
-                }
+                OpenCalvaBexFromTray(sender, e);
+                SetupUAccess_Click(null, null);
             }));
         }
 

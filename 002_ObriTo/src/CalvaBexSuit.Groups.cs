@@ -41,21 +41,11 @@ namespace ObriTo
         // Set while UpdateGroupComboBox replaces the combo's items and selection.
         private bool updatingGroupComboBox = false;
 
-        private bool enableInstantAccess = true;
-
         /// <summary>
-        /// Whether One-Time (instant) access can be offered on this computer; false while Always-ON
-        /// access runs here. Bound by the view.
+        /// False while Always-ON access runs on this computer. The One-Time access button stays
+        /// usable then: its handler asks to turn Always-ON off.
         /// </summary>
-        public bool EnableInstantAccess
-        {
-            get { return enableInstantAccess; }
-            set
-            {
-                enableInstantAccess = value;
-                OnPropertyChanged("EnableInstantAccess");
-            }
-        }
+        public bool EnableInstantAccess { get; set; } = true;
 
         /// <summary>
         /// Accepts a server certificate only when it is trusted, valid and issued for the server's
@@ -74,7 +64,8 @@ namespace ObriTo
         /// <summary>
         /// The Always-ON button of this computer (its text is SetupUAccessContent): when Always-ON
         /// access runs here it is turned off after the user confirms; otherwise its set-up form
-        /// opens.
+        /// opens for a logged-in user or super admin, or the upgrade box when the account is
+        /// suspended or its trial has ended.
         /// </summary>
         private void SetupUAccess_Click(object sender, RoutedEventArgs e)
         {
@@ -90,6 +81,20 @@ namespace ObriTo
                     UpdateStatusMessage();
                 }
                 Mouse.OverrideCursor = null;
+            }
+            else if (!ViewerLoggedIn || !(App.IsUser || App.IsSuperAdmin))
+            {
+                RPCSuiteLog.WriteLogFile("Set-up of Always-ON access is for a logged-in user or super admin");
+            }
+            else if (ini.Read("AccountStatus", "General Settings") == "S" || ini.Read("FreeTrailDays", ini.Read("Username", "DesktopIconClick")) == "0")
+            {
+                if (!bPopupOpned)
+                {
+                    UpgradeBox upgrade = new UpgradeBox(this) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+                    Opacity = 0.3;
+                    upgrade.ShowDialog();
+                    Opacity = 1;
+                }
             }
             else
             {

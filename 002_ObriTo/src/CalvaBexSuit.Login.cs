@@ -62,17 +62,61 @@ namespace ObriTo
                 if (bSSOLogin)
                 {
                     ssousername.Text = userName;
-                    LoginGrid.Visibility = Visibility.Collapsed;
-                    SSOLoginGrid.Visibility = Visibility.Visible;
                 }
                 else
                 {
                     username.Text = userName;
-                    LoginGrid.Visibility = Visibility.Visible;
-                    SSOLoginGrid.Visibility = Visibility.Collapsed;
                 }
+                ShowLoginForm();
                 SignUpNowGrid.Visibility = Visibility.Visible;
                 EnableSSOLoginButton();
+            }
+        }
+
+        /// <summary>The login form of bSSOLogin: single sign-on, or e-mail and password.</summary>
+        private void ShowLoginForm()
+        {
+            LoginGrid.Visibility = bSSOLogin ? Visibility.Collapsed : Visibility.Visible;
+            SSOLoginGrid.Visibility = bSSOLogin ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>The password form's link to the single sign-on form.</summary>
+        private void ShowSSOLoginForm_Click(object sender, RoutedEventArgs e)
+        {
+            bSSOLogin = true;
+            ShowLoginForm();
+        }
+
+        /// <summary>The single sign-on form's link to the password form.</summary>
+        private void ShowPasswordLoginForm_Click(object sender, RoutedEventArgs e)
+        {
+            bSSOLogin = false;
+            ShowLoginForm();
+        }
+
+        /// <summary>
+        /// Back from Preferences, the feedback and set-up forms and the One-Time access panel
+        /// (a running One-Time session goes on): the computer list when logged in, else the login
+        /// form.
+        /// </summary>
+        private void BackFromPreference_Click(object sender, RoutedEventArgs e)
+        {
+            PreferenceGrid.Visibility = Visibility.Collapsed;
+            FeedbackGrid.Visibility = Visibility.Collapsed;
+            ConfigureRemoteAccess.Visibility = Visibility.Collapsed;
+            EnterPriseConfigureRemoteAccess.Visibility = Visibility.Collapsed;
+            ProvideInstantAccessGrid.Visibility = Visibility.Collapsed;
+            AccessRemoteComputerGrid.Visibility = Visibility.Collapsed;
+            if (ViewerLoggedIn)
+            {
+                LoginGrid.Visibility = Visibility.Collapsed;
+                SSOLoginGrid.Visibility = Visibility.Collapsed;
+                LoggedInGrid.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                LoggedInGrid.Visibility = Visibility.Collapsed;
+                ShowLoginForm();
             }
         }
 
@@ -527,8 +571,19 @@ namespace ObriTo
         /// <summary>Fills the preference form from the settings.</summary>
         private void Preferences_Loaded()
         {
-            removeWPCheck.IsChecked = ini.Read("RemoveWallpaper", "Advanced Settings") == "1";
+            removeWPCheck.IsChecked = ini.Read("RemoveWallpaper", "General Settings") == "1";
             ShowHidechkBox.IsChecked = ini.Read("MinimizeTray", "General Settings") == "1";
+        }
+
+        private void removeWPCheck_Click(object sender, RoutedEventArgs e)
+        {
+            ini.Write("RemoveWallpaper", removeWPCheck.IsChecked == true ? "1" : "0", "General Settings");
+        }
+
+        /// <summary>MinimizeTray "1" hides the tray icon.</summary>
+        private void ShowHidechkBox_Click(object sender, RoutedEventArgs e)
+        {
+            ini.Write("MinimizeTray", ShowHidechkBox.IsChecked == true ? "1" : "0", "General Settings");
         }
 
         /// <summary>

@@ -218,17 +218,7 @@ namespace ObriTo
 
             try
             {
-                LoggedInGrid.Visibility = Visibility.Collapsed;
-                if (bSSOLogin)
-                {
-                    LoginGrid.Visibility = Visibility.Collapsed;
-                    SSOLoginGrid.Visibility = Visibility.Visible;
-                }
-                else
-                {
-                    LoginGrid.Visibility = Visibility.Visible;
-                    SSOLoginGrid.Visibility = Visibility.Collapsed;
-                }
+                BackFromPreference_Click(null, null);
                 password.Password = string.Empty;
                 LogoutMenu.Visibility = Visibility.Collapsed;
                 LoggedInLabel.Visibility = Visibility.Hidden;

@@ -136,6 +136,7 @@ namespace ObriTo
         {
             try
             {
+                BackFromPreference_Click(null, null);
                 ini.Write("List", listSetting, "General Settings");
                 if (!string.IsNullOrEmpty(treeSearchBox.Text.Trim()))
                 {

@@ -118,7 +118,7 @@ namespace ObriTo
         public double leftprev;
         public double topprev;
 
-        private string m_setupUAccessContent = string.Empty;
+        private string m_setupUAccessContent = Properties.Resources.ID17;
         /// <summary>The text of the set-up-Always-ON-access button (bound by the view).</summary>
         public string SetupUAccessContent
         {

@@ -19,12 +19,16 @@ namespace ObriTo
         public event EventHandler SendErrorRPCEvent;
         public event EventHandler closeEvent;
         public event EventHandler UpdateEvent;
+        public event EventHandler CloseConnectionEvent;
+        public event EventHandler StartChatEvent;
 
         private readonly System.Windows.Forms.NotifyIcon trayIcon;
         private readonly Dispatcher dispatcher;
 
         private readonly ToolStripMenuItem openItem;
         private readonly ToolStripMenuItem insessionItem;
+        private readonly ToolStripMenuItem endSessionItem;
+        private readonly ToolStripMenuItem chatItem;
         private readonly ToolStripMenuItem enableDisableItem;
         private readonly ToolStripMenuItem addComputersItem;
         private readonly ToolStripMenuItem preferenceItem;
@@ -39,6 +43,9 @@ namespace ObriTo
 
             openItem = new ToolStripMenuItem("Open CalvaBex", null, (s, e) => openEvent?.Invoke(this, EventArgs.Empty));
             insessionItem = new ToolStripMenuItem("This computer is in a remote session") { Enabled = false };
+            // The toast's actions, here while the toast is off (ShowInsessionMenuItems).
+            endSessionItem = new ToolStripMenuItem("End Session", null, (s, e) => CloseConnectionEvent?.Invoke(this, EventArgs.Empty)) { Visible = false };
+            chatItem = new ToolStripMenuItem("Chat", null, (s, e) => StartChatEvent?.Invoke(this, EventArgs.Empty)) { Visible = false };
             enableDisableItem = new ToolStripMenuItem("Always-ON Remote Access", null, (s, e) => enableDisableRPCEvent?.Invoke(this, EventArgs.Empty));
             addComputersItem = new ToolStripMenuItem("Add Computers", null, (s, e) => openEvent?.Invoke(this, EventArgs.Empty));
             preferenceItem = new ToolStripMenuItem("Preferences", null, (s, e) => PreferenceRPCEvent?.Invoke(this, EventArgs.Empty));
@@ -48,7 +55,7 @@ namespace ObriTo
             exitItem = new ToolStripMenuItem("Exit", null, (s, e) => closeEvent?.Invoke(this, EventArgs.Empty));
 
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.AddRange(new ToolStripItem[] { openItem, insessionItem, enableDisableItem, addComputersItem, preferenceItem, sendErrorItem, upgradeItem, separator, exitItem });
+            menu.Items.AddRange(new ToolStripItem[] { openItem, insessionItem, endSessionItem, chatItem, enableDisableItem, addComputersItem, preferenceItem, sendErrorItem, upgradeItem, separator, exitItem });
 
             // Without a login there is nothing to prefer, upgrade or add; the session line shows only in a session.
             insessionItem.Visible = mode == 2;
@@ -73,6 +80,11 @@ namespace ObriTo
                 SetText(StateText(state));
                 insessionItem.Visible = state == 2;
                 enableDisableItem.Visible = state == 1 || state == 2;
+                if (state != 2)
+                {
+                    endSessionItem.Visible = false;
+                    chatItem.Visible = false;
+                }
             });
         }
 
@@ -128,25 +140,34 @@ namespace ObriTo
 
         public void ShowInsessionMenuItems()
         {
-            OnUi(() =>
-            {
-                insessionItem.Text = "This computer is in a remote session";
-                insessionItem.Visible = true;
-            });
+            ShowInsession("This computer is in a remote session", true);
         }
 
+        /// <summary>A Linux viewer has no chat: End Session alone.</summary>
         public void ShowInsessionMenuItemsForLinux()
         {
-            OnUi(() =>
-            {
-                insessionItem.Text = "This computer is in a remote session (Linux viewer)";
-                insessionItem.Visible = true;
-            });
+            ShowInsession("This computer is in a remote session (Linux viewer)", false);
         }
 
         public void HideInsessionMenuItems()
         {
-            OnUi(() => insessionItem.Visible = false);
+            OnUi(() =>
+            {
+                insessionItem.Visible = false;
+                endSessionItem.Visible = false;
+                chatItem.Visible = false;
+            });
+        }
+
+        private void ShowInsession(string text, bool chat)
+        {
+            OnUi(() =>
+            {
+                insessionItem.Text = text;
+                insessionItem.Visible = true;
+                endSessionItem.Visible = true;
+                chatItem.Visible = chat;
+            });
         }
 
         private static string StateText(int state)

@@ -508,6 +508,8 @@ namespace ObriTo
                     this.notifyIcon.SendErrorRPCEvent += new EventHandler(this.FeedbackFromTray);
                     this.notifyIcon.closeEvent += new EventHandler(CloseApplication);
                     this.notifyIcon.UpdateEvent += new EventHandler(this.UpgradeCalvaBex);
+                    this.notifyIcon.CloseConnectionEvent += new EventHandler(CloseConnection);
+                    this.notifyIcon.StartChatEvent += new EventHandler(StartChat);
                 }
                 else
                 {
@@ -552,6 +554,8 @@ namespace ObriTo
                     this.notifyIcon.SendErrorRPCEvent += new EventHandler(this.FeedbackFromTray);
                     this.notifyIcon.closeEvent += new EventHandler(CloseApplication);
                     this.notifyIcon.UpdateEvent += new EventHandler(this.UpgradeCalvaBex);
+                    this.notifyIcon.CloseConnectionEvent += new EventHandler(CloseConnection);
+                    this.notifyIcon.StartChatEvent += new EventHandler(StartChat);
                 }
                 else
                 {

@@ -496,7 +496,7 @@ namespace ObriTo.Models
             set { _group_info = value; OnPropertyChanged(nameof(group_info)); }
         }
 
-        private string _group_name = string.Empty;
+        private string _group_name;
         public string group_name
         {
             get { return _group_name; }
