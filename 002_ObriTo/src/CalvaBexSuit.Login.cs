@@ -234,45 +234,12 @@ namespace ObriTo
 
         /// <summary>
         /// True when the account server presents a certificate that validates for this computer
-        /// (trusted chain, matching name). A login through an intercepting proxy is refused.
+        /// (trusted chain, matching name). A login through an intercepting proxy is refused. Throws
+        /// when the server cannot be reached.
         /// </summary>
         private bool IsCertificateValid()
         {
-            SslPolicyErrors errors = SslPolicyErrors.None;
-            bool checkedCertificate = false;
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(AccountsApi + "userType");
-            request.Method = "HEAD";
-            request.Timeout = 12000;
-            // A connection of its own, so the certificate is checked in a new handshake.
-            request.ConnectionGroupName = Guid.NewGuid().ToString();
-            request.KeepAlive = false;
-            new ServerCommunicator().CheckProxy(ref request);
-            request.ServerCertificateValidationCallback = (sender, certificate, chain, policyErrors) =>
-            {
-                errors = policyErrors;
-                checkedCertificate = true;
-                return policyErrors == SslPolicyErrors.None;
-            };
-            try
-            {
-                using (request.GetResponse())
-                {
-                }
-            }
-            catch (WebException ex)
-            {
-                if (ex.Status == WebExceptionStatus.TrustFailure)
-                {
-                    RPCSuiteLog.WriteLogFile("IsCertificateValid : certificate refused [" + errors + "]");
-                    return false;
-                }
-                // Any HTTP answer means the TLS handshake, and so the certificate, was accepted.
-                if (ex.Response == null && !checkedCertificate)
-                {
-                    throw;
-                }
-            }
-            return checkedCertificate && errors == SslPolicyErrors.None;
+            return CertificationValidation.IsCertificateValid(new Uri(AccountsApi));
         }
 
         private void IsWindows7andAbove()
@@ -422,22 +389,7 @@ namespace ObriTo
         /// </summary>
         private void CheckForExpandTreeViewItem(string listTitle)
         {
-            List<string> expanded;
-            switch (ini.Read("List", "General Settings"))
-            {
-                case "1":
-                    expanded = OnLineExpandGroupList;
-                    break;
-                case "2":
-                    expanded = InSessionExpandGroupList;
-                    break;
-                case "3":
-                    expanded = OffLineExpandGroupList;
-                    break;
-                default:
-                    expanded = AllComputerExpandGroupList;
-                    break;
-            }
+            List<string> expanded = CurrentExpandGroupList();
             if (Ent_ObsColGrpHostListData == null || expanded == null)
             {
                 return;

@@ -124,7 +124,7 @@ namespace ObriTo
                     return;
                 }
                 RPCSuiteLog.WriteLogFile("WOL: waking [" + wolFields[1].Trim() + "]");
-                SendWolMagicPacket(wolFields[0] + "|" + wolFields[1].Trim() + "|255.255.255.255|9");
+                SendWolMagicPacket(wolFields[0] + "|" + wolFields[1].Trim() + "||9");
             }
             catch (Exception ex)
             {

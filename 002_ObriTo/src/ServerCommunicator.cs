@@ -12,7 +12,6 @@ namespace ObriTo
     {
         public const string AGENT = "CalvaBex/";
 
-        private readonly CalvaBexSuit m_suite;
         private readonly IniFile ini = new IniFile("RPCSettings.ini");
 
         // Proxy of this computer's network settings (Proxy Settings section), used by every request.
@@ -27,7 +26,6 @@ namespace ObriTo
 
         public ServerCommunicator(CalvaBexSuit suite)
         {
-            m_suite = suite;
         }
 
         /// <summary>

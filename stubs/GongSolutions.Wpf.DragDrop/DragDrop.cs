@@ -140,7 +140,6 @@ namespace GongSolutions.Wpf.DragDrop
                 return;
             }
             object item = itemsControl.ItemContainerGenerator.ItemFromContainer(container);
-            int index = itemsControl.ItemContainerGenerator.IndexFromContainer(container);
             List<object> items = new List<object>();
             ListBox listBox = sender as ListBox;
             if (listBox != null && listBox.SelectedItems.Contains(item))
@@ -161,7 +160,7 @@ namespace GongSolutions.Wpf.DragDrop
             {
                 items.Add(item);
             }
-            m_DragInfo = new DragInfo((UIElement)sender, item, items, index);
+            m_DragInfo = new DragInfo((UIElement)sender, items);
             m_DragStartPosition = e.GetPosition((IInputElement)sender);
         }
 
@@ -206,17 +205,7 @@ namespace GongSolutions.Wpf.DragDrop
                 List<object> items = (List<object>)dragInfo.SourceItems;
                 data = items.Count == 1 ? items[0] : (object)items;
             }
-            object targetItem = null;
-            ItemsControl itemsControl = sender as ItemsControl;
-            if (itemsControl != null)
-            {
-                DependencyObject container = ContainerAt(itemsControl, e.GetPosition(itemsControl));
-                if (container != null)
-                {
-                    targetItem = itemsControl.ItemContainerGenerator.ItemFromContainer(container);
-                }
-            }
-            return new DropInfo(data, dragInfo, (UIElement)sender, targetItem);
+            return new DropInfo(data, dragInfo, (UIElement)sender);
         }
 
         private static void DropTarget_PreviewDragOver(object sender, DragEventArgs e)
@@ -253,35 +242,29 @@ namespace GongSolutions.Wpf.DragDrop
 
         private class DragInfo : IDragInfo
         {
-            public DragInfo(UIElement visualSource, object sourceItem, List<object> sourceItems, int sourceIndex)
+            public DragInfo(UIElement visualSource, List<object> sourceItems)
             {
                 VisualSource = visualSource;
-                SourceItem = sourceItem;
                 SourceItems = sourceItems;
-                SourceIndex = sourceIndex;
             }
 
             public UIElement VisualSource { get; private set; }
-            public object SourceItem { get; private set; }
             public IEnumerable SourceItems { get; private set; }
-            public int SourceIndex { get; private set; }
         }
 
         private class DropInfo : IDropInfo
         {
-            public DropInfo(object data, IDragInfo dragInfo, UIElement visualTarget, object targetItem)
+            public DropInfo(object data, IDragInfo dragInfo, UIElement visualTarget)
             {
                 Data = data;
                 DragInfo = dragInfo;
                 VisualTarget = visualTarget;
-                TargetItem = targetItem;
                 Effects = DragDropEffects.None;
             }
 
             public object Data { get; private set; }
             public IDragInfo DragInfo { get; private set; }
             public UIElement VisualTarget { get; private set; }
-            public object TargetItem { get; private set; }
             public DragDropEffects Effects { get; set; }
         }
     }

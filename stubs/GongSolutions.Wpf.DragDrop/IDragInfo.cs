@@ -10,13 +10,7 @@ namespace GongSolutions.Wpf.DragDrop
         /// <summary>The element the drag started from.</summary>
         UIElement VisualSource { get; }
 
-        /// <summary>The item under the mouse when the drag started.</summary>
-        object SourceItem { get; }
-
         /// <summary>The dragged items: the selection when the item under the mouse is selected, else that item.</summary>
         IEnumerable SourceItems { get; }
-
-        /// <summary>The position of <see cref="SourceItem"/> in the source list.</summary>
-        int SourceIndex { get; }
     }
 }

@@ -15,9 +15,6 @@ namespace GongSolutions.Wpf.DragDrop
         /// <summary>The element marked as drop target.</summary>
         UIElement VisualTarget { get; }
 
-        /// <summary>The item under the mouse in the target list, or null.</summary>
-        object TargetItem { get; }
-
         /// <summary>The effect the handler allows; None refuses the drop.</summary>
         DragDropEffects Effects { get; set; }
     }

@@ -6,13 +6,5 @@ namespace Odyssey.Controls
 {
     public class BreadcrumbItemEventArgs : RoutedEventArgs
     {
-        public BreadcrumbItemEventArgs(object item, RoutedEvent routedEvent)
-            : base(routedEvent)
-        {
-            Item = item;
-        }
-
-        /// <summary>The breadcrumb item the event is about.</summary>
-        public object Item { get; private set; }
     }
 }

@@ -14,7 +14,6 @@ namespace WebSocketClient
     {
         private readonly WebSocket socket;
         private readonly BlockingCollection<string> textMessages = new BlockingCollection<string>();
-        private readonly bool isBroker;
 
         public bool isConnected { get; set; }
 
@@ -25,7 +24,6 @@ namespace WebSocketClient
         /// relay and print connections) they form the byte stream.</param>
         public RPCWebSocketClient(string url, string proxy, string proxyUser, string proxyPassword, bool isBroker = true)
         {
-            this.isBroker = isBroker;
             socket = new WebSocket(url);
             if (url.StartsWith("wss", StringComparison.OrdinalIgnoreCase))
             {

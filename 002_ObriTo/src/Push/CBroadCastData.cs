@@ -1,11 +1,10 @@
 using System.Net;
-using System.Net.Sockets;
 
 namespace ObriTo
 {
     /// <summary>
-    /// Where a wake-on-LAN packet goes: the UDP port and the address (a broadcast address, an
-    /// IP address or a host name), and whether the socket may send to a broadcast address.
+    /// Where a wake-on-LAN packet goes: the UDP port and the IP address (empty: the broadcast
+    /// address), and whether the socket may send to a broadcast address.
     /// </summary>
     public class CBroadCastData
     {
@@ -20,23 +19,9 @@ namespace ObriTo
             Address = string.IsNullOrEmpty(address) ? IPAddress.Broadcast.ToString() : address.Trim();
         }
 
-        /// <summary>The address as an IP end point; a host name is resolved to its first IPv4 address.</summary>
         public IPEndPoint GetEndPoint()
         {
-            IPAddress ip;
-            if (!IPAddress.TryParse(Address, out ip))
-            {
-                ip = IPAddress.Broadcast;
-                foreach (IPAddress candidate in Dns.GetHostAddresses(Address))
-                {
-                    if (candidate.AddressFamily == AddressFamily.InterNetwork)
-                    {
-                        ip = candidate;
-                        break;
-                    }
-                }
-            }
-            return new IPEndPoint(ip, Port);
+            return new IPEndPoint(IPAddress.Parse(Address), Port);
         }
     }
 }

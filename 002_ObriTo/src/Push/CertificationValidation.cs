@@ -1,7 +1,6 @@
 using System;
+using System.Net;
 using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Authentication;
 
 namespace ObriTo
 {
@@ -14,10 +13,9 @@ namespace ObriTo
         private const int ConnectTimeout = 12000;
 
         /// <summary>
-        /// Opens a TLS connection to the host and port of the URL (wss/https default 443) and
-        /// returns false when the server's certificate does not pass the checks. When the server
-        /// cannot be reached at all, the certificate cannot be judged and true is returned: the
-        /// caller's own connect attempt then fails and retries.
+        /// Checks the certificate of the URL's server (wss or https) and returns false when it
+        /// does not pass. When the server cannot be reached at all, the certificate cannot be
+        /// judged and true is returned: the caller's own connect attempt then fails and retries.
         /// </summary>
         public bool ValidateCert(string url)
         {
@@ -27,64 +25,64 @@ namespace ObriTo
                 RPCSuiteLog.WriteLogFile("ValidateCert: invalid url");
                 return false;
             }
+            try
+            {
+                return IsCertificateValid(uri);
+            }
+            catch (WebException ex)
+            {
+                RPCSuiteLog.WriteLogFile("ValidateCert: server not reachable [" + uri.Host + "] " + ex.Message);
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// The check itself: a TLS handshake of its own with the server of the URL, through this
+        /// computer's proxy. Throws a WebException when the server cannot be reached.
+        /// </summary>
+        public static bool IsCertificateValid(Uri uri)
+        {
             string scheme = uri.Scheme.ToLowerInvariant();
             if (scheme != "wss" && scheme != "https")
             {
                 // No TLS on this URL, so there is no certificate to check.
                 return true;
             }
-            int port = uri.IsDefaultPort || uri.Port <= 0 ? 443 : uri.Port;
-
-            SslPolicyErrors policyErrors = SslPolicyErrors.None;
+            SslPolicyErrors errors = SslPolicyErrors.None;
             bool checkedCertificate = false;
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + uri.Authority + "/");
+            request.Method = "HEAD";
+            request.Timeout = ConnectTimeout;
+            // A connection of its own, so the certificate is checked in a new handshake.
+            request.ConnectionGroupName = Guid.NewGuid().ToString();
+            request.KeepAlive = false;
+            new ServerCommunicator().CheckProxy(ref request);
+            request.ServerCertificateValidationCallback = (sender, certificate, chain, policyErrors) =>
+            {
+                errors = policyErrors;
+                checkedCertificate = true;
+                return policyErrors == SslPolicyErrors.None;
+            };
             try
             {
-                using (TcpClient client = new TcpClient())
+                using (request.GetResponse())
                 {
-                    IAsyncResult connect = client.BeginConnect(uri.Host, port, null, null);
-                    if (!connect.AsyncWaitHandle.WaitOne(ConnectTimeout))
-                    {
-                        RPCSuiteLog.WriteLogFile("ValidateCert: connect timed out [" + uri.Host + "]");
-                        return true;
-                    }
-                    client.EndConnect(connect);
-                    client.ReceiveTimeout = ConnectTimeout;
-                    client.SendTimeout = ConnectTimeout;
-                    using (SslStream ssl = new SslStream(client.GetStream(), false,
-                        (sender, certificate, chain, errors) =>
-                        {
-                            checkedCertificate = true;
-                            policyErrors = errors;
-                            return errors == SslPolicyErrors.None;
-                        }))
-                    {
-                        ssl.AuthenticateAsClient(uri.Host, null, SslProtocols.Tls12, true);
-                    }
                 }
             }
-            catch (AuthenticationException ex)
+            catch (WebException ex)
             {
-                RPCSuiteLog.WriteLogFile("ValidateCert: " + ex.Message);
-            }
-            catch (Exception ex)
-            {
-                if (!checkedCertificate)
+                if (ex.Status == WebExceptionStatus.TrustFailure)
                 {
-                    RPCSuiteLog.WriteLogFile("ValidateCert: server not reachable [" + uri.Host + "] " + ex.Message);
-                    return true;
+                    RPCSuiteLog.WriteLogFile("Certificate of [" + uri.Host + "] refused [" + errors + "]");
+                    return false;
+                }
+                // Any HTTP answer means the TLS handshake, and so the certificate, was accepted.
+                if (ex.Response == null && !checkedCertificate)
+                {
+                    throw;
                 }
             }
-
-            if (!checkedCertificate)
-            {
-                return false;
-            }
-            if (policyErrors != SslPolicyErrors.None)
-            {
-                RPCSuiteLog.WriteLogFile("ValidateCert: certificate of [" + uri.Host + "] rejected: " + policyErrors);
-                return false;
-            }
-            return true;
+            return checkedCertificate && errors == SslPolicyErrors.None;
         }
     }
 }
