@@ -94,9 +94,10 @@ namespace ObriTo
 
         /// <summary>
         /// Starts the viewer for a row through RPCViewer.ConnectToHost. The Windows login typed
-        /// in the prompt goes to the host-description store, from where the viewer logs in;
-        /// the key goes with the viewer's arguments. Returns true when a viewer process was
-        /// started (its id is recorded under the machine name).
+        /// in the prompt goes with the key to the host-description store, from where the viewer
+        /// logs in and the next connect reads both; the key also goes with the viewer's
+        /// arguments. Returns true when a viewer process was started (its id is recorded under
+        /// the machine name).
         /// </summary>
         private bool ConnectToSelectedHost(GroupListDataModel heldItem)
         {
@@ -113,8 +114,7 @@ namespace ObriTo
 
                 if (heldItem.AllowWindowsLogin == "1" && !string.IsNullOrEmpty(heldItem.HostOSUser))
                 {
-                    string keyToKeep = ini.Read("RememberKey", "Advanced Settings") == "1" ? heldItem.HostKey : string.Empty;
-                    CommonUtilityFunctions.AddToHostDescriptionXML(heldItem.MachineName, keyToKeep, heldItem.HostOSUser, heldItem.HostOSPass);
+                    CommonUtilityFunctions.AddToHostDescriptionXML(heldItem.MachineName, heldItem.HostKey, heldItem.HostOSUser, heldItem.HostOSPass);
                 }
 
                 // The relay server address is fetched fresh; the stored one is used when the
@@ -363,10 +363,10 @@ namespace ObriTo
                     }
                     break;
                 case "1014":
-                    error = msg;
-                    break;
                 case "1015":
-                    error = "Enter a valid key";
+                    // A refused key is not kept: the next connect asks for it again.
+                    error = statusID == "1015" ? "Enter a valid key" : msg;
+                    new Thread(() => CommonUtilityFunctions.AddToHostDescriptionXML(hostDesc, "", "", "")).Start();
                     break;
                 case "1016":
                 case "1017":

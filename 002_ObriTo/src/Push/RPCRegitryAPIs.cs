@@ -52,8 +52,8 @@ namespace ObriTo
         /// the login the host registers with, its description and session (host access token),
         /// the access key (encrypted as above), the script host description and the signature of
         /// the registration. Instant access goes to section "RegSettings Instant" and marks the
-        /// service type as instant ("1", or "3" next to Always-ON "2"); Always-ON access goes to
-        /// "RegSettings". With keepStoredKey an already stored key is left as it is.
+        /// service type as instant ("1", or "3" next to a running Always-ON "2"); Always-ON access
+        /// goes to "RegSettings". With keepStoredKey an already stored key is left as it is.
         /// </summary>
         public void StoreUserData(string userName, string password, string hostDesc, string hostKey, string sessionId,
             bool isDefaultKey, bool isInstant, string scriptHostDesc, bool setServiceType, bool keepStoredKey, string signature)
@@ -79,7 +79,7 @@ namespace ObriTo
                 string serviceType = ini.Read("ServiceType", "General Settings").Trim();
                 if (isInstant)
                 {
-                    serviceType = (serviceType == "2" || serviceType == "3") ? "3" : "1";
+                    serviceType = (serviceType == "2" || serviceType == "3") && ini.Read("ServiceStarted", "General Settings").Trim() == "1" ? "3" : "1";
                 }
                 else
                 {
