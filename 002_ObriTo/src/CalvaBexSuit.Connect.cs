@@ -591,8 +591,70 @@ namespace ObriTo
         /// <summary>A partner ID clicked in the suggestions goes into the ID box; the key box is next.</summary>
         private void SessionIDIntellisense_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            // The items take no focus, so none is selected: the clicked item gives the value.
-            string picked = (e.OriginalSource as FrameworkElement)?.DataContext as string;
+            // The items take no focus: the clicked item gives the value.
+            PickSessionID((e.OriginalSource as FrameworkElement)?.DataContext as string);
+        }
+
+        /// <summary>An e-mail clicked in the suggestions goes into the login box in use.</summary>
+        private void UsernameIntellisense_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            PickUsername((e.OriginalSource as FrameworkElement)?.DataContext as string);
+        }
+
+        /// <summary>
+        /// While the partner-ID suggestions are shown, Up and Down move their selection and Enter
+        /// takes the selected ID; that Enter then only sets focusKeydown, so SessionBtn_KeyDown
+        /// does not connect with it.
+        /// </summary>
+        private void SessionIdBox_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            string picked = SuggestionKey(SessionIDIntellisense, e);
+            if (picked != null)
+            {
+                focusKeydown = true;
+                PickSessionID(picked);
+            }
+        }
+
+        /// <summary>
+        /// The same for the e-mail suggestions under the login box in use; after a pick in the
+        /// password form the password box swallows the next key (focusKeyDownUsername).
+        /// </summary>
+        private void username_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            string picked = SuggestionKey(UsernameIntellisense, e);
+            if (picked != null)
+            {
+                focusKeyDownUsername = !bSSOLogin;
+                PickUsername(picked);
+                e.Handled = true;
+            }
+        }
+
+        /// <summary>
+        /// Up and Down move the selection of a suggestion list that is shown; Enter gives its
+        /// selected item, any other key null.
+        /// </summary>
+        private static string SuggestionKey(ListBox list, KeyEventArgs e)
+        {
+            if (list.Visibility != Visibility.Visible)
+            {
+                return null;
+            }
+            if (e.Key == Key.Up || e.Key == Key.Down)
+            {
+                list.SelectedIndex = Math.Max(0, Math.Min(list.Items.Count - 1, list.SelectedIndex + (e.Key == Key.Down ? 1 : -1)));
+                if (list.SelectedItem != null)
+                {
+                    list.ScrollIntoView(list.SelectedItem);
+                }
+                e.Handled = true;
+            }
+            return e.Key == Key.Enter ? list.SelectedItem as string : null;
+        }
+
+        private void PickSessionID(string picked)
+        {
             if (string.IsNullOrEmpty(picked))
             {
                 return;
@@ -603,18 +665,16 @@ namespace ObriTo
             HostKeyForInstant.Focus();
         }
 
-        /// <summary>An e-mail clicked in the suggestions goes into the login box in use.</summary>
-        private void UsernameIntellisense_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void PickUsername(string picked)
         {
-            // The items take no focus, so none is selected: the clicked item gives the value.
-            string picked = (e.OriginalSource as FrameworkElement)?.DataContext as string;
             if (string.IsNullOrEmpty(picked))
             {
                 return;
             }
-            UsernameIntellisense.Visibility = Visibility.Collapsed;
             if (bSSOLogin)
             {
+                // The text change shows the list again (IntellisenseForUsername), so it is
+                // closed after.
                 ssousername.Text = picked;
             }
             else
@@ -622,6 +682,7 @@ namespace ObriTo
                 username.Text = picked;
                 password.Focus();
             }
+            UsernameIntellisense.Visibility = Visibility.Collapsed;
         }
 
         #endregion

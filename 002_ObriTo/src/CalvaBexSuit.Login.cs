@@ -96,8 +96,9 @@ namespace ObriTo
 
         /// <summary>
         /// Back from Preferences, the feedback and set-up forms and the One-Time access panel
-        /// (a running One-Time session goes on): the computer list when logged in, else the login
-        /// form.
+        /// (a running One-Time session goes on): the computer list with its banners when logged in
+        /// or showing the cached list (SimulateLoggedIn), else the login form with the sign-up
+        /// banner.
         /// </summary>
         private void BackFromPreference_Click(object sender, RoutedEventArgs e)
         {
@@ -107,16 +108,18 @@ namespace ObriTo
             EnterPriseConfigureRemoteAccess.Visibility = Visibility.Collapsed;
             ProvideInstantAccessGrid.Visibility = Visibility.Collapsed;
             AccessRemoteComputerGrid.Visibility = Visibility.Collapsed;
-            if (ViewerLoggedIn)
+            if (ViewerLoggedIn || App.bSimulateLogin)
             {
                 LoginGrid.Visibility = Visibility.Collapsed;
                 SSOLoginGrid.Visibility = Visibility.Collapsed;
                 LoggedInGrid.Visibility = Visibility.Visible;
+                ShowUIView("0", null);
             }
             else
             {
                 LoggedInGrid.Visibility = Visibility.Collapsed;
                 ShowLoginForm();
+                SignUpNowGrid.Visibility = Visibility.Visible;
             }
         }
 

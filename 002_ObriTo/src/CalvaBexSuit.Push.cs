@@ -198,6 +198,7 @@ namespace ObriTo
             ini.Write("Login", "false", "DesktopIconClick");
             ini.Write("ViewerAT", string.Empty, "AT");
             ViewerLoggedIn = false;
+            App.bSimulateLogin = false;
             App.LastReadHostList = string.Empty;
             Searchtext = string.Empty;
 

@@ -248,8 +248,8 @@ namespace ObriTo
             else
             {
                 IsSearchActive = false;
-                // Free users have a flat host list with no groups, so clearing the search only
-                // re-binds the list for the current view.
+                // The free users' flat list is bound again for the current view; the search showed
+                // them the group view as well, so it is redrawn below for every user.
                 if (App.IsUser && IsFreeUser())
                 {
                     if (ini.Read("List", "General Settings") == "0")
@@ -269,71 +269,68 @@ namespace ObriTo
                         HostListView.ItemsSource = OfflineList;
                     }
                 }
-                else
+                // Leaving search in the "Always-ON Remote Access" view resets the app-wide
+                // expand flags before the groups are rebuilt.
+                if (SelectedListName.Text == "Always-ON Remote Access")
                 {
-                    // Leaving search in the "Always-ON Remote Access" view resets the app-wide
-                    // expand flags before the groups are rebuilt.
-                    if (SelectedListName.Text == "Always-ON Remote Access")
-                    {
-                        App.IfGroupIsExpanded = false;
-                        App.IfExpandCollapseClick = false;
-                    }
-
-                    SearchCloseImage.Visibility = Visibility.Collapsed;
-                    Search.Visibility = Visibility.Visible;
-                    Searchtext = string.Empty;
-
-                    // The last argument to getGroups2 is a status code and differs from the
-                    // setting value. All passes "", online "1", in session "2", and offline passes
-                    // "0".
-                    if (ini.Read("List", "General Settings") == "0")
-                    {
-                        Ent_ObsColGrpHostListData = getGroups2(lstGroupNameID, Searchtext,"");
-                        // DisplayUIThread runs on its own STA thread, as WPF work requires. It is
-                        // not awaited, so the code below continues while it runs.
-                        Thread thread = new Thread(() =>
-                        { DisplayUIThread("Always-ON Remote Access"); }
-                           );
-                        thread.SetApartmentState(ApartmentState.STA);
-                        thread.Start();
-                    }
-                    else if (ini.Read("List", "General Settings") == "1")
-                    {
-                        Ent_ObsColGrpHostListData = getGroups2(lstGroupNameID, Searchtext, "1");
-                        Thread thread = new Thread(() =>
-                        { DisplayUIThread("Online Computers"); }
-                           );
-                        thread.SetApartmentState(ApartmentState.STA);
-                        thread.Start();
-                    }
-                    else if (ini.Read("List", "General Settings") == "2")
-                    {
-                        Ent_ObsColGrpHostListData = getGroups2(lstGroupNameID, Searchtext,"2");
-                        Thread thread = new Thread(() =>
-                        { DisplayUIThread("In Session Computers"); }
-                           );
-                        thread.SetApartmentState(ApartmentState.STA);
-                        thread.Start();
-                    }
-                    else if (ini.Read("List", "General Settings") == "3")
-                    {
-                        Ent_ObsColGrpHostListData = getGroups2(lstGroupNameID, Searchtext,"0");
-                        Thread thread = new Thread(() =>
-                        { DisplayUIThread("Offline Computers"); }
-                           );
-                        thread.SetApartmentState(ApartmentState.STA);
-                        thread.Start();
-                    }
-                    // Filtered views reopen with every group expanded. The all-computers view
-                    // keeps its existing expand state.
-                    if (ini.Read("List", "General Settings") != "0")
-                    {
-                        Enumerable.ToList(Ent_ObsColGrpHostListData).ForEach(x => { x.IsExpanded = true; });
-                        ExpandCollapseIcon.Source = new BitmapImage(new Uri("/Resources/collapse-icon.png", UriKind.Relative));
-                        ExpandCollapseIcon.ToolTip = "Collapse all groups";
-                    }
-                    ExpandRecentlyAccessdGroup();
+                    App.IfGroupIsExpanded = false;
+                    App.IfExpandCollapseClick = false;
                 }
+
+                SearchCloseImage.Visibility = Visibility.Collapsed;
+                Search.Visibility = Visibility.Visible;
+                Searchtext = string.Empty;
+
+                // The last argument to getGroups2 is a status code and differs from the
+                // setting value. All passes "", online "1", in session "2", and offline passes
+                // "0".
+                if (ini.Read("List", "General Settings") == "0")
+                {
+                    Ent_ObsColGrpHostListData = getGroups2(lstGroupNameID, Searchtext,"");
+                    // DisplayUIThread runs on its own STA thread, as WPF work requires. It is
+                    // not awaited, so the code below continues while it runs.
+                    Thread thread = new Thread(() =>
+                    { DisplayUIThread("Always-ON Remote Access"); }
+                       );
+                    thread.SetApartmentState(ApartmentState.STA);
+                    thread.Start();
+                }
+                else if (ini.Read("List", "General Settings") == "1")
+                {
+                    Ent_ObsColGrpHostListData = getGroups2(lstGroupNameID, Searchtext, "1");
+                    Thread thread = new Thread(() =>
+                    { DisplayUIThread("Online Computers"); }
+                       );
+                    thread.SetApartmentState(ApartmentState.STA);
+                    thread.Start();
+                }
+                else if (ini.Read("List", "General Settings") == "2")
+                {
+                    Ent_ObsColGrpHostListData = getGroups2(lstGroupNameID, Searchtext,"2");
+                    Thread thread = new Thread(() =>
+                    { DisplayUIThread("In Session Computers"); }
+                       );
+                    thread.SetApartmentState(ApartmentState.STA);
+                    thread.Start();
+                }
+                else if (ini.Read("List", "General Settings") == "3")
+                {
+                    Ent_ObsColGrpHostListData = getGroups2(lstGroupNameID, Searchtext,"0");
+                    Thread thread = new Thread(() =>
+                    { DisplayUIThread("Offline Computers"); }
+                       );
+                    thread.SetApartmentState(ApartmentState.STA);
+                    thread.Start();
+                }
+                // Filtered views reopen with every group expanded. The all-computers view
+                // keeps its existing expand state.
+                if (ini.Read("List", "General Settings") != "0")
+                {
+                    Enumerable.ToList(Ent_ObsColGrpHostListData).ForEach(x => { x.IsExpanded = true; });
+                    ExpandCollapseIcon.Source = new BitmapImage(new Uri("/Resources/collapse-icon.png", UriKind.Relative));
+                    ExpandCollapseIcon.ToolTip = "Collapse all groups";
+                }
+                ExpandRecentlyAccessdGroup();
             }
             // Reset on both paths, whether or not search text was present.
             IsSearchActive = false;
