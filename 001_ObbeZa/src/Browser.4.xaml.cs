@@ -140,6 +140,7 @@ namespace ObbeZa
                 if (VersionCheckForDualEngine() >= 0)
                 {
                     Thread SecondConnThread = new Thread(StartParallel_SecLANConnection);
+                    SecondConnThread.IsBackground = true;
                     SecondConnThread.Start();
                 }
             }
@@ -855,10 +856,14 @@ namespace ObbeZa
 
                 sListener2.Listen(10);
 
-                /* Accepting the connection from the client */
-                LanSocket2 = sListener2.Accept();
-                RPCFTLog.WriteLogFile("Start Lan Second Connection main Status" + LanSocket2.Connected.ToString());
-                SocketCommunication.GetInstance.SetSocketSecondObject(LanSocket2);
+                /* Accepting the connection from the client, again each time the host reconnects */
+                while (true)
+                {
+                    LanSocket2 = sListener2.Accept();
+                    RPCFTLog.WriteLogFile("Start Lan Second Connection main Status" + LanSocket2.Connected.ToString());
+                    SocketCommunication.GetInstance.SetSocketSecondObject(LanSocket2);
+                    lanSecondAccepts++;
+                }
 
             }
 

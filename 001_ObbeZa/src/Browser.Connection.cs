@@ -26,6 +26,12 @@ namespace ObbeZa
         /// <summary>Tries of the suite reconnection.</summary>
         private const int MaxReconnectionTries = 10;
 
+        /// <summary>Wait of a resumed two-stream LAN upload for the host's new second connection.</summary>
+        private const int SecondConnectionWait = 20000;
+
+        /// <summary>The failed-reconnection message was shown for this loss; a reconnection clears it.</summary>
+        private bool reconnectionFailureShown;
+
         /// <summary>Thread entry of the window's start: the connection the command line asks for.</summary>
         private void StartWindowConnection()
         {
@@ -165,6 +171,7 @@ namespace ObbeZa
             {
                 Socket listener = (Socket)ar.AsyncState;
                 handler = listener.EndAccept(ar);
+                lanMainAccepts++;
                 listener.BeginAccept(AcceptCallback, listener);
                 RPCFTLog.WriteLogFile("LAN connection accepted from " + handler.RemoteEndPoint);
                 SocketCommunication.GetInstance.SetSocketObject(handler);
@@ -176,8 +183,12 @@ namespace ObbeZa
                 UpdateConnectionStatus("");
                 Dispatcher.Invoke(new Action(() =>
                 {
-                    FTGrid.IsEnabled = true;
-                    FTGrid.Opacity = 1;
+                    // While an upload resumes, the panes stay as the transfer set them.
+                    if (!ViewerToHost)
+                    {
+                        FTGrid.IsEnabled = true;
+                        FTGrid.Opacity = 1;
+                    }
                     ConnectingGrid.Visibility = Visibility.Collapsed;
                     NormalFT.Opacity = 1;
                 }));
@@ -207,6 +218,18 @@ namespace ObbeZa
             {
                 return;
             }
+            if (ViewerToHost)
+            {
+                // A broken upload resumes over this connection and lists the pane when it ends.
+                // Both streams of a two-stream upload resume on new connections: the host's
+                // second one is waited for (one accepted for each main connection).
+                for (int waited = 0; Flag_NeedWebSock2 && lanSecondAccepts < lanMainAccepts && waited < SecondConnectionWait; waited += 150)
+                {
+                    Thread.Sleep(150);
+                }
+                startresumefunctionality = true;
+                return;
+            }
             startresumefunctionality = true;
             if (IsLaunchMode())
             {
@@ -217,13 +240,10 @@ namespace ObbeZa
                 StartLaunchModeTransfer(App.LaunchItems);
                 return;
             }
-            if (ViewerToHost)
-            {
-                // A broken upload resumes over this connection and lists the pane when it ends.
-                return;
-            }
+            // After a reconnection the folder on show is listed again; at the start, the one
+            // saved when the last window closed.
             IniFile ini = new IniFile("RPCSettings.ini");
-            string lastRemote = ini.Read("FTRemotePath", App.hostdesc);
+            string lastRemote = string.IsNullOrEmpty(RPCConstants.RightSourcePath) ? ini.Read("FTRemotePath", App.hostdesc) : RPCConstants.RightSourcePath;
             PopulateRemoteFolders(string.IsNullOrEmpty(lastRemote) ? "Computer" : lastRemote);
         }
 
@@ -308,6 +328,7 @@ namespace ObbeZa
                 if (ConnectThroughRelay(true))
                 {
                     RPCFTLog.WriteLogFile("Suite reconnection succeeded on try " + attempt);
+                    reconnectionFailureShown = false;
                     if (!Authentication())
                     {
                         return;
@@ -335,11 +356,17 @@ namespace ObbeZa
             App.SuiteReconnect = false;
             RPCFTLog.WriteLogFile("Suite reconnection failed after " + MaxReconnectionTries + " tries");
             UpdateConnectionStatus("Connection failed");
+            // The listing's retries start the reconnection again; the message comes once a loss.
+            bool showFailure = !reconnectionFailureShown;
+            reconnectionFailureShown = true;
             Dispatcher.Invoke(new Action(() =>
             {
                 ReconnectionMessage.Text = "Connection failed";
                 ConnectingGrid.Visibility = Visibility.Collapsed;
-                CommonUtilityFunctions.ShowMsgBox(IsLaunchMode() ? null : this, "Unable to connect to the remote computer. Try again.", 0, "CalvaBex");
+                if (showFailure)
+                {
+                    CommonUtilityFunctions.ShowMsgBox(IsLaunchMode() ? null : this, "Unable to connect to the remote computer. Try again.", 0, "CalvaBex");
+                }
             }));
         }
 

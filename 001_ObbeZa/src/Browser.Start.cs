@@ -106,6 +106,10 @@ namespace ObbeZa
         private Socket sListener;
         private Socket LanSocket2;
 
+        // Connections the host made to the main and the second LAN listener.
+        private volatile int lanMainAccepts;
+        private volatile int lanSecondAccepts;
+
         /// <summary>The second LAN connection (second stream).</summary>
         private Socket LANSecondSocket
         {
