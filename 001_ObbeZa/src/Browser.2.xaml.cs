@@ -426,7 +426,13 @@ namespace ObbeZa
                             {
                                 if (handler != null)
                                 {
-                                    handler.Shutdown(SocketShutdown.Both);
+                                    try
+                                    {
+                                        handler.Shutdown(SocketShutdown.Both);
+                                    }
+                                    catch (ObjectDisposedException)
+                                    {
+                                    }
                                     handler.Close();
                                 }
                             }
@@ -484,7 +490,13 @@ namespace ObbeZa
                             {
                                 if (handler != null)
                                 {
-                                    handler.Shutdown(SocketShutdown.Both);
+                                    try
+                                    {
+                                        handler.Shutdown(SocketShutdown.Both);
+                                    }
+                                    catch (ObjectDisposedException)
+                                    {
+                                    }
                                     handler.Close();
                                 }
                             }
