@@ -162,13 +162,22 @@ namespace ObbeZa
             {
                 FolderItem FI = new FolderItem();
                 FI = LeftFolderListing.SelectedItem as FolderItem;
-                if ((File.GetAttributes(FI.Path) & FileAttributes.Directory) == FileAttributes.Directory)
+                try
                 {
-                    FI.isFolder = true;
+                    if ((File.GetAttributes(FI.Path) & FileAttributes.Directory) == FileAttributes.Directory)
+                    {
+                        FI.isFolder = true;
+                    }
+                    else
+                    {
+                        FI.isFolder = false;
+                    }
                 }
-                else
+                catch (Exception Ex)
                 {
-                    FI.isFolder = false;
+                    RPCFTLog.WriteLogFile("Exception in LeftFolderListing_MouseDoubleClick  " + Ex);
+                    Mouse.OverrideCursor = System.Windows.Input.Cursors.Arrow;
+                    return;
                 }
 
                 if (FI.isFolder)
@@ -224,12 +233,13 @@ namespace ObbeZa
                         RPCConstants.RightSourcePath = path;
                         int RetryRemoteFileTransferCount = 0;
                         bool isConnErrOccured = false;
-                        // isConnErrOccured stays false on the connected path, so a successful
-                        // start runs the loop body once. Only the failure path can repeat it.
+                        // isConnErrOccured is cleared on the connected path, so a successful
+                        // start ends the loop. Only the failure path can repeat it.
                         do
                         {
                             if (SocketCommunication.GetInstance.CheckIfConnected())
                             {
+                                isConnErrOccured = false;
                                 // The listing runs off the UI thread so the window stays
                                 // responsive while the remote side answers.
                                 var RemoteFolderListingThread = new Thread(() =>
@@ -256,7 +266,13 @@ namespace ObbeZa
                                 {
                                     if (handler != null)
                                     {
-                                        handler.Shutdown(SocketShutdown.Both);
+                                        try
+                                        {
+                                            handler.Shutdown(SocketShutdown.Both);
+                                        }
+                                        catch (ObjectDisposedException)
+                                        {
+                                        }
                                         handler.Close();
                                     }
 
@@ -1004,10 +1020,16 @@ namespace ObbeZa
                             }
                             else
                             {
-                                // This call has no catch, unlike the double-click path, so a shell
-                                // launch failure leaves the handler with the wait cursor still
-                                // set.
-                                Process.Start((LeftFolderListing.SelectedItem as FolderItem).Path);
+                                // As on the double-click path, shell launch failures are
+                                // ignored.
+                                try
+                                {
+                                    Process.Start((LeftFolderListing.SelectedItem as FolderItem).Path);
+                                }
+                                catch (Exception)
+                                {
+                                    //ignored
+                                }
                                 RPCFTLog.WriteLogFile(FI.Path + " is a file");
                             }
                         }
