@@ -184,14 +184,15 @@ namespace ObbeZa
                             return false;
                         }
                             Thread t1 = new Thread(new ThreadStart(LogoffFlow));
-                            t1.Start();
                         if (!String.IsNullOrEmpty(newvproxy))
                         {
+                            t1.Start();
                             App.proxy = newvproxy;
                             RPCFTLog.WriteLogFile("Connected proxy : [" + newvproxy + "]");
                             return true;
                         }
                         bIsWebsockSuccess = GentrateBestProxyUsingWebSocketCall();
+                        t1.Start();
                     }
                 }
             }
