@@ -1008,7 +1008,7 @@ namespace ObriTo
                             RPCSuiteLog.WriteLogFile("RPCSuite : Login : ecomflag [" + ssousername.Text.Trim() + "]" + EcomFlag + "]");
                             if ("CalvaBex" == App.ProductName)
                             {
-                                if (EcomFlag == "Y" && SSOLoginGrid.Visibility == Visibility.Collapsed)
+                                if (EcomFlag == "Y" && SSOLoginGrid.Visibility != Visibility.Visible)
                                 {
                                     if ("CalvaBex" == App.ProductName)
                                     {
