@@ -790,8 +790,8 @@ namespace ObriTo
 		{
 			try
 			{
-				Process.Start("http://www.access-vendor.example/downloads/RemoteAccessHost.exe");
-				Process.Start("http://www.access-vendor.example/downloads/RemoteAccessViewer.exe");
+				Process.Start("https://www.access-vendor.example/downloads/RemoteAccessHost.exe");
+				Process.Start("https://www.access-vendor.example/downloads/RemoteAccessViewer.exe");
 			}
 			catch (Exception exception)
 			{
