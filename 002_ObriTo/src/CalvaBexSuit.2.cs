@@ -274,14 +274,13 @@ namespace ObriTo
                             object block = new object();
                             string blockVal = string.Empty;
                             // For the optional keys (block, host_ip, proxy, flag1, flag3), the
-                            // local string stays empty when the key is absent. The Hostdetails
-                            // assignment still calls ToString on the out value, so an absent key
-                            // throws and drops the host.
+                            // local string stays empty when the key is absent, and the matching
+                            // Hostdetails field is set to null.
                             if (((Dictionary<string, object>)HostObj).TryGetValue("block", out block))
                             {
                                 blockVal = block.ToString();
                             }
-                            Hostdetails.block = block.ToString();
+                            Hostdetails.block = block?.ToString();
 
 
                             object ipaddr = new object();
@@ -290,7 +289,7 @@ namespace ObriTo
                             {
                                 ip = ipaddr.ToString();
                             }
-                            Hostdetails.host_ip = ipaddr.ToString();
+                            Hostdetails.host_ip = ipaddr?.ToString();
 
 
                             object proxy = new object();
@@ -299,7 +298,7 @@ namespace ObriTo
                             {
                                 proxyaddr = proxy.ToString();
                             }
-                            Hostdetails.proxy = proxy.ToString();
+                            Hostdetails.proxy = proxy?.ToString();
 
                             object flag1 = new object();
                             string flag1value = string.Empty;
@@ -307,18 +306,17 @@ namespace ObriTo
                             {
                                 flag1value = flag1.ToString();
                             }
-                            Hostdetails.flag1 = flag1.ToString();
+                            Hostdetails.flag1 = flag1?.ToString();
 
                             object flag2 = new object();
                             string flag2value = string.Empty;
-                            // flag2 and flag4 tolerate a present-but-null value for the local
-                            // string. The following Hostdetails assignment still dereferences it.
+                            // flag2 and flag4 also tolerate a present-but-null value.
                             if (((Dictionary<string, object>)HostObj).TryGetValue("flag2", out flag2))
                             {
                                 if (flag2 != null)
                                     flag2value = flag2?.ToString();
                             }
-                            Hostdetails.flag2 = flag2.ToString();
+                            Hostdetails.flag2 = flag2?.ToString();
 
                             object flag3 = new object();
                             string AWL = string.Empty;
@@ -326,7 +324,7 @@ namespace ObriTo
                             {
                                 AWL = flag3.ToString();
                             }
-                            Hostdetails.flag3 = flag3.ToString();
+                            Hostdetails.flag3 = flag3?.ToString();
 
                             // Allow-windows-login (AWL) is taken from flag3 only for enterprise
                             // plans, for host_os 1 or 2, and for a host that is not offline.
@@ -395,7 +393,7 @@ namespace ObriTo
                                     flag4value = flag4?.ToString();
                                 }
                             }
-                            Hostdetails.flag4 = flag4.ToString();
+                            Hostdetails.flag4 = flag4?.ToString();
 
                             object viewer_session_close_time_flag = new object();
                             string viewer_session_close_time = string.Empty;
