@@ -28,8 +28,8 @@ namespace ObriTo
         /// </summary>
         public void DoAutoRefresh()
         { 
-            // This stays true for the whole pass. It is cleared only at the end of the method, so
-            // an early return leaves it set.
+            // This stays true for the whole pass. It is cleared at the end of the method and
+            // before the early return on a fetch failure.
             App.isRefreshActive = true;
             this.HandleRequestToBringIntoView = true;
 
@@ -220,8 +220,16 @@ namespace ObriTo
                             }
                             catch (Exception ex)
                             {
-                                // On a fetch failure, the old lists are not restored, an error is
+                                // On a fetch failure, the old lists are restored, an error is
                                 // shown, and the method returns before the views are rebuilt.
+                                CompleteHostList.Clear();
+                                OnlineList.Clear();
+                                InsessionList.Clear();
+                                OfflineList.Clear();
+                                CompleteHostList.AddRange(PreviousCompleteHostListAddList);
+                                OnlineList.AddRange(PreviousOnlineListAddList);
+                                InsessionList.AddRange(PreviousInsessionListAddList);
+                                OfflineList.AddRange(PreviousOfflineListAddList);
                                 if (timerViewerClose == null)
                                 {
                                     timerViewerClose = new System.Windows.Threading.DispatcherTimer();
@@ -244,6 +252,7 @@ namespace ObriTo
                                 UpdateNoConnectionThread.SetApartmentState(System.Threading.ApartmentState.STA);
                                 UpdateNoConnectionThread.Start();
 
+                                App.isRefreshActive = false;
                                 return;
                             }
                          
