@@ -148,26 +148,28 @@ namespace ObriTo
                         /*Group*/
 
                         String username = ini.Read("Username", "RegSettings");//registry will have only one username always
-                        // On this path there is no empty check. If HostPT has fewer than 4
-                        // characters, Substring(0, 4) throws, and nothing here catches it. The
-                        // logout path does guard with IsNullOrEmpty.
+                        // A HostPT that is empty or has fewer than 4 characters skips the reset
+                        // here, so Substring(0, 4) cannot throw.
                         String strPT = ini.Read("HostPT", username);//HostPT is personal key
-                        String strIsDefaultkey = "0";
-                        // The access password becomes the first 4 characters of the personal key.
-                        // For example, "A1B2C3D4" gives "A1B2", which is then encrypted and
-                        // stored.
-                        string keyString = strPT.Substring(0, 4);
-                        // strIsDefaultkey is always "1" by the time it is written. The "0" above
-                        // is overwritten first.
-                        strIsDefaultkey = "1";
-                        this.ini.Write("IsDefaultkey", strIsDefaultkey, "RegSettings");
-                        String strValue = String.Empty;
-                        strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
-                        this.ini.Write("Access Password", strValue, "RegSettings");
-                        // Signals the global RPCChangeSelfPKey event after Access Password has
-                        // been written, so a listener that wakes on it can read the new value.
-                        EventWaitHandle evtPkeyChange = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\RPCChangeSelfPKey");
-                        evtPkeyChange.Set();
+                        if (!String.IsNullOrEmpty(strPT) && strPT.Length >= 4)
+                        {
+                            String strIsDefaultkey = "0";
+                            // The access password becomes the first 4 characters of the personal key.
+                            // For example, "A1B2C3D4" gives "A1B2", which is then encrypted and
+                            // stored.
+                            string keyString = strPT.Substring(0, 4);
+                            // strIsDefaultkey is always "1" by the time it is written. The "0" above
+                            // is overwritten first.
+                            strIsDefaultkey = "1";
+                            this.ini.Write("IsDefaultkey", strIsDefaultkey, "RegSettings");
+                            String strValue = String.Empty;
+                            strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
+                            this.ini.Write("Access Password", strValue, "RegSettings");
+                            // Signals the global RPCChangeSelfPKey event after Access Password has
+                            // been written, so a listener that wakes on it can read the new value.
+                            EventWaitHandle evtPkeyChange = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\RPCChangeSelfPKey");
+                            evtPkeyChange.Set();
+                        }
                     }
 
                     this.RpcHostStatusColor = Red;
@@ -243,13 +245,11 @@ namespace ObriTo
                         string username = ini.Read("Username", "RegSettings");//registry will have only one username always
                         string strPT = String.Empty;
                         strPT = ini.Read("HostPT", username);//HostPT is personal key
-                        // An empty personal key skips the reset here, so Substring cannot throw on
-                        // an empty value.
-                        if (!String.IsNullOrEmpty(strPT))
+                        // An empty personal key, or one shorter than 4 characters, skips the reset
+                        // here, so Substring cannot throw.
+                        if (!String.IsNullOrEmpty(strPT) && strPT.Length >= 4)
                         {
                             String strIsDefaultkey = "0";
-                            // A key that is not empty but shorter than 4 characters still throws
-                            // here, and nothing in this method catches it.
                             string keyString = strPT.Substring(0, 4);
                             strIsDefaultkey = "1";
                             this.ini.Write("IsDefaultkey", strIsDefaultkey, "RegSettings");
@@ -556,17 +556,20 @@ namespace ObriTo
 
                         String username = ini.Read("Username", "RegSettings");//registry will have only one username always
                         String strPT = ini.Read("HostPT", username);//HostPT is personal key
-                        String strIsDefaultkey = "0";
-                        // On this path a HostPT shorter than 4 characters throws into the catch
-                        // below. SendMessageToHost and the status update are then skipped.
-                        string keyString = strPT.Substring(0, 4);
-                        strIsDefaultkey = "1";
-                        this.ini.Write("IsDefaultkey", strIsDefaultkey, "RegSettings");
-                        String strValue = String.Empty;
-                        strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
-                        this.ini.Write("Access Password", strValue, "RegSettings");
-                        EventWaitHandle evtPkeyChange = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\RPCChangeSelfPKey");
-                        evtPkeyChange.Set();
+                        // A HostPT shorter than 4 characters skips the reset, so SendMessageToHost
+                        // and the status update below still run.
+                        if (!String.IsNullOrEmpty(strPT) && strPT.Length >= 4)
+                        {
+                            String strIsDefaultkey = "0";
+                            string keyString = strPT.Substring(0, 4);
+                            strIsDefaultkey = "1";
+                            this.ini.Write("IsDefaultkey", strIsDefaultkey, "RegSettings");
+                            String strValue = String.Empty;
+                            strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
+                            this.ini.Write("Access Password", strValue, "RegSettings");
+                            EventWaitHandle evtPkeyChange = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\RPCChangeSelfPKey");
+                            evtPkeyChange.Set();
+                        }
                     }
                     // Only the plain disable path restarts the send-message-to-host listener.
                     if (SendMessageToHostEventthread != null && SendMessageToHostEventthread.IsAlive)
