@@ -900,7 +900,7 @@ namespace ObriTo
 								ssousername.Text = "";
 								ssousername.Focus();
 							}
-							Mouse.OverrideCursor = Cursors.Wait;
+							Mouse.OverrideCursor = null;
 							GeneralRefreshForXaml();
 							string sExFormat = "RPCSuite : Login : Failed : Exception {0}";
 							sExFormat = string.Format(sExFormat, ex1.ToString());
