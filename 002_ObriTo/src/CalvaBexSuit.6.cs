@@ -49,9 +49,9 @@ namespace ObriTo
         private void GroupHostListView_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // Each mouse-down on a group header toggles its expanded state. If the clicked element
-            // has no GroupListDataModel context, nothing changes; if it is not a FrameworkElement,
-            // the access throws.
-            ContextMenuClickedGroup = (e.OriginalSource as FrameworkElement).DataContext as GroupListDataModel;
+            // has no GroupListDataModel context, nothing changes; content elements such as a Run
+            // are read through FrameworkContentElement.
+            ContextMenuClickedGroup = ((e.OriginalSource as FrameworkElement)?.DataContext ?? (e.OriginalSource as FrameworkContentElement)?.DataContext) as GroupListDataModel;
             if (ContextMenuClickedGroup != null)
             {
                 if (ContextMenuClickedGroup.IsExpanded)
@@ -752,6 +752,7 @@ namespace ObriTo
             }
             catch (Exception ex)
             {
+                this.Opacity = 1.0f;
                 JALVERASuiteLog.WriteLogFile("Exception while Deleting group [" + ex.ToString() + "]");
             }
         }
