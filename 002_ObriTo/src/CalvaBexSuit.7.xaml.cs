@@ -379,9 +379,10 @@ namespace ObriTo
                 // The store is a flat map. A machine's key is saved under its name, and its login
                 // under name+"OSUser" and name+"OSPass".
                 CommonUtilityFunctions.ReadHostDescriptionsXML(out dictHostDescriptionCollection);
-                // RememberKey is reset to "0" on every check, before the stored values are looked
-                // at.
-                ini.Write("RememberKey", "0", "Advanced Settings");
+                // RememberKey defaults to "0" when it has not been set yet, before the stored
+                // values are looked at.
+                if (string.IsNullOrEmpty(ini.Read("RememberKey", "Advanced Settings")))
+                    ini.Write("RememberKey", "0", "Advanced Settings");
 
                 // With nothing stored at all, every credential on the row is cleared, whatever the
                 // flags say.
