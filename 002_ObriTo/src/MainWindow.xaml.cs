@@ -349,7 +349,7 @@ namespace ObriTo
             // not given a copy of it.
             FinalCollection = OriginalObsColGrpHostListData;
             var SerachGrpInfo = Enumerable.ToList(Enumerable.Where(Enumerable.ToList(FinalCollection),
-                x => x.group_name.ToLower().Contains(searchText.ToLower())));
+                x => x.group_name != null && x.group_name.ToLower().Contains(searchText.ToLower())));
 
             List<GroupListDataModel> SearchHostInfo = new List<GroupListDataModel>();
             List<GroupListDataModel> CollectionStatus = new List<GroupListDataModel>();
