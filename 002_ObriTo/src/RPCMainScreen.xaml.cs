@@ -58,7 +58,6 @@ namespace ObriTo
                                 // sections below.
                                 string removeHostMessage = "{\"message_type\":\"REMOVE_HOST\",details: {\"machine_id\":\"" + ContextMenuClickedItem.MachineID + "\"}}";
                                 string broadcastMessage = string.Empty;
-                                Convert.ToInt32(ContextMenuClickedItem.HostVersion.Replace(".", ""));
 
                                 // The placeholders are filled with Replace rather than
                                 // string.Format. The template contains literal JSON braces, and
