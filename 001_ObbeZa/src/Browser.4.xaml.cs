@@ -244,7 +244,13 @@ namespace ObbeZa
                 {
                     if (handler != null)
                     {
-                        handler.Shutdown(SocketShutdown.Both);
+                        try
+                        {
+                            handler.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                        }
                         handler.Close();
                     }
                 }

@@ -389,7 +389,13 @@ namespace ObbeZa
                                             {
                                                 if (handler != null)
                                                 {
-                                                    handler.Shutdown(SocketShutdown.Both);
+                                                    try
+                                                    {
+                                                        handler.Shutdown(SocketShutdown.Both);
+                                                    }
+                                                    catch (ObjectDisposedException)
+                                                    {
+                                                    }
                                                     handler.Close();
                                                 }
                                             }
@@ -1039,7 +1045,13 @@ namespace ObbeZa
                     {
                         if (handler != null)
                         {
-                            handler.Shutdown(SocketShutdown.Both);
+                            try
+                            {
+                                handler.Shutdown(SocketShutdown.Both);
+                            }
+                            catch (ObjectDisposedException)
+                            {
+                            }
                             handler.Close();
                         }
                     }
