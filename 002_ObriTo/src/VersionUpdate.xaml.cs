@@ -14,7 +14,7 @@ namespace ObriTo
     /// </summary>
     public partial class VersionUpdate : Window
     {
-        public const string DownloadUrl = "http://www.access-vendor.example/downloads/RemoteAccessViewer.exe";
+        public const string DownloadUrl = "https://www.access-vendor.example/downloads/RemoteAccessViewer.exe";
 
         /// <param name="allowRemindLater">True when the check ran by itself, so the user may put it off.</param>
         public VersionUpdate(bool allowRemindLater)
