@@ -497,7 +497,7 @@ namespace ObriTo
 													|| l_iniFile.Read("ServiceType", "General Settings").Trim() == "3") &&
 									l_iniFile.Read("ServiceStarted", "General Settings").Trim() == "1"))
 							{
-								// issue 684: to get update notification
+								// To get update notification
 								if (SuiteWebsocketForRefreshThread != null && SuiteWebsocketForRefreshThread.IsAlive)
 								{
 									SuiteWebsocketForRefreshThread.Abort();
@@ -594,7 +594,7 @@ namespace ObriTo
 								SendMessageToHostEventthread = new Thread(SendMessageToHostEvent);
 								SendMessageToHostEventthread.SetApartmentState(ApartmentState.STA);
 								SendMessageToHostEventthread.Start();
-								// End: issue 684: to get update notification
+								// End: to get update notification
 
 							}
 
