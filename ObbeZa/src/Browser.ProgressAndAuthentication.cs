@@ -397,7 +397,7 @@ namespace ObbeZa
                                         arrH2Vaborted[0] = Convert.ToByte(45);
                                         SocketCommunication.GetInstance.Send(arrH2Vaborted, 1, 0);
                                     }
-                                    if (App.connType == 1 || App.connType == 3)
+                                    if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP)
                                     {
                                         if (LANSecondSocket != null)
                                         {
@@ -416,7 +416,7 @@ namespace ObbeZa
                                             }
                                         }
                                     }
-                                    else if (App.connType == 2 || App.connType == 4)
+                                    else if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                                     {
                                         if (webSock != null)
                                         {
@@ -439,7 +439,7 @@ namespace ObbeZa
                                 {
                                     RPCFTLog.WriteLogFile("V2H FileTransfer aborted by user");
                                     App.stopFT = true;
-                                    if (App.connType == 1 || App.connType == 3)
+                                    if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP)
                                     {
                                         if (LANSecondSocket != null && LANSecondSocket.Connected)
                                         {
@@ -449,7 +449,7 @@ namespace ObbeZa
                                             RPCFTLog.WriteLogFile("LAN: H2V FileTransfer aborted by user");
                                         }
                                     }
-                                    else if (App.connType == 2 || App.connType == 4)
+                                    else if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                                     {
                                         if (webSock != null && webSock.isConnected)
                                         {

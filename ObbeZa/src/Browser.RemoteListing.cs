@@ -110,7 +110,7 @@ namespace ObbeZa
                                 int iSizeofStructure = 0;
                                 if (wait)
                                 {
-                                    if (App.connType == 1 || App.connType == 3 || App.ISHostMAC)
+                                    if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP || App.ISHostMAC)
                                     {
                                         SocketCommunication.GetInstance.Receive(ref FolderDataSize, 4, -1, 0);
                                         iSizeofStructure = BitConverter.ToInt32(FolderDataSize, 0);
@@ -137,7 +137,7 @@ namespace ObbeZa
                                 }
                                 else
                                 {
-                                    if (App.connType == 1 || App.connType == 3 || App.ISHostMAC)
+                                    if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP || App.ISHostMAC)
                                     {
                                         SocketCommunication.GetInstance.Receive(ref FolderDataSize, 4, 0, 0);
                                         iSizeofStructure = BitConverter.ToInt32(FolderDataSize, 0);
@@ -422,7 +422,7 @@ namespace ObbeZa
                                 ClientPipe.WriteMessage("105|network break down");
                                 RPCFTLog.WriteLogFile("network break down....." + e.ToString());
                             }
-                            if (App.connType == 1 || App.connType == 3)
+                            if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP)
                             {
                                 if (handler != null)
                                 {
@@ -436,7 +436,7 @@ namespace ObbeZa
                                     handler.Close();
                                 }
                             }
-                            else if (App.connType == 2 || App.connType == 4)
+                            else if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                             {
                                 if (webSock != null)
                                 {
@@ -486,7 +486,7 @@ namespace ObbeZa
                                 ClientPipe.WriteMessage("105|network break down");
                                 RPCFTLog.WriteLogFile("network break down....." + e.ToString());
                             }
-                            if (App.connType == 1 || App.connType == 3)
+                            if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP)
                             {
                                 if (handler != null)
                                 {
@@ -500,7 +500,7 @@ namespace ObbeZa
                                     handler.Close();
                                 }
                             }
-                            else if (App.connType == 2 || App.connType == 4)
+                            else if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                             {
                                 if (webSock != null)
                                 {

@@ -229,7 +229,7 @@ namespace ObbeZa
             }
             try
             {
-                if (App.connType == 1 || App.connType == 3)
+                if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP)
                 {
                     if (LANSecondSocket != null && LANSecondSocket.Connected)
                     {
@@ -514,7 +514,7 @@ namespace ObbeZa
             {
                 return false;
             }
-            if ((App.connType == 1 || App.connType == 3) && !m_h2vDecryptTool.KeyAvailable())
+            if ((App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP) && !m_h2vDecryptTool.KeyAvailable())
             {
                 ShowTransferMessage("Unable to transfer file: the encryption key of the direct connection is missing in the settings.", (int)BrowserConstants.MSGTYPE.RPCMSG_FT_ERROR);
                 return false;
@@ -820,7 +820,7 @@ namespace ObbeZa
             RPCFTLog.WriteLogFile("Downloading " + remotePath + " (" + size + " bytes) with con : " + con);
 
             bool ackChunks = VersionCheckForAckFix() >= 0;
-            bool encrypted = App.connType == 1 || App.connType == 3;
+            bool encrypted = App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP;
             bool writeFailed = false;
             while (true)
             {

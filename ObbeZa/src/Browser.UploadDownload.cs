@@ -705,7 +705,7 @@ namespace ObbeZa
                     // Only connection types 2 and 4 open a second connection here, and only when
                     // no connected second socket exists. The single byte is sent to the host
                     // first, then the second TCP connection is started.
-                    if ((App.connType == 2 || App.connType == 4) && (webSock2 == null || (webSock2 != null && (!webSock2.isConnected_Con2))))
+                    if ((App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS) && (webSock2 == null || (webSock2 != null && (!webSock2.isConnected_Con2))))
                     {
                         byte[] byteSend = new byte[1];
                         byteSend[0] = 231;

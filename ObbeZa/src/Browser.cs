@@ -385,7 +385,7 @@ namespace ObbeZa
                                                 ClientPipe.WriteMessage("105|network break down");
                                                 RPCFTLog.WriteLogFile("network break down.....");
                                             }
-                                            if (App.connType == 1 || App.connType == 3)
+                                            if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP)
                                             {
                                                 if (handler != null)
                                                 {
@@ -399,7 +399,7 @@ namespace ObbeZa
                                                     handler.Close();
                                                 }
                                             }
-                                            else if (App.connType == 2 || App.connType == 4)
+                                            else if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                                             {
                                                 webSock?.CloseConnection();
                                             }
@@ -976,7 +976,7 @@ namespace ObbeZa
 
                     // Only connection types 1 and 2 are closed here. The Enter handler in
                     // RightFolderListing_KeyDown also closes types 3 and 4.
-                    if (App.connType == 1)
+                    if (App.connType == Constants.CLIENT_CONN_TCP)
                     {
                         if (handler != null)
                         {
@@ -984,7 +984,7 @@ namespace ObbeZa
                             handler.Close();
                         }
                     }
-                    else if (App.connType == 2)
+                    else if (App.connType == Constants.CLIENT_CONN_WS)
                     {
                         if (webSock != null)
                         {
@@ -1041,7 +1041,7 @@ namespace ObbeZa
                         ClientPipe.WriteMessage("105|network break down");
                         RPCFTLog.WriteLogFile("network break down....." + se.ToString());
                     }
-                    if (App.connType == 1)
+                    if (App.connType == Constants.CLIENT_CONN_TCP)
                     {
                         if (handler != null)
                         {
@@ -1055,7 +1055,7 @@ namespace ObbeZa
                             handler.Close();
                         }
                     }
-                    else if (App.connType == 2)
+                    else if (App.connType == Constants.CLIENT_CONN_WS)
                     {
                         if (webSock != null)
                         {

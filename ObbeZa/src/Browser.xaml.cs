@@ -262,7 +262,7 @@ namespace ObbeZa
 
                                 // Connection types 1 and 3 use the raw socket handler; 2 and 4 use
                                 // the websocket. Other values close neither.
-                                if (App.connType == 1 || App.connType == 3)
+                                if (App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP)
                                 {
                                     if (handler != null)
                                     {
@@ -278,7 +278,7 @@ namespace ObbeZa
 
 
                                 }
-                                else if (App.connType == 2 || App.connType == 4)
+                                else if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                                 {
                                     if (webSock != null)
                                     {

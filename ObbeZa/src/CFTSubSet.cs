@@ -1314,7 +1314,7 @@ namespace ObbeZa
                 if (BInstance.TotalBackupSetSize > 10 * (1024 * 1024) && temp_FTDict.Count() > 1 && Browser.VersionCheckForDualEngine() >= 0)
                 {
                     RPCFTLog.WriteLogFile("Parallel transfer");
-                    if (App.connType == 2 || App.connType == 4)
+                    if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                     {
                         // Fix 1571: Creating Socket for second Engine
                         if ((BInstance.webSock2 == null) || (BInstance.webSock2 != null && !BInstance.webSock2.isConnected_Con2))
@@ -1828,7 +1828,7 @@ namespace ObbeZa
                     if (start >= 100)
                     {
                         start = 0;
-                        if (App.connType == 2 || App.connType == 4)
+                        if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                         {
                             Thread.Sleep(50);
                         }
@@ -1930,7 +1930,7 @@ namespace ObbeZa
 
                 // A short 10 ms pause follows a file of more than 100 chunks on connection types 2
                 // and 4.
-                if (App.connType == 2 || App.connType == 4)
+                if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                 {
                     if (start > 100)
                     {
@@ -2186,7 +2186,7 @@ namespace ObbeZa
                     if (start >= 100)
                     {
                         start = 0;
-                       if(App.connType == 2 || App.connType == 4)
+                       if(App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                         {
                             Thread.Sleep(50);
                         }
@@ -2311,7 +2311,7 @@ namespace ObbeZa
                 stopwatch.Stop();
                 fs.Dispose();
 
-                if(App.connType == 2 || App.connType == 4)
+                if(App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                 {
                     if(start > 100)
                     {
@@ -2362,7 +2362,7 @@ namespace ObbeZa
         {
             if (!App.stopFT)
             {
-                if(App.connType == 2 || App.connType == 4)
+                if(App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                 {
                     int chunkLength = fileContents.Length;
                     if(App.TestingLogEnable)
@@ -2436,7 +2436,7 @@ namespace ObbeZa
                 byte[] chunkLenInBytes = BitConverter.GetBytes(chunkLength);
                 SocketCommunication.GetInstance.Send(chunkLenInBytes, sizeof(int), 0);
 
-                if (App.connType != 2 && App.connType != 4)
+                if (App.connType != Constants.CLIENT_CONN_WS && App.connType != Constants.AGENT_CONN_WS)
                 {
                     byte[] encrypted = encryptTool.EncryptData(Compressed);
                     int chunkLen = encrypted.Length;
@@ -2460,7 +2460,7 @@ namespace ObbeZa
         {
             if (App.stopFT == false)
             {
-                if (App.connType == 2 || App.connType == 4)
+                if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
                 {
                     byte[] size = BitConverter.GetBytes(fileContents.Length);
                     SocketCommunication.GetInstance.Send(size, sizeof(int), con);
@@ -2518,7 +2518,7 @@ namespace ObbeZa
                 byte[] chunkLenInBytes1 = BitConverter.GetBytes(chunkLength1);
                 SocketCommunication.GetInstance.Send(chunkLenInBytes1, sizeof(int), 0);
 
-                if (App.connType != 2 && App.connType != 4)
+                if (App.connType != Constants.CLIENT_CONN_WS && App.connType != Constants.AGENT_CONN_WS)
                 {
                     byte[] encrypted = encryptTool.EncryptData(fileContents);
                     int chunkLength2 = encrypted.Length;

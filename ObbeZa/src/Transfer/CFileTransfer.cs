@@ -97,7 +97,7 @@ namespace ObbeZa
 
                 // Chunks on a direct TCP connection are encrypted; without the shared key nothing
                 // can be sent.
-                if ((App.connType == 1 || App.connType == 3) && !new AESEncryptionTool().KeyAvailable())
+                if ((App.connType == Constants.CLIENT_CONN_TCP || App.connType == Constants.AGENT_CONN_TCP) && !new AESEncryptionTool().KeyAvailable())
                 {
                     App.abortFT = true;
                     m_owner.UpdateProgress("Unable to transfer file: the encryption key of the direct connection is missing in the settings");
