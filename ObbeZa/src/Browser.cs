@@ -222,8 +222,7 @@ namespace ObbeZa
                 }
                 else
                 {
-                    FolderItem folder = new FolderItem();
-                    folder = LeftFolderList.Cast<FolderItem>().ToList().Where(x => x.Path == destinationDirectory).First();
+                    FolderItem folder = LeftFolderList.Cast<FolderItem>().ToList().Where(x => x.Path == destinationDirectory).First();
                     LeftFolderListing.SelectedItem = LeftCurrentContextItem = folder;
                     LeftFolderListing.UpdateLayout();
                     LeftFolderListing.ScrollIntoView(LeftFolderListing.SelectedItem);
@@ -347,8 +346,7 @@ namespace ObbeZa
                         {
                             if (RightFolderListing.SelectedItem != null)
                             {
-                                FolderItem folder = new FolderItem();
-                                folder = RightFolderListing.SelectedItem as FolderItem;
+                                FolderItem folder = RightFolderListing.SelectedItem as FolderItem;
 
                                 if (folder.isFolder)
                                 {
@@ -839,8 +837,7 @@ namespace ObbeZa
             {
                 if (isSelect == false)
                 {
-                    FolderItem folder = new FolderItem();
-                    folder = RightFolderList.Cast<FolderItem>().ToList().Where(x => x.Path == sourceDirectory).First();
+                    FolderItem folder = RightFolderList.Cast<FolderItem>().ToList().Where(x => x.Path == sourceDirectory).First();
                     RightFolderListing.SelectedItem = RightCurrentContextItem = folder;
                     RightFolderListing.UpdateLayout();
                     RightFolderListing.ScrollIntoView(RightFolderListing.SelectedItem);

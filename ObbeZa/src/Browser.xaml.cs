@@ -160,8 +160,7 @@ namespace ObbeZa
             Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
             if (LeftFolderListing.SelectedItem != null)
             {
-                FolderItem FI = new FolderItem();
-                FI = LeftFolderListing.SelectedItem as FolderItem;
+                FolderItem FI = LeftFolderListing.SelectedItem as FolderItem;
                 try
                 {
                     if ((File.GetAttributes(FI.Path) & FileAttributes.Directory) == FileAttributes.Directory)
@@ -225,8 +224,7 @@ namespace ObbeZa
             {
                 if (RightFolderListing.SelectedItem != null)
                 {
-                    FolderItem FI = new FolderItem();
-                    FI = RightFolderListing.SelectedItem as FolderItem;
+                    FolderItem FI = RightFolderListing.SelectedItem as FolderItem;
                     if (FI.isFolder)
                     {
                         string path = (RightFolderListing.SelectedItem as FolderItem).Path;
@@ -1009,8 +1007,7 @@ namespace ObbeZa
                         System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
                         if (LeftFolderListing.SelectedItem != null)
                         {
-                            FolderItem FI = new FolderItem();
-                            FI = LeftFolderListing.SelectedItem as FolderItem;
+                            FolderItem FI = LeftFolderListing.SelectedItem as FolderItem;
                             if (FI.isFolder)
                             {
                                 string path = (LeftFolderListing.SelectedItem as FolderItem).Path;

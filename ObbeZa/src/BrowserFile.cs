@@ -100,8 +100,7 @@ namespace ObbeZa
                     string proxychain = string.Empty;
                     string distance = string.Empty;
                     string HostInfo = string.Empty;
-                    string newvproxy = string.Empty;
-                    newvproxy = ini.Read("HostBestProxy" + bestproxynumber, App.hostdesc);
+                    string newvproxy = ini.Read("HostBestProxy" + bestproxynumber, App.hostdesc);
                     hostos = ini.Read("HostOS", App.hostdesc);
                     if (string.IsNullOrEmpty(newvproxy))
                     {
@@ -463,8 +462,7 @@ namespace ObbeZa
                         }
                         else
                             reqStr.Append("#2@#*");
-                        string requestStr = string.Empty;
-                        requestStr = reqStr.ToString();
+                        string requestStr = reqStr.ToString();
 
                         socketBroker.SendTimeout = 3000;
                         Byte[] request = new Byte[512];

@@ -732,8 +732,7 @@ namespace ObriTo
 										StoredUsernameCompleteList.Add(rpcViewerUsername);
 									}
 
-                                    string sPath = AppDomain.CurrentDomain.BaseDirectory;
-									sPath = App.dataPath;
+                                    string sPath = App.dataPath;
                                    
 									XElement xEle = new XElement("Data",
 										new XElement("SessionIDs", from emp in StoredSessionIDCompleteList

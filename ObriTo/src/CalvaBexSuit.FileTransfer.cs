@@ -275,11 +275,9 @@ namespace ObriTo
 						}
 						try
 						{
-							// This value is overwritten at once; the file is written under
-							// App.dataPath. Both the ID and username lists are rewritten together,
-							// because Save replaces the whole file.
-							string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-							baseDirectory = App.dataPath;
+							// The file is written under App.dataPath. Both the ID and username lists
+							// are rewritten together, because Save replaces the whole file.
+							string baseDirectory = App.dataPath;
 							XElement dataElement = new XElement("Data", new object[]
 							{
 								new XElement("SessionIDs", from emp in StoredSessionIDCompleteList

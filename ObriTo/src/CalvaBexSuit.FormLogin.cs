@@ -833,10 +833,7 @@ namespace ObriTo
                                 }
 
 
-                                // The base directory value is overwritten at once, so the file
-                                // always goes under App.dataPath.
-                                string path = System.AppDomain.CurrentDomain.BaseDirectory;
-                                path = App.dataPath;
+                                string path = App.dataPath;
                                 // The XML file holds a Data root with a SessionIDs section of
                                 // sessionID elements and a Usernames section of Username elements.
                                 // It is rewritten in full on each successful login.

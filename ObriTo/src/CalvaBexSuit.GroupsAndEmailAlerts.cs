@@ -495,8 +495,7 @@ namespace ObriTo
 
         private void ComputerListRefresh()
         {
-            string strComputerList = "0";
-            strComputerList = ini.Read("List", "General Settings");
+            string strComputerList = ini.Read("List", "General Settings");
 
 
             // Any stored value other than "1" to "3", including a missing one, falls back to the

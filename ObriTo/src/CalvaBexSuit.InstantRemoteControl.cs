@@ -254,8 +254,7 @@ namespace ObriTo
 
             string password = "";
 
-            string hostName = "";
-            hostName = ini.Read("Host Description", "RegSettings");
+            string hostName = ini.Read("Host Description", "RegSettings");
             // A blank or whitespace-only stored description falls back to the Windows machine
             // name.
             if (string.IsNullOrEmpty(hostName.Trim()))
@@ -712,8 +711,7 @@ namespace ObriTo
                             {
                                 CurrentIPofHost = HostPublicIP;
                             }
-                            string MyIP = string.Empty;
-                            MyIP = ini.Read("IP", "General Settings");
+                            string MyIP = ini.Read("IP", "General Settings");
 
                             if ((string.IsNullOrEmpty(MyIP) == false) && (string.IsNullOrEmpty(CurrentIPofHost) == false))
                             {
@@ -862,10 +860,7 @@ namespace ObriTo
                         //save session ids and usernames in xml
                         try
                         {
-                            // The base directory is overwritten at once by App.dataPath, which
-                            // decides where the file is saved.
-                            string SessionIDDataPath = System.AppDomain.CurrentDomain.BaseDirectory;
-                            SessionIDDataPath = App.dataPath;
+                            string SessionIDDataPath = App.dataPath;
                             // Both lists are written in full each time, and the file is replaced
                             // on every save.
                             XElement doc = new XElement("Data",

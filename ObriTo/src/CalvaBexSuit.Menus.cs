@@ -334,8 +334,7 @@ namespace ObriTo
                 {
                     string strRemenderme = ini.Read("RememberMe", "General Settings");
                     string strUserName = ini.Read("Username", "DesktopIconClick"); ;
-                    string stk = string.Empty;
-                    stk = ini.Read(strUserName, "AT");
+                    string stk = ini.Read(strUserName, "AT");
                     // The key is reset only when RememberMe is exactly "0". Any other value,
                     // including an empty one, leaves the stored access password as it is.
                     if (strRemenderme == "0")
@@ -350,8 +349,7 @@ namespace ObriTo
                         // below throws, the flag stays set while "Access Password" keeps its old
                         // value.
                         ini.Write("IsDefaultkey", snm, "RegSettings");
-                        string strAccessKeyStatus = string.Empty;
-                        strAccessKeyStatus = (RPCRegitryAPIs.AesHostKeyEncrypt(strDefaultkeyStatus));
+                        string strAccessKeyStatus = RPCRegitryAPIs.AesHostKeyEncrypt(strDefaultkeyStatus);
                         ini.Write("Access Password", strAccessKeyStatus, "RegSettings");
                         // The named event lives in the Global namespace so a process in another
                         // session can wait on it. It is manual-reset, so once set it stays

@@ -732,8 +732,7 @@ namespace ObriTo
                                 //Generate Random Hostkey
                                 m_randomGenerator = new Random();
                                 GetRandForHostKey(ref m_instHostkey);
-                                string EncryptedPass = string.Empty;
-                                EncryptedPass = RPCRegitryAPIs.AesHostKeyEncrypt(m_instHostkey);
+                                string EncryptedPass = RPCRegitryAPIs.AesHostKeyEncrypt(m_instHostkey);
                                 ini.Write("Access Password", EncryptedPass, "RegSettings Instant");
                             }
                             #endregion

@@ -500,8 +500,7 @@ namespace ObriTo
         {
             try
             {
-                string dispMsg = string.Empty;
-                dispMsg = "The SSO settings for your account have been updated. Kindly re-login to your account or contact admin.";
+                string dispMsg = "The SSO settings for your account have been updated. Kindly re-login to your account or contact admin.";
 
                 this.Dispatcher.Invoke(
                 (DispatcherPriority.Normal),

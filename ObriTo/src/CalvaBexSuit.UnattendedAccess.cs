@@ -162,8 +162,7 @@ namespace ObriTo
                             // is overwritten first.
                             strIsDefaultkey = "1";
                             this.ini.Write("IsDefaultkey", strIsDefaultkey, "RegSettings");
-                            String strValue = String.Empty;
-                            strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
+                            String strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
                             this.ini.Write("Access Password", strValue, "RegSettings");
                             // Signals the global RPCChangeSelfPKey event after Access Password has
                             // been written, so a listener that wakes on it can read the new value.
@@ -243,8 +242,7 @@ namespace ObriTo
                     if (!App.IsUser)
                     {
                         string username = ini.Read("Username", "RegSettings");//registry will have only one username always
-                        string strPT = String.Empty;
-                        strPT = ini.Read("HostPT", username);//HostPT is personal key
+                        string strPT = ini.Read("HostPT", username);//HostPT is personal key
                         // An empty personal key, or one shorter than 4 characters, skips the reset
                         // here, so Substring cannot throw.
                         if (!String.IsNullOrEmpty(strPT) && strPT.Length >= 4)
@@ -253,8 +251,7 @@ namespace ObriTo
                             string keyString = strPT.Substring(0, 4);
                             strIsDefaultkey = "1";
                             this.ini.Write("IsDefaultkey", strIsDefaultkey, "RegSettings");
-                            String strValue = String.Empty;
-                            strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
+                            String strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
                             this.ini.Write("Access Password", strValue, "RegSettings");
                             EventWaitHandle evtPkeyChange = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\RPCChangeSelfPKey");
                             evtPkeyChange.Set();
@@ -564,8 +561,7 @@ namespace ObriTo
                             string keyString = strPT.Substring(0, 4);
                             strIsDefaultkey = "1";
                             this.ini.Write("IsDefaultkey", strIsDefaultkey, "RegSettings");
-                            String strValue = String.Empty;
-                            strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
+                            String strValue = RPCRegitryAPIs.AesHostKeyEncrypt(keyString);
                             this.ini.Write("Access Password", strValue, "RegSettings");
                             EventWaitHandle evtPkeyChange = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\RPCChangeSelfPKey");
                             evtPkeyChange.Set();

@@ -74,8 +74,7 @@ namespace ObriTo
 											{
 												ini.Write("is_admin", preferenceValue.ToString().ToLower(), userName);
 											}
-											string storedSsoFlag = string.Empty;
-											storedSsoFlag = ini.Read("sso_flag", userName);
+											string storedSsoFlag = ini.Read("sso_flag", userName);
 											string newSsoFlag = string.Empty;
 											if (((Dictionary<string, object>)preferences).TryGetValue("sso_flag", out preferenceValue))
 											{
@@ -304,8 +303,7 @@ namespace ObriTo
 									if (entry.Key == "sys_auth" && App.UserTypePlanDescription.ToLower() == "enterprise")
 									{
 										IniFile settingsIni = new IniFile("RPCSettings.ini");
-										string sysAuth = string.Empty;
-										sysAuth = entry.Value.ToString();
+										string sysAuth = entry.Value.ToString();
 										RPCSuiteLog.WriteLogFile("^^^GetUserType - sysauth [" + sysAuth.ToString() + "]");
 										string settingsUser = settingsIni.Read("Username", "DesktopIconClick");
 										// The value is written twice to the AWL section of
@@ -381,8 +379,7 @@ namespace ObriTo
 				{
 					ValidatePublicIP();
 				}).Start();
-				string preventSleep = string.Empty;
-				preventSleep = ini.Read("PreventSleep", "General Settings");
+				string preventSleep = ini.Read("PreventSleep", "General Settings");
 				RPCSuiteLog.WriteLogFile("^^^^strPreventSleep value - [" + preventSleep + "]");
 				// PreventSleep defaults to on: a missing value or "1" becomes "1", and any other
 				// value is normalised to "0".
@@ -394,8 +391,7 @@ namespace ObriTo
 				{
 					ini.Write("PreventSleep", "0", "General Settings");
 				}
-				string enableLan = string.Empty;
-				enableLan = ini.Read("EnableLan", "Network Settings");
+				string enableLan = ini.Read("EnableLan", "Network Settings");
 				RPCSuiteLog.WriteLogFile("^^^^EnableLan value - [" + enableLan + "]");
 				if (string.IsNullOrEmpty(enableLan))
 				{
@@ -429,8 +425,7 @@ namespace ObriTo
 					ini.Write("EnableLan", "1", "Network Settings");
 					ini.Write("IPAddress", "203.0.113.88", "Broker");
 				}
-				string fontSmoothing = string.Empty;
-				fontSmoothing = ini.Read("FontSmothing", "General Settings");
+				string fontSmoothing = ini.Read("FontSmothing", "General Settings");
 				if (string.IsNullOrEmpty(fontSmoothing) || fontSmoothing == "0")
 				{
 					ini.Write("FontSmothing", "0", "General Settings");

@@ -72,8 +72,7 @@ namespace ObriTo.RPC_Components
         public void ConnectToHost(string hostDesc, string hostKey, string p2pServerAddr, bool hasLocalProxy)
         {
             Process vwrProcess;
-            string val = "";
-            val = ini.Read("Username", "RegSettings");
+            string val = ini.Read("Username", "RegSettings");
             ini.Read("Host Description", val);
 
             // The order of these arguments is the viewer's contract. Inserting or reordering one
