@@ -1108,7 +1108,7 @@ namespace ObriTo
                                 javaScriptSerializer.MaxJsonLength = Int32.MaxValue;
                                 var data = (javaScriptSerializer.DeserializeObject(responseString) as System.Collections.ICollection);
 
-                                object statusvalue = new object();
+                                object statusvalue;
 
                                 // If the body is not a JSON object, the cast throws and is caught
                                 // just below. svalue stays empty and the default message is shown.

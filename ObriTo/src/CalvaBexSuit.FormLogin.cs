@@ -1179,7 +1179,7 @@ namespace ObriTo
                                     // error bodies still deserialize.
                                     jsSerializer.MaxJsonLength = Int32.MaxValue;
                                     var response = jsSerializer.DeserializeObject(responseLog) as Dictionary<string, object>;
-                                    object value = new object();
+                                    object value;
                                     // The description is read only when the body has a "status"
                                     // key. When parsing fails, responsemessage stays empty and the
                                     // switch takes the default message.

@@ -828,7 +828,7 @@ namespace ObriTo
                         JavaScriptSerializer jsonParser = new JavaScriptSerializer();
                         jsonParser.MaxJsonLength = int.MaxValue;
                         ICollection collObj = jsonParser.DeserializeObject(webPayLoad) as ICollection;
-                        object _status = new object();
+                        object _status;
 
                         // The reply is first parsed loosely to check that a "status" key exists
                         // before the typed parse into MainObject; a non-object reply makes the
@@ -946,7 +946,7 @@ namespace ObriTo
                             string responseData = reader.ReadToEnd();
                             JavaScriptSerializer js = new JavaScriptSerializer();
                             ICollection collObj = js.DeserializeObject(responseData) as ICollection;
-                            object _status = new object();
+                            object _status;
 
                             // If the error body has no "status" key or is not JSON, status stays
                             // empty and the switch falls to the default case, which logs

@@ -158,25 +158,25 @@ namespace ObriTo
                             // other hosts still load.
                             object HostObj = ((Object[])hostDetails)[i];
 
-                            object hostname = new object();
+                            object hostname;
                             string hstname = string.Empty;
                             ((Dictionary<string, object>)HostObj).TryGetValue("host_name", out hostname);
                             hostName = hstname = hostname.ToString();
                             Hostdetails.host_name = hostname.ToString();
 
-                            object username = new object();
+                            object username;
                             string user = string.Empty;
                             ((Dictionary<string, object>)HostObj).TryGetValue("username", out username);
                             user = username.ToString();
                             Hostdetails.username = username.ToString();
 
-                            object hostosver = new object();
+                            object hostosver;
                             string hostosVer = string.Empty;
                             ((Dictionary<string, object>)HostObj).TryGetValue("host_os_version", out hostosver);
                             hostosVer = hostosver.ToString();
                             Hostdetails.host_os_version = hostosver.ToString();
 
-                            object ver = new object();
+                            object ver;
                             string version = string.Empty;
                             ((Dictionary<string, object>)HostObj).TryGetValue("version", out ver);
                             version = ver.ToString();
@@ -195,13 +195,13 @@ namespace ObriTo
                                 RPCSuiteLog.WriteLogFile("Couldnot convert version: " + ex.Message);
                             }
 
-                            object machineid = new object();
+                            object machineid;
                             string machine = string.Empty;
                             ((Dictionary<string, object>)HostObj).TryGetValue("machine_id", out machineid);
                             machine = machineid.ToString();
                             Hostdetails.machine_id = machineid.ToString();
 
-                            object groupInfo = new object();
+                            object groupInfo;
                             string groupText = string.Empty;
 
                             try
@@ -228,7 +228,7 @@ namespace ObriTo
                             {
                             }
 
-                            object hostos = new object();
+                            object hostos;
                             string hostO = string.Empty;
                             // host_os maps to machineOS and an icon index: "2"→(2,1), "3"→(3,2),
                             // "4"→(4,3), "6"→(6,5). Any other value, including "1", gives (1,0).
@@ -258,20 +258,20 @@ namespace ObriTo
                                 machineOSIcon = 5;
                             }
 
-                            object hoststatus = new object();
+                            object hoststatus;
                             string hostS = string.Empty;
 
                             ((Dictionary<string, object>)HostObj).TryGetValue("host_status", out hoststatus);
                             hostS = hoststatus.ToString();
                             Hostdetails.host_status = hoststatus.ToString();
 
-                            object wol = new object();
+                            object wol;
                             string wo = string.Empty;
                             ((Dictionary<string, object>)HostObj).TryGetValue("wol", out wol);
                             wo = wol.ToString();
                             Hostdetails.wol = wol.ToString();
 
-                            object block = new object();
+                            object block;
                             string blockVal = string.Empty;
                             // For the optional keys (block, host_ip, proxy, flag1, flag3), the
                             // local string stays empty when the key is absent, and the matching
@@ -283,7 +283,7 @@ namespace ObriTo
                             Hostdetails.block = block?.ToString();
 
 
-                            object ipaddr = new object();
+                            object ipaddr;
                             string ip = string.Empty;
                             if (((Dictionary<string, object>)HostObj).TryGetValue("host_ip", out ipaddr))
                             {
@@ -292,7 +292,7 @@ namespace ObriTo
                             Hostdetails.host_ip = ipaddr?.ToString();
 
 
-                            object proxy = new object();
+                            object proxy;
                             string proxyaddr = string.Empty;
                             if (((Dictionary<string, object>)HostObj).TryGetValue("proxy", out proxy))
                             {
@@ -300,7 +300,7 @@ namespace ObriTo
                             }
                             Hostdetails.proxy = proxy?.ToString();
 
-                            object flag1 = new object();
+                            object flag1;
                             string flag1value = string.Empty;
                             if (((Dictionary<string, object>)HostObj).TryGetValue("flag1", out flag1))
                             {
@@ -308,7 +308,7 @@ namespace ObriTo
                             }
                             Hostdetails.flag1 = flag1?.ToString();
 
-                            object flag2 = new object();
+                            object flag2;
                             string flag2value = string.Empty;
                             // flag2 and flag4 also tolerate a present-but-null value.
                             if (((Dictionary<string, object>)HostObj).TryGetValue("flag2", out flag2))
@@ -318,7 +318,7 @@ namespace ObriTo
                             }
                             Hostdetails.flag2 = flag2?.ToString();
 
-                            object flag3 = new object();
+                            object flag3;
                             string AWL = string.Empty;
                             if (((Dictionary<string, object>)HostObj).TryGetValue("flag3", out flag3))
                             {
@@ -384,7 +384,7 @@ namespace ObriTo
                                 }
                             }
 
-                            object flag4 = new object();
+                            object flag4;
                             string flag4value = string.Empty;
                             if (((Dictionary<string, object>)HostObj).TryGetValue("flag4", out flag4))
                             {
@@ -395,10 +395,10 @@ namespace ObriTo
                             }
                             Hostdetails.flag4 = flag4?.ToString();
 
-                            object viewer_session_close_time_flag = new object();
+                            object viewer_session_close_time_flag;
                             string viewer_session_close_time = string.Empty;
 
-                            object viewer_last_session_time_flag = new object();
+                            object viewer_last_session_time_flag;
                             string viewer_last_session_time = string.Empty;
 
                             try

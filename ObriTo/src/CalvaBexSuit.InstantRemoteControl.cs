@@ -531,7 +531,7 @@ namespace ObriTo
                 RPCSuiteLog.WriteLogFile("RPCSuite : InstantAccess : register reply is not JSON : " + exParse.Message);
             }
             Dictionary<string, object> regReply = objData as Dictionary<string, object>;
-            object objValue = new object();
+            object objValue;
             string strkeyStatus = string.Empty;
             if (regReply != null && regReply.TryGetValue("status", out objValue))
             {

@@ -622,7 +622,7 @@ namespace ObriTo
                 // NullReferenceException. That exception lands in the catch below and shows the
                 // generic error.
                 Dictionary<string, object> resultObj = new JavaScriptSerializer() { MaxJsonLength = Int32.MaxValue }.DeserializeObject(result) as Dictionary<string, object>;
-                object Status = new object();
+                object Status;
                 string status = string.Empty;
                 if (resultObj.TryGetValue("status", out Status))
                 {
@@ -677,7 +677,7 @@ namespace ObriTo
                         resultNull = string.Empty;
                         ExecuteURL(urlString, ref result, bodyString);
                         Dictionary<string, object> resultObj2 = new JavaScriptSerializer() { MaxJsonLength = Int32.MaxValue }.DeserializeObject(result) as Dictionary<string, object>;
-                        object Status1 = new object();                        
+                        object Status1;                        
                         string status1 = string.Empty;
                         if (resultObj2.TryGetValue("status", out Status1))
                         {

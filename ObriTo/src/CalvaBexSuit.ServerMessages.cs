@@ -320,19 +320,19 @@ namespace ObriTo
                                                 try
                                                 {
                                                     Object dict = ((Object[])(obj))[t];
-                                                    object host_name = new object();
+                                                    object host_name;
                                                     string strHost_name = string.Empty;
                                                     ((Dictionary<string, object>)dict)
                                                                          .TryGetValue("host_name", out host_name);
                                                     strHost_name = host_name.ToString();
 
-                                                    object machine_id = new object();
+                                                    object machine_id;
                                                     string strmachine_id = string.Empty;
                                                     ((Dictionary<string, object>)dict)
                                                                          .TryGetValue("machine_id", out machine_id);
                                                     strmachine_id = machine_id.ToString();
 
-                                                    object host_ip = new object();
+                                                    object host_ip;
                                                     string strhost_ip = string.Empty;
                                                     ((Dictionary<string, object>)dict)
                                                                          .TryGetValue("host_ip", out host_ip);
@@ -343,14 +343,14 @@ namespace ObriTo
                                                     // instead of holding a stale value.
                                                     try//LANEhancement
                                                     {
-                                                        object HostPublicIPTemp = new object();
+                                                        object HostPublicIPTemp;
                                                         HostPublicIP = string.Empty;
                                                         ((Dictionary<string, object>)dict).TryGetValue("flag2", out HostPublicIPTemp);
                                                         HostPublicIP = HostPublicIPTemp.ToString();
                                                     }
                                                     catch (Exception) { RPCSuiteLog.WriteLogFile("LAN Enhancement : Host Public IP empty."); }
 
-                                                    object HostProxyListTemp = new object();
+                                                    object HostProxyListTemp;
                                                     string strHostProxyList = string.Empty;
                                                     // HostProxyList is changed only when the entry has a
                                                     // "proxy" key; otherwise the caller's value stays as
@@ -368,22 +368,22 @@ namespace ObriTo
                                                         pageLoad = true;
                                                         hostMachineID = strmachine_id;
                                                         HostIP = strhost_ip;
-                                                        object version_ = new object();
+                                                        object version_;
                                                         ((Dictionary<string, object>)dict)
                                                                                 .TryGetValue("version", out version_);
                                                         HostVersion = version_.ToString();
-                                                        object host_staus = new object();
+                                                        object host_staus;
                                                         ((Dictionary<string, object>)dict)
                                                                              .TryGetValue("host_status", out host_staus);
                                                         // The same host_status value is written to both
                                                         // Status and HostStatus.
                                                         HostStatus = Status = host_staus.ToString();
-                                                        object host_os_version = new object();
+                                                        object host_os_version;
                                                         ((Dictionary<string, object>)dict)
                                                                              .TryGetValue("host_os_version", out host_os_version);
                                                         hostOSDetail = host_os_version.ToString();
 
-                                                        object host_os = new object();
+                                                        object host_os;
                                                         ((Dictionary<string, object>)dict).TryGetValue("host_os", out host_os);
                                                         hostOS = host_os.ToString();
                                                         break;
@@ -676,7 +676,7 @@ namespace ObriTo
                         jss.MaxJsonLength = int.MaxValue;
                         ICollection ic = (ICollection)jss.DeserializeObject(statusjson);
 
-                        object status = new object();
+                        object status;
                         // The typed deserialization runs only when the reply has a top-level
                         // "status" key; the cast assumes the reply is a JSON object.
                         if (((Dictionary<string, object>)ic).TryGetValue("status", out status))

@@ -43,7 +43,7 @@ namespace ObriTo
 					JavaScriptSerializer serializer = new JavaScriptSerializer();
 					serializer.MaxJsonLength = int.MaxValue;
 					ICollection response = serializer.DeserializeObject(result) as ICollection;
-					object message = new object();
+					object message;
 					string messageText = string.Empty;
 					string userType = string.Empty;
 					// Only the first "message" entry is read: the break after its handling ends
@@ -59,7 +59,7 @@ namespace ObriTo
 							{
 								foreach (KeyValuePair<string, object> entry in serializer.DeserializeObject(messageText) as ICollection)
 								{
-									object preferenceValue = new object();
+									object preferenceValue;
 									string preferencesText = string.Empty;
 									if (entry.Key.ToLower() == "userpreferences")
 									{

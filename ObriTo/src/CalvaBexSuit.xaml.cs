@@ -325,7 +325,7 @@ namespace ObriTo
                         // exceed the serializer's default limit.
                         JavaScriptSerializer ser = new JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
                         ICollection j = ser.DeserializeObject(s) as ICollection;
-                        object hostDetails = new object();
+                        object hostDetails;
                         string obj = string.Empty, woldata = string.Empty, hide_tray = string.Empty, windowslogin = string.Empty, file_transfer = string.Empty, blank_host_screen = string.Empty, block_remote_input = string.Empty, reboot = string.Empty, ssoflag = string.Empty, isadmin = string.Empty, op = string.Empty, AccountType= string.Empty;
 
                         userName = ini.Read("Username", "DesktopIconClick");

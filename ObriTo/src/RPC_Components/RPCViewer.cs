@@ -397,7 +397,7 @@ namespace ObriTo.RPC_Components
                     {
                         foreach (object item in oHdlData1 as object[])
                         {
-                            object hostName = new object();
+                            object hostName;
                             ((Dictionary<string, object>)item).TryGetValue("host_name", out hostName);
                             // Dictionary.Add throws if the same host name is already in
                             // ChangeList.
@@ -744,19 +744,19 @@ namespace ObriTo.RPC_Components
                                         // A host entry that is not a JSON object throws here. The
                                         // catch at the end of the loop body skips only that host.
                                         int count = ((Dictionary<string, object>)itemHost).Count;
-                                        object hostName = new object();
+                                        object hostName;
                                         string sHostName = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("host_name", out hostName);
                                         sHostName = hostName.ToString();
-                                        object user_id = new object();
+                                        object user_id;
                                         String userTopic = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("username", out user_id);
                                         userTopic = user_id.ToString();
-                                        object hostDescription = new object();
+                                        object hostDescription;
                                         String hostDes = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("host_os_version", out hostDescription);
                                         hostDes = hostDescription.ToString();
-                                        object version = new object();
+                                        object version;
                                         String strHostVersion = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("version", out version);
                                         strHostVersion = version.ToString();
@@ -773,11 +773,11 @@ namespace ObriTo.RPC_Components
                                         {
                                             RPCSuiteLog.WriteLogFile("Couldnot convert version: " + ex.Message);
                                         }
-                                        object machine_id = new object();
+                                        object machine_id;
                                         String mac_id = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("machine_id", out machine_id);
                                         mac_id = machine_id.ToString();
-                                        object groupName = new object();
+                                        object groupName;
                                         String groupInfo = string.Empty;
                                         try
                                         {
@@ -796,7 +796,7 @@ namespace ObriTo.RPC_Components
                                             }
                                         }
                                         catch (Exception ex) { }
-                                        object hostOS = new object();
+                                        object hostOS;
                                         String strHostOS = string.Empty;
                                         // host_os gives machineOS, which defaults to 1.
                                         // MachineType picks the icon: 1 for host_os 2, 5 for
@@ -823,60 +823,60 @@ namespace ObriTo.RPC_Components
                                             MachineType = 5;
                                         }
 
-                                        object status = new object();
+                                        object status;
                                         String hostStatus = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("host_status", out status);
                                         hostStatus = status.ToString();
 
 
-                                        object host_wol = new object();
+                                        object host_wol;
                                         String host_wol_status = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("wol", out host_wol);
                                         host_wol_status = host_wol.ToString();
 
-                                        object host_block_msg = new object();
+                                        object host_block_msg;
                                         String host_block_message = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("block", out host_block_msg))
                                         {
                                             host_block_message = host_block_msg.ToString();
                                         }
 
-                                        object host_ipaddr = new object();
+                                        object host_ipaddr;
                                         String host_ip_addr = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("host_ip", out host_ipaddr))
                                         {
                                             host_ip_addr = host_ipaddr.ToString();
                                         }
 
-                                        object hostProxy = new object();
+                                        object hostProxy;
                                         String host_proxy = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("proxy", out hostProxy))
                                         {
                                             host_proxy = hostProxy.ToString();
                                         }
 
-                                        object lastSessionTime = new object();
+                                        object lastSessionTime;
                                         String strLastSessionTime = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("viewer_last_session_time", out lastSessionTime))
                                         {
                                             strLastSessionTime = lastSessionTime.ToString();
                                         }
 
-                                        object lastSessionEndTime = new object();
+                                        object lastSessionEndTime;
                                         String strLastSessionEndTime = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("viewer_session_close_time", out lastSessionEndTime))
                                         {
                                             strLastSessionEndTime = lastSessionEndTime.ToString();
                                         }
 
-                                        object flag1 = new object();
+                                        object flag1;
                                         String pwordchngflag = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("flag1", out flag1))
                                         {
                                             pwordchngflag = flag1.ToString();
                                         }
 
-                                        object flag2 = new object();
+                                        object flag2;
                                         String hostPublicIP = string.Empty;
                                         // flag2 and flag4 are null-checked because a JSON null
                                         // would otherwise throw on ToString and drop the host.
@@ -885,14 +885,14 @@ namespace ObriTo.RPC_Components
                                             hostPublicIP = flag2?.ToString();
                                         }
 
-                                        object flag3 = new object();
+                                        object flag3;
                                         String winLogFlag = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("flag3", out flag3))
                                         {
                                             winLogFlag = flag3.ToString();
                                         }
 
-                                        object flag4 = new object();
+                                        object flag4;
                                         String hostEthernetID = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("flag4", out flag4) && flag4 != null)
                                         {
@@ -1862,13 +1862,13 @@ namespace ObriTo.RPC_Components
                                     {
                                         object itemHost = ((object[])oHostList)[i];
                                         int count = ((Dictionary<string, object>)itemHost).Count;
-                                        object hostName = new object();
+                                        object hostName;
                                         string sHostName = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("host_name", out hostName);
                                         sHostName = hostName.ToString();
 
 
-                                        object version = new object();
+                                        object version;
                                         String strHostVersion = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("version", out version);
                                         strHostVersion = version.ToString();
@@ -1881,11 +1881,11 @@ namespace ObriTo.RPC_Components
                                         {
                                             RPCSuiteLog.WriteLogFile("Couldnot convert version: " + ex.Message);
                                         }
-                                        object machine_id = new object();
+                                        object machine_id;
                                         String mac_id = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("machine_id", out machine_id);
                                         mac_id = machine_id.ToString();
-                                        object groupName = new object();
+                                        object groupName;
                                         String groupInfo = string.Empty;
                                         try
                                         {
@@ -1902,7 +1902,7 @@ namespace ObriTo.RPC_Components
                                             }
                                         }
                                         catch (Exception ex) { }
-                                        object hostOS = new object();
+                                        object hostOS;
                                         String strHostOS = string.Empty;
                                         int machineOS = 1;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("host_os", out hostOS);
@@ -1926,81 +1926,81 @@ namespace ObriTo.RPC_Components
                                             MachineType = 5;
                                         }
 
-                                        object status = new object();
+                                        object status;
                                         String hostStatus = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("host_status", out status);
                                         hostStatus = status.ToString();
-                                        object user_id = new object();
+                                        object user_id;
                                         String userTopic = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("username", out user_id);
                                         userTopic = user_id.ToString();
-                                        object hostDescription = new object();
+                                        object hostDescription;
                                         String hostDes = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("host_os_version", out hostDescription);
                                         hostDes = hostDescription.ToString();
 
-                                        object host_wol = new object();
+                                        object host_wol;
                                         String host_wol_status = string.Empty;
                                         ((Dictionary<string, object>)itemHost).TryGetValue("wol", out host_wol);
                                         host_wol_status = host_wol.ToString();
 
-                                        object host_block_msg = new object();
+                                        object host_block_msg;
                                         String host_block_message = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("block", out host_block_msg))
                                         {
                                             host_block_message = host_block_msg.ToString();
                                         }
 
-                                        object host_ipaddr = new object();
+                                        object host_ipaddr;
                                         String host_ip_addr = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("host_ip", out host_ipaddr))
                                         {
                                             host_ip_addr = host_ipaddr.ToString();
                                         }
 
-                                        object hostProxy = new object();
+                                        object hostProxy;
                                         String host_proxy = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("proxy", out hostProxy))
                                         {
                                             host_proxy = hostProxy.ToString();
                                         }
 
-                                        object lastSessionTime = new object();
+                                        object lastSessionTime;
                                         String strLastSessionTime = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("viewer_last_session_time", out lastSessionTime))
                                         {
                                             strLastSessionTime = lastSessionTime.ToString();
                                         }
 
-                                        object lastSessionEndTime = new object();
+                                        object lastSessionEndTime;
                                         String strLastSessionEndTime = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("viewer_session_close_time", out lastSessionEndTime))
                                         {
                                             strLastSessionEndTime = lastSessionEndTime.ToString();
                                         }
 
-                                        object flag1 = new object();
+                                        object flag1;
                                         String pwordchngflag = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("flag1", out flag1))
                                         {
                                             pwordchngflag = flag1.ToString();
                                         }
 
-                                        object flag2 = new object();
+                                        object flag2;
                                         String hostPublicIP = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("flag2", out flag2) && flag2 != null)
                                         {
                                             hostPublicIP = flag2?.ToString();
                                         }
 
-                                        object flag3 = new object();
+                                        object flag3;
                                         String winLogFlag = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("flag3", out flag3))
                                         {
                                             winLogFlag = flag3.ToString();
                                         }
 
-                                        object flag4 = new object();
+                                        object flag4;
                                         String hostEthernetID = string.Empty;
                                         if (((Dictionary<string, object>)itemHost).TryGetValue("flag4", out flag4) && flag4 != null)
                                         {
@@ -2012,8 +2012,8 @@ namespace ObriTo.RPC_Components
                                             bool isFound = false;
                                             foreach (object item in oHdlData as object[])
                                             {
-                                                object oHostName = new object();
-                                                object hostStatusOld = new object();
+                                                object oHostName;
+                                                object hostStatusOld;
                                                 ((Dictionary<string, object>)item).TryGetValue("host_name", out oHostName);
                                                 ((Dictionary<string, object>)item).TryGetValue("host_status", out hostStatusOld);
                                                 if (sHostName == oHostName.ToString())
@@ -2552,13 +2552,13 @@ namespace ObriTo.RPC_Components
                                 {
                                     foreach (object itemOld in oHdlData as object[])
                                     {
-                                        object oldHostName = new object();
+                                        object oldHostName;
                                         ((Dictionary<string, object>)itemOld).TryGetValue("host_name", out oldHostName);
                                         bool isFound = false;
                                         foreach (object item in oHostList as object[])
                                         {
 
-                                            object hostName = new object();
+                                            object hostName;
                                             ((Dictionary<string, object>)item).TryGetValue("host_name", out hostName);
                                             if (hostName.ToString().Trim() == oldHostName.ToString().Trim())
                                             {
@@ -2637,7 +2637,7 @@ namespace ObriTo.RPC_Components
                         {
                             foreach (object itemOld in oHostList as object[])
                             {
-                                object oldHostName = new object();
+                                object oldHostName;
                                 ((Dictionary<string, object>)itemOld).TryGetValue("host_name", out oldHostName);
                                 ChangeList.Add(oldHostName.ToString().Trim(), "Removed");
                             }
@@ -2738,12 +2738,12 @@ namespace ObriTo.RPC_Components
                                 {
                                     object itemHost = ((object[])oHostList)[i];
                                     int count = ((Dictionary<string, object>)itemHost).Count;
-                                    object hostName = new object();
+                                    object hostName;
                                     string sHostName = string.Empty;
                                     ((Dictionary<string, object>)itemHost).TryGetValue("host_name", out hostName);
                                     sHostName = hostName.ToString();
 
-                                    object version = new object();
+                                    object version;
                                     String strHostVersion = string.Empty;
                                     ((Dictionary<string, object>)itemHost).TryGetValue("version", out version);
                                     strHostVersion = version.ToString();
@@ -2756,11 +2756,11 @@ namespace ObriTo.RPC_Components
                                     {
                                         RPCSuiteLog.WriteLogFile("Couldnot convert version: " + ex.Message);
                                     }
-                                    object machine_id = new object();
+                                    object machine_id;
                                     String mac_id = string.Empty;
                                     ((Dictionary<string, object>)itemHost).TryGetValue("machine_id", out machine_id);
                                     mac_id = machine_id.ToString();
-                                    object groupName = new object();
+                                    object groupName;
                                     String groupInfo = string.Empty;
                                     try
                                     {
@@ -2777,7 +2777,7 @@ namespace ObriTo.RPC_Components
                                         }
                                     }
                                     catch (Exception ex) { }
-                                    object hostOS = new object();
+                                    object hostOS;
                                     String strHostOS = string.Empty;
                                     int machineOS = 1;
                                     ((Dictionary<string, object>)itemHost).TryGetValue("host_os", out hostOS);
@@ -2801,81 +2801,81 @@ namespace ObriTo.RPC_Components
                                         MachineType = 5;
                                     }
 
-                                    object status = new object();
+                                    object status;
                                     String hostStatus = string.Empty;
                                     ((Dictionary<string, object>)itemHost).TryGetValue("host_status", out status);
                                     hostStatus = status.ToString();
-                                    object user_id = new object();
+                                    object user_id;
                                     String userTopic = string.Empty;
                                     ((Dictionary<string, object>)itemHost).TryGetValue("username", out user_id);
                                     userTopic = user_id.ToString();
-                                    object hostDescription = new object();
+                                    object hostDescription;
                                     String hostDes = string.Empty;
                                     ((Dictionary<string, object>)itemHost).TryGetValue("host_os_version", out hostDescription);
                                     hostDes = hostDescription.ToString();
 
-                                    object host_wol = new object();
+                                    object host_wol;
                                     String host_wol_status = string.Empty;
                                     ((Dictionary<string, object>)itemHost).TryGetValue("wol", out host_wol);
                                     host_wol_status = host_wol.ToString();
 
-                                    object host_block_msg = new object();
+                                    object host_block_msg;
                                     String host_block_message = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("block", out host_block_msg))
                                     {
                                         host_block_message = host_block_msg.ToString();
                                     }
 
-                                    object host_ipaddr = new object();
+                                    object host_ipaddr;
                                     String host_ip_addr = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("host_ip", out host_ipaddr))
                                     {
                                         host_ip_addr = host_ipaddr.ToString();
                                     }
 
-                                    object hostProxy = new object();
+                                    object hostProxy;
                                     String host_proxy = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("proxy", out hostProxy))
                                     {
                                         host_proxy = hostProxy.ToString();
                                     }
 
-                                    object lastSessionTime = new object();
+                                    object lastSessionTime;
                                     String strLastSessionTime = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("viewer_last_session_time", out lastSessionTime))
                                     {
                                         strLastSessionTime = lastSessionTime.ToString();
                                     }
 
-                                    object lastSessionEndTime = new object();
+                                    object lastSessionEndTime;
                                     String strLastSessionEndTime = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("viewer_session_close_time", out lastSessionEndTime))
                                     {
                                         strLastSessionEndTime = lastSessionEndTime.ToString();
                                     }
 
-                                    object flag1 = new object();
+                                    object flag1;
                                     String pwordchngflag = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("flag1", out flag1))
                                     {
                                         pwordchngflag = flag1.ToString();
                                     }
 
-                                    object flag2 = new object();
+                                    object flag2;
                                     String hostPublicIP = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("flag2", out flag2) && flag2 != null)
                                     {
                                         hostPublicIP = flag2?.ToString();
                                     }
 
-                                    object flag3 = new object();
+                                    object flag3;
                                     String winLogFlag = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("flag3", out flag3))
                                     {
                                         winLogFlag = flag3.ToString();
                                     }
 
-                                    object flag4 = new object();
+                                    object flag4;
                                     String hostEthernetID = string.Empty;
                                     if (((Dictionary<string, object>)itemHost).TryGetValue("flag4", out flag4) && flag4 != null)
                                     {
@@ -2886,8 +2886,8 @@ namespace ObriTo.RPC_Components
                                         bool isFound = false;
                                         foreach (object item in oHdlData as object[])
                                         {
-                                            object oHostName = new object();
-                                            object hostStatusOld = new object();
+                                            object oHostName;
+                                            object hostStatusOld;
                                             ((Dictionary<string, object>)item).TryGetValue("host_name", out oHostName);
                                             ((Dictionary<string, object>)item).TryGetValue("host_status", out hostStatusOld);
                                             if (sHostName == oHostName.ToString())
@@ -3391,13 +3391,13 @@ namespace ObriTo.RPC_Components
                             {
                                 foreach (object itemOld in oHdlData as object[])
                                 {
-                                    object oldHostName = new object();
+                                    object oldHostName;
                                     ((Dictionary<string, object>)itemOld).TryGetValue("host_name", out oldHostName);
                                     bool isFound = false;
                                     foreach (object item in oHostList as object[])
                                     {
 
-                                        object hostName = new object();
+                                        object hostName;
                                         ((Dictionary<string, object>)item).TryGetValue("host_name", out hostName);
                                         if (hostName.ToString().Trim() == oldHostName.ToString().Trim())
                                         {
@@ -3479,7 +3479,7 @@ namespace ObriTo.RPC_Components
                     {
                         foreach (object itemOld in oHostList as object[])
                         {
-                            object oldHostName = new object();
+                            object oldHostName;
                             ((Dictionary<string, object>)itemOld).TryGetValue("host_name", out oldHostName);
                             ChangeList.Add(oldHostName.ToString().Trim(), "Removed");
                         }
