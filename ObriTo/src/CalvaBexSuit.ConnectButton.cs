@@ -30,7 +30,6 @@ using System.Printing;
 using System.Windows.Xps;
 using System.Windows.Xps.Packaging;
 
-using System.Threading;
 using System.Reflection;
 using System.Resources;
 
