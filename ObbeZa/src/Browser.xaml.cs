@@ -379,9 +379,9 @@ namespace ObbeZa
             UpdateProgress("");
             try
             {
-                if (RightHeader.Text.ToString() != "Computer")
+                if (RightHeader.Text != "Computer")
                 {
-                    string sourceFoldertoUp = RightHeader.Text.ToString().TrimEnd('\\');
+                    string sourceFoldertoUp = RightHeader.Text.TrimEnd('\\');
                     string SourcePath = string.Empty;
 
                     // Paths of two characters or fewer, such as "C:", and paths with no separator
@@ -464,12 +464,12 @@ namespace ObbeZa
                     }
                     else
                     {
-                        newFolderPath = LeftHeader.Text.ToString();
+                        newFolderPath = LeftHeader.Text;
                     }
                 }
                 else
                 {
-                    newFolderPath = LeftHeader.Text.ToString();
+                    newFolderPath = LeftHeader.Text;
                 }
 
                 if (string.IsNullOrEmpty(newFolderPath))
@@ -842,7 +842,7 @@ namespace ObbeZa
                 }
                 string newName = RemoteNewFolderForAsync(newFolderPath);
 
-                RefreshRemoteFolderListing(RightHeader.Text.ToString(), false);
+                RefreshRemoteFolderListing(RightHeader.Text, false);
 
                 RPCFTLog.WriteLogFile("remote new folder name: " + newName);
 
@@ -985,7 +985,7 @@ namespace ObbeZa
             {
                 // Renaming is not offered on the "Computer" view. If edit mode fails, the listing
                 // is reloaded.
-                if (LeftHeader.Text.ToString() != "Computer")
+                if (LeftHeader.Text != "Computer")
                 {
                     if (SetCurrentItemInEditMode(true, sender))
                     {

@@ -767,7 +767,7 @@ namespace ObriTo
                                    }
                                    if (CanAccessGroups())
                                    {
-                                       lstGroupNameID = FetchGroupsWithHostList(ssousername.Text.ToString());
+                                       lstGroupNameID = FetchGroupsWithHostList(ssousername.Text);
                                    }
                                    else
                                    {

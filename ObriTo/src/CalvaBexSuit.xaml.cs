@@ -714,7 +714,7 @@ namespace ObriTo
                             if (!string.IsNullOrEmpty(GnameId.team_oldComputer))
                             {
                                 var _group = lstGroupNameID?.FirstOrDefault(x => x != null &&
-                                x.team_id?.ToLower()?.ToString() == GnameId?.team_id.ToLower()?.ToString());
+                                x.team_id?.ToLower() == GnameId?.team_id.ToLower());
                                 if (_group != null)
                                 {
                                     Application.Current?.Dispatcher.Invoke(() =>
@@ -748,7 +748,7 @@ namespace ObriTo
                     else if (rootObject.op == "DELETE")
                     {
                         var _group = lstGroupNameID?.FirstOrDefault(x => x != null &&
-                            x.team_id?.ToLower()?.ToString() == GnameId?.team_id.ToLower()?.ToString());
+                            x.team_id?.ToLower() == GnameId?.team_id.ToLower());
                        
                         if (_group != null)
                         {
