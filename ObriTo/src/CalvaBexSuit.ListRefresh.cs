@@ -323,6 +323,16 @@ namespace ObriTo
                             }
                             catch (Exception ex)
                             {
+                                // The snapshot is put back, so the lists keep the last known
+                                // computers.
+                                CompleteHostList.Clear();
+                                OnlineList.Clear();
+                                InsessionList.Clear();
+                                OfflineList.Clear();
+                                CompleteHostList.AddRange(tmpCompleteHostList);
+                                OnlineList.AddRange(tmpOnlineList);
+                                InsessionList.AddRange(tmpInsessionList);
+                                OfflineList.AddRange(tmpOfflineList);
                                 RPCSuiteLog.WriteLogFile("Error in Refresh: " + ex.Message.ToString());
                                 Thread myThread = new Thread(() => DisplayErrorMessageThread("Unable to connect to CalvaBex server. Try again."));
                                 myThread.SetApartmentState(ApartmentState.STA);
