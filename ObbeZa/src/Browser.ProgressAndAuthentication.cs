@@ -822,8 +822,8 @@ namespace ObbeZa
                     if (ack == FailCode)
                     {
                         firstPrompt = 1;
-                        // If it's the last retry and we have retried at least once
-                        if (i == Retries - 1 && Retries != 1)
+                        // The last try's failure ends the session, also for an older host's single try.
+                        if (i == Retries - 1)
                         {
                             AddToHostDescriptionXML(App.hostdesc, "");
                             buf[0] = Convert.ToByte(222);
