@@ -806,8 +806,8 @@ namespace ObbeZa
 
 
                 RPCFTLog.WriteLogFile("Waiting for websocket connection.");
-                // This timer is a local, so only this method holds it. Its one callback, after
-                // 20000 ms, goes to TimeOutForWS_Con2.
+                // This timer is a local, kept alive until the wait below ends. Its one callback,
+                // after 20000 ms, goes to TimeOutForWS_Con2.
                 System.Threading.Timer timerws2 = new System.Threading.Timer(TimeOutForWS_Con2, null, 20000, System.Threading.Timeout.Infinite);
                 while (!webSock2.isConnected_Con2)
                 {
@@ -819,6 +819,7 @@ namespace ObbeZa
                     }
                     Thread.Sleep(150);
                 }
+                GC.KeepAlive(timerws2);
                 if (!WSFailed)
                 {
                     IsWSConnSuccess = true;
@@ -858,7 +859,15 @@ namespace ObbeZa
             if (sListener2 != null)
             {
                 IPEndPoint ipLocalIPEndPoint = new IPEndPoint(IPAddress.Parse(App.IP), LanPort2);
-                sListener2.Bind(ipLocalIPEndPoint);
+                try
+                {
+                    sListener2.Bind(ipLocalIPEndPoint);
+                }
+                catch (SocketException ex)
+                {
+                    RPCFTLog.WriteLogFile("Second LAN listener could not bind port " + LanPort2 + ": " + ex.Message);
+                    return;
+                }
 
                 sListener2.Listen(10);
 
