@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows;
@@ -137,7 +138,7 @@ namespace ObriTo
                 // The access rule gives Everyone Synchronize and Modify rights, so processes
                 // running under other accounts can wait on the named event and signal it.
                 EventWaitHandleSecurity eventSecurity = new EventWaitHandleSecurity();
-                eventSecurity.AddAccessRule(new EventWaitHandleAccessRule("Everyone",
+                eventSecurity.AddAccessRule(new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                     EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify, AccessControlType.Allow));
                 try
                 {

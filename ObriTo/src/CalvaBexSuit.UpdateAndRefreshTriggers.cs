@@ -286,7 +286,7 @@ namespace ObriTo
                             // account open and signal the Global name.
                             EventWaitHandleSecurity security = new EventWaitHandleSecurity();
                             security.AddAccessRule(new EventWaitHandleAccessRule(
-                            "Everyone", EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize,
+                            new SecurityIdentifier(WellKnownSidType.WorldSid, null), EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize,
                             AccessControlType.Allow));
 
                             try
