@@ -1504,8 +1504,7 @@ namespace ObriTo.RPC_Components
 
 
             // For non-NewNewAccount users, rows are first built from cached status maps keyed by
-            // host name. These rows have no MachineID, so only the first in each list survives the
-            // duplicate check.
+            // host name. These rows have no MachineID, so the duplicate check compares names.
             if (!App.NewNewAccount)
             {
                 if (App.OldHostListData.Count > 0)
@@ -1555,7 +1554,7 @@ namespace ObriTo.RPC_Components
                                     {
                                         OnlineHost.ShowFTButton = Visibility.Hidden;
                                     }
-                                    if (!hostListTree1.Any(a => a.MachineID == OnlineHost.MachineID))
+                                    if (!hostListTree1.Any(a => a.MachineName == OnlineHost.MachineName))
                                     {
                                         hostListTree1.Add(OnlineHost);
                                     }
@@ -1617,7 +1616,7 @@ namespace ObriTo.RPC_Components
                                 {
                                     OnlineHost.ShowFTButton = Visibility.Hidden;
                                 }
-                                if (!OnlineHostTreel.Any(a => a.MachineID == OnlineHost.MachineID))
+                                if (!OnlineHostTreel.Any(a => a.MachineName == OnlineHost.MachineName))
                                 {
                                     OnlineHostTreel.Add(OnlineHost);
                                 }
@@ -1674,7 +1673,7 @@ namespace ObriTo.RPC_Components
                                 {
                                     OnlineHost2.ShowFTButton = Visibility.Hidden;
                                 }
-                                if (!OnlineHostTree.Any(a => a.MachineID == OnlineHost2.MachineID))
+                                if (!OnlineHostTree.Any(a => a.MachineName == OnlineHost2.MachineName))
                                 {
                                     OnlineHostTree.Add(OnlineHost2);
                                 }
@@ -1724,7 +1723,7 @@ namespace ObriTo.RPC_Components
                                     {
                                         InsessionHost.ShowFTButton = Visibility.Hidden;
                                     }
-                                    if (!hostListTree2.Any(a => a.MachineID == InsessionHost.MachineID))
+                                    if (!hostListTree2.Any(a => a.MachineName == InsessionHost.MachineName))
                                     {
                                         hostListTree2.Add(InsessionHost);
                                     }
@@ -1756,7 +1755,7 @@ namespace ObriTo.RPC_Components
                                 {
                                     InsessionHost.ShowFTButton = Visibility.Hidden;
                                 }
-                                if (!InSessionHostTreel.Any(a => a.MachineID == InsessionHost.MachineID))
+                                if (!InSessionHostTreel.Any(a => a.MachineName == InsessionHost.MachineName))
                                 {
                                     InSessionHostTreel.Add(InsessionHost);
                                 }
@@ -1782,7 +1781,7 @@ namespace ObriTo.RPC_Components
                                 {
                                     InsessionHost2.ShowFTButton = Visibility.Hidden;
                                 }
-                                if (!InSessionHostTree.Any(a => a.MachineID == InsessionHost2.MachineID))
+                                if (!InSessionHostTree.Any(a => a.MachineName == InsessionHost2.MachineName))
                                 {
                                     InSessionHostTree.Add(InsessionHost2);
                                 }
@@ -1820,9 +1819,10 @@ namespace ObriTo.RPC_Components
                                 if (kvp.Key.ToLower() == "host_details")
                                 {
                                     oHostList = ((KeyValuePair<string, object>)(kvp)).Value;
-                                    // No null check is made here, unlike the first parser. A null
-                                    // host_details throws and skips the rest of this branch.
-                                    noOfHosts = ((object[])((KeyValuePair<string, object>)(kvp)).Value).Length;
+                                    if (oHostList != null)
+                                    {
+                                        noOfHosts = ((object[])((KeyValuePair<string, object>)(kvp)).Value).Length;
+                                    }
                                 }
                               else if (kvp.Key.ToLower() == "requested_user")
                                 {
@@ -2699,7 +2699,10 @@ namespace ObriTo.RPC_Components
                             if (kvp.Key.ToLower() == "host_details")
                             {
                                 oHostList = ((KeyValuePair<string, object>)(kvp)).Value;
-                                noOfHosts = ((object[])((KeyValuePair<string, object>)(kvp)).Value).Length;
+                                if (oHostList != null)
+                                {
+                                    noOfHosts = ((object[])((KeyValuePair<string, object>)(kvp)).Value).Length;
+                                }
                             }
                             else if (kvp.Key.ToLower() == "requested_user")
                             {
