@@ -220,7 +220,7 @@ namespace ObriTo
                                         groupText = groupInfo.ToString();
                                     }
                                     // A null group_info throws here. The empty catch keeps the
-                                    // host and leaves group_info unset on the shared Hostdetails.
+                                    // host and leaves group_info unset on this host's Hostdetails.
                                     Hostdetails.group_info = groupInfo.ToString();
                                 }
                             }
