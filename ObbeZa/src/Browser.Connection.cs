@@ -302,6 +302,23 @@ namespace ObbeZa
             }
         }
 
+        /// <summary>
+        /// Shuts down and closes the LAN connection after a failure. A retry can come here after
+        /// the socket was already closed: its Shutdown then throws ObjectDisposedException, and
+        /// only Close runs again.
+        /// </summary>
+        private void ShutdownAndCloseHandler()
+        {
+            try
+            {
+                handler.Shutdown(SocketShutdown.Both);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            handler.Close();
+        }
+
         /// <summary>Starts the suite reconnection unless one is running.</summary>
         private void StartReconnectionThread()
         {

@@ -387,14 +387,7 @@ namespace ObbeZa
                                             {
                                                 if (handler != null)
                                                 {
-                                                    try
-                                                    {
-                                                        handler.Shutdown(SocketShutdown.Both);
-                                                    }
-                                                    catch (ObjectDisposedException)
-                                                    {
-                                                    }
-                                                    handler.Close();
+                                                    ShutdownAndCloseHandler();
                                                 }
                                             }
                                             else if (App.connType == Constants.CLIENT_CONN_WS || App.connType == Constants.AGENT_CONN_WS)
@@ -1042,14 +1035,7 @@ namespace ObbeZa
                     {
                         if (handler != null)
                         {
-                            try
-                            {
-                                handler.Shutdown(SocketShutdown.Both);
-                            }
-                            catch (ObjectDisposedException)
-                            {
-                            }
-                            handler.Close();
+                            ShutdownAndCloseHandler();
                         }
                     }
                     else if (App.connType == Constants.CLIENT_CONN_WS)

@@ -264,14 +264,7 @@ namespace ObbeZa
                                 {
                                     if (handler != null)
                                     {
-                                        try
-                                        {
-                                            handler.Shutdown(SocketShutdown.Both);
-                                        }
-                                        catch (ObjectDisposedException)
-                                        {
-                                        }
-                                        handler.Close();
+                                        ShutdownAndCloseHandler();
                                     }
 
 
