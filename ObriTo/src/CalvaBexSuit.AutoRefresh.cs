@@ -28,8 +28,8 @@ namespace ObriTo
         /// </summary>
         public void DoAutoRefresh()
         { 
-            // This stays true for the whole pass. It is cleared at the end of the method and
-            // before the early return on a fetch failure.
+            // This stays true for the whole pass. It is cleared only at the end of the method, so
+            // an early return leaves it set.
             App.isRefreshActive = true;
             this.HandleRequestToBringIntoView = true;
 
@@ -252,7 +252,6 @@ namespace ObriTo
                                 UpdateNoConnectionThread.SetApartmentState(System.Threading.ApartmentState.STA);
                                 UpdateNoConnectionThread.Start();
 
-                                App.isRefreshActive = false;
                                 return;
                             }
                          

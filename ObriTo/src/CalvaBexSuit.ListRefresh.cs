@@ -348,7 +348,6 @@ namespace ObriTo
                                 timerViewerClose.IsEnabled = true;
                                 timerViewerClose.Tick += new EventHandler(Timer_TickViewerClose);
                                 Mouse.OverrideCursor = Cursors.Arrow;
-                                App.isRefreshActive = false;
                                 // The refresh returns early after a viewer error and skips the
                                 // list redraw, pop-ups and menu updates. The finally block still
                                 // resets the guard and the cursor.
